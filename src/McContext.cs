@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MemoryCard.SQLHelper_2012_11;
 
 namespace MemoryCard
 {

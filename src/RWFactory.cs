@@ -48,6 +48,10 @@ namespace MemoryCard
             {
                 crw = new TBOX();
             }
+            else if (sParam.RWType.ToUpper() == "URF-35H")
+            {
+                crw = new URF_35H_MEM_MT_M1();
+            }
             else if (sParam.RWType.ToUpper() == "SMARTCARD D3-U")
             {
                 crw = new SmartCardD3_U_M1();

@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using MemoryCard.SQLHelper_2012_11;
 
 namespace MemoryCard
 {

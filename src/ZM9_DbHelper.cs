@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Windows.Forms;
 using System.IO;
 using System.Text;
+using MemoryCard.SQLHelper_2012_11;
 
 namespace MemoryCard
 {
