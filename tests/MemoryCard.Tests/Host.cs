@@ -38,5 +38,28 @@ namespace MemoryCard.Tests
             Assert.Equal("0", card.Init("zm9", basePWD, M1PWD, "", AppDir(rwType)));
             return card;
         }
+
+        /// <summary>
+        /// One round trip on the reader: makes a card with the working key M1PWD, writes the card
+        /// number, balance and PIN and reads each back, then blanks the card out. Blanked out, the
+        /// working key no longer opens it, MakCard works on it again with the factory key and finds
+        /// its blocks cleared; a last BlankOut leaves it new for the next test.
+        /// </summary>
+        internal static void RoundTrip(string rwType, string M1PWD = "135790")
+        {
+            CardManager card = Init(rwType, "", M1PWD);
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
+            Assert.Equal("0", card.Write("8800123", "12.5", "1", "1"));
+            Assert.Equal("0", card.Write("8800123", "2468", "2", "1"));
+            Assert.Equal("8800123", card.Read("0", "1"));
+            Assert.Equal("12.5", card.Read("1", "1"));
+            Assert.Equal("2468", card.Read("2", "1"));
+            Assert.Equal("0", card.BlankOut("8800123", "1"));
+            Assert.StartsWith("失败#", card.Read("0", "1"));
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("", card.Read("0", "1"));
+            Assert.Equal("0", card.BlankOut("", "1"));
+        }
     }
 }
