@@ -12,7 +12,7 @@ stubs:
 	@$(MAKE) -s --no-print-directory -C stubs
 
 build: stubs
-	@dotnet build -nologo -v q examples/PosHost >&2
+	@dotnet build -nologo -v q examples/PosHost > /dev/null || dotnet build -nologo examples/PosHost >&2
 
 test: stubs
 	$(XRUN) dotnet test tests/MemoryCard.Tests
