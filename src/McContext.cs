@@ -133,24 +133,26 @@ namespace MemoryCard
                     // 0x33 0x34 0x35 0x36. A char above 0xFF keeps only its low byte.
                     if (basePWD.Length == 6)
                     {
-                        _settingParam.BaseRwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+                        byte[] baseRwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
                         char[] basePwdArry = basePWD.ToCharArray();
                         for (int i = 0; i < basePwdArry.Length && i < 6; i++)
                         {
-                            _settingParam.BaseRwPass[i] = (byte)basePwdArry[i];
+                            baseRwPass[i] = (byte)basePwdArry[i];
                         }
+                        _settingParam.BaseRwPass = baseRwPass;
                     }
 
                     // Same 6-character rule and char-to-byte cast as the base key, applied to the
                     // working card key RwPass.
                     if (M1PWD.Length == 6)
                     {
-                        _settingParam.RwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+                        byte[] rwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
                         char[] M1PwdArry = M1PWD.ToCharArray();
                         for (int i = 0; i < M1PwdArry.Length && i < 6; i++)
                         {
-                            _settingParam.RwPass[i] = (byte)M1PwdArry[i];
+                            rwPass[i] = (byte)M1PwdArry[i];
                         }
+                        _settingParam.RwPass = rwPass;
                     }
 
                     // agentid is stored as given, with no length check, and it may be null.

@@ -36,6 +36,15 @@ namespace MemoryCard.Tests
         }
 
         [Fact]
+        public void SixCharacterKeysBecomeTheCardKeys()
+        {
+            Assert.Equal("0", new CardManager().Init("zm9", "123456", "abcdef", "", Host.AppDir("明华RF-35LT")));
+            SettingParam p = McContext.GetMcContext().SParam;
+            Assert.Equal(new byte[] { 0x31, 0x32, 0x33, 0x34, 0x35, 0x36 }, p.BaseRwPass);
+            Assert.Equal(new byte[] { 0x61, 0x62, 0x63, 0x64, 0x65, 0x66 }, p.RwPass);
+        }
+
+        [Fact]
         public void NoReaderTypeIsReported()
         {
             Assert.Equal("未设置读写卡器！", new CardManager().Init("zm9", "", "", "", Host.AppDir(null)));
