@@ -1,0 +1,83 @@
+using System;
+using Xunit;
+
+namespace MemoryCard.Tests
+{
+    /// <summary>
+    /// The T2 cash register reader (TBOX). It hands each command's data to the device through the
+    /// file GBTAX in the application folder, which the device finds in the current directory, so
+    /// each test works in the folder it passes as appDir, as the host does.
+    /// </summary>
+    public class TboxReaderTests : IDisposable
+    {
+        private readonly string _oldDir = Environment.CurrentDirectory;
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = _oldDir;
+        }
+
+        /// <summary>
+        /// A CardManager initialised for TBOX with the given keys, in its application folder.
+        /// </summary>
+        private static CardManager Init(string M1PWD, string basePWD = "")
+        {
+            CardManager card = Host.Init("T2收款机", basePWD, M1PWD);
+            Environment.CurrentDirectory = McContext.GetMcContext().appDir;
+            return card;
+        }
+
+        /// <summary>
+        /// TBOX's BlankOut only gives the card its factory key back and leaves the blocks as they
+        /// are, so the test clears them itself; a balance of 0 is the nearest TBOX can write to a
+        /// blank block, and it reads the same.
+        /// </summary>
+        [Fact]
+        public void RoundTrip()
+        {
+            CardManager card = Init("135790");
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
+            Assert.Equal("0", card.Write("8800123", "12.5", "1", "1"));
+            Assert.Equal("0", card.Write("8800123", "2468", "2", "1"));
+            Assert.Equal("8800123", card.Read("0", "1"));
+            Assert.Equal("12.5", card.Read("1", "1"));
+            Assert.Equal("2468", card.Read("2", "1"));
+            Assert.Equal("0", card.BlankOut("8800123", "1"));
+            Assert.StartsWith("失败#读卡号失败！编号：", card.Read("0", "1"));
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("8800123", card.Read("0", "1"));
+            Assert.Equal("0", card.Write("8800123", "", "2", "1"));
+            Assert.Equal("0", card.Write("8800123", "0", "1", "1"));
+            Assert.Equal("0", card.Write("", "", "0", "1"));
+            Assert.Equal("", card.Read("2", "1"));
+            Assert.Equal("0", card.BlankOut("", "1"));
+        }
+
+        /// <summary>
+        /// Made with one working key, the card refuses another, and MakCard's factory key no
+        /// longer opens it.
+        /// </summary>
+        [Fact]
+        public void OtherKeyIsRefused()
+        {
+            Assert.Equal("0", Init("135790").MakCard("1"));
+            CardManager other = Init("246801");
+            Assert.StartsWith("失败#读卡号失败！编号：", other.Read("0", "1"));
+            Assert.StartsWith("失败#更改读写密码失败！编号：", other.MakCard("1"));
+            Assert.Equal("0", Init("135790").BlankOut("", "1"));
+        }
+
+        [Fact]
+        public void BalanceForAnotherCardNumberIsRefused()
+        {
+            CardManager card = Init("135790");
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
+            Assert.Equal("失败#要写的卡号与卡的卡号不一致，不能修改余额!", card.Write("8800999", "12.5", "1", "1"));
+            Assert.Equal("0", card.Read("1", "1"));
+            Assert.Equal("0", card.Write("", "", "0", "1"));
+            Assert.Equal("0", card.BlankOut("", "1"));
+        }
+    }
+}
