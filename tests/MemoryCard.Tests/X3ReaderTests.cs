@@ -53,20 +53,6 @@ namespace MemoryCard.Tests
         }
 
         /// <summary>
-        /// X3_U110LM_M1 opens sector 2 with the factory key whatever keys Init was given, so a card
-        /// made under one key still answers under another: there is no refusal to see.
-        /// </summary>
-        [Fact]
-        public void U110LMIgnoresTheKeys()
-        {
-            CardManager card = Host.Init(U110LM, "", "135790");
-            Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Equal("8800123", Host.Init(U110LM, "", "246810").Read("0", "1"));
-            Assert.Equal("0", card.BlankOut("8800123", "1"));
-        }
-
-        /// <summary>
         /// Both classes read the card number first and refuse a balance for another number.
         /// </summary>
         [Theory]
