@@ -599,7 +599,7 @@ namespace MemoryCard
                 //先验证卡
                 uint i = this.Init(1);
 
-                hr = YLE280_ModifyKey(2, _mcContext.SParam.RwPass, _mcContext.SParam.BaseRwPass, _inCtrlWord, 0);
+                hr = YLE280_ModifyKey(11, _mcContext.SParam.RwPass, _mcContext.SParam.BaseRwPass, _inCtrlWord, 0);
                 if (hr != 0)
                 {
                     throw new ApplicationException("更改读写密码失败!");
@@ -668,7 +668,7 @@ namespace MemoryCard
                 {
                     throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改!");
                 }
-                hr = hr = YLE280_ModifyKey(2, _mcContext.SParam.BaseRwPass, _mcContext.SParam.RwPass, _inCtrlWord, 0);
+                hr = hr = YLE280_ModifyKey(11, _mcContext.SParam.BaseRwPass, _mcContext.SParam.RwPass, _inCtrlWord, 0);
                 if (hr != 0)
                 {
                     throw new ApplicationException("还原出厂读写密码失败!");
