@@ -48,6 +48,19 @@ namespace MemoryCard.Tests
         internal static void RoundTrip(string rwType, string M1PWD = "135790")
         {
             CardManager card = Init(rwType, "", M1PWD);
+            MakeAndFill(card);
+            Assert.Equal("0", card.BlankOut("8800123", "1"));
+            Assert.StartsWith("失败#", card.Read("0", "1"));
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("", card.Read("0", "1"));
+            Assert.Equal("0", card.BlankOut("", "1"));
+        }
+
+        /// <summary>
+        /// Makes a card, writes the card number 8800123, balance and PIN, and reads each back.
+        /// </summary>
+        internal static void MakeAndFill(CardManager card)
+        {
             Assert.Equal("0", card.MakCard("1"));
             Assert.Equal("0", card.Write("", "8800123", "0", "1"));
             Assert.Equal("0", card.Write("8800123", "12.5", "1", "1"));
@@ -55,11 +68,17 @@ namespace MemoryCard.Tests
             Assert.Equal("8800123", card.Read("0", "1"));
             Assert.Equal("12.5", card.Read("1", "1"));
             Assert.Equal("2468", card.Read("2", "1"));
-            Assert.Equal("0", card.BlankOut("8800123", "1"));
-            Assert.StartsWith("失败#", card.Read("0", "1"));
-            Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("", card.Read("0", "1"));
-            Assert.Equal("0", card.BlankOut("", "1"));
+        }
+
+        /// <summary>
+        /// Writes the card number 8800123 on the card, then a balance for another number, which
+        /// the reader refuses, leaving the balance 0.
+        /// </summary>
+        internal static void RefusesBalanceForAnotherNumber(CardManager card)
+        {
+            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
+            Assert.Contains("不一致", card.Write("8800999", "12.5", "1", "1"));
+            Assert.Equal("0", card.Read("1", "1"));
         }
     }
 }

@@ -42,9 +42,7 @@ namespace MemoryCard.Tests
         public void BalanceForAnotherCardNumberIsRefused(string rwType)
         {
             CardManager card = Host.Init(rwType);
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Equal("失败#要写的卡号与卡的卡号不一致，不能修改余额!", card.Write("8800999", "12.5", "1", "1"));
-            Assert.Equal("0", card.Read("1", "1"));
+            Host.RefusesBalanceForAnotherNumber(card);
             Assert.Equal("0", card.Write("", "", "0", "1"));
         }
     }

@@ -36,13 +36,7 @@ namespace MemoryCard.Tests
         public void RoundTrip()
         {
             CardManager card = Init("135790");
-            Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Equal("0", card.Write("8800123", "12.5", "1", "1"));
-            Assert.Equal("0", card.Write("8800123", "2468", "2", "1"));
-            Assert.Equal("8800123", card.Read("0", "1"));
-            Assert.Equal("12.5", card.Read("1", "1"));
-            Assert.Equal("2468", card.Read("2", "1"));
+            Host.MakeAndFill(card);
             Assert.Equal("0", card.BlankOut("8800123", "1"));
             Assert.StartsWith("失败#读卡号失败！编号：", card.Read("0", "1"));
             Assert.Equal("0", card.MakCard("1"));
@@ -73,9 +67,7 @@ namespace MemoryCard.Tests
         {
             CardManager card = Init("135790");
             Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Equal("失败#要写的卡号与卡的卡号不一致，不能修改余额!", card.Write("8800999", "12.5", "1", "1"));
-            Assert.Equal("0", card.Read("1", "1"));
+            Host.RefusesBalanceForAnotherNumber(card);
             Assert.Equal("0", card.Write("", "", "0", "1"));
             Assert.Equal("0", card.BlankOut("", "1"));
         }

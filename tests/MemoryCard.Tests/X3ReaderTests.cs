@@ -39,13 +39,7 @@ namespace MemoryCard.Tests
         public void U110LMRoundTrip()
         {
             CardManager card = Host.Init(U110LM, "", "135790");
-            Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Equal("0", card.Write("8800123", "12.5", "1", "1"));
-            Assert.Equal("0", card.Write("8800123", "2468", "2", "1"));
-            Assert.Equal("8800123", card.Read("0", "1"));
-            Assert.Equal("12.5", card.Read("1", "1"));
-            Assert.Equal("2468", card.Read("2", "1"));
+            Host.MakeAndFill(card);
             Assert.Equal("0", card.BlankOut("8800123", "1"));
             Assert.Equal("", card.Read("0", "1"));
             Assert.Equal("0", card.Read("1", "1"));
@@ -62,9 +56,7 @@ namespace MemoryCard.Tests
         {
             CardManager card = Host.Init(rwType, "", "135790");
             Assert.Equal("0", card.MakCard("1"));
-            Assert.Equal("0", card.Write("", "8800123", "0", "1"));
-            Assert.Contains("不一致", card.Write("8800999", "12.5", "1", "1"));
-            Assert.Equal("0", card.Read("1", "1"));
+            Host.RefusesBalanceForAnotherNumber(card);
             Assert.Equal("0", card.BlankOut("8800123", "1"));
         }
 
