@@ -59,13 +59,9 @@ int32_t YLE280_Request(int32_t mode)
 /* Gives the card's 4-byte serial number, low byte first. */
 int32_t YLE280_GetSerialNo(unsigned char *serial)
 {
-    unsigned int snr;
-    int i;
     if (!opened || !serial)
         return -1;
-    snr = m1_select();
-    for (i = 0; i < 4; i++)
-        serial[i] = (unsigned char)(snr >> (8 * i));
+    m1_select_uid(serial);
     return 0;
 }
 

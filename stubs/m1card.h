@@ -46,6 +46,15 @@ static inline unsigned int m1_select(void)
     return m1.serial;
 }
 
+/* Selects the card and, unless uid is null, copies its serial number into uid[0..3], low byte first. */
+static inline void m1_select_uid(unsigned char *uid)
+{
+    unsigned int serial = m1_select();
+    int i;
+    for (i = 0; uid && i < 4; i++)
+        uid[i] = (unsigned char)(serial >> (8 * i));
+}
+
 /* Authenticates a sector with key A (use_key_b 0) or key B. Returns 0, or -1 for a wrong key. */
 static inline int m1_auth(int sector, int use_key_b, const unsigned char *key)
 {

@@ -105,18 +105,10 @@ int32_t mwDevBeep(void *handle, int32_t beepTimes, int32_t interval, int32_t tim
 /* Selects the card on the reader and copies its 4-byte serial number into cardUid. */
 int32_t mwOpenCard(void *handle, int32_t openMode, unsigned char *cardUid)
 {
-    unsigned int serial;
     (void)openMode;
     if (!is_open(handle))
         return MW_NOT_OPEN;
-    serial = m1_select();
-    if (cardUid)
-    {
-        cardUid[0] = serial & 0xFF;
-        cardUid[1] = (serial >> 8) & 0xFF;
-        cardUid[2] = (serial >> 16) & 0xFF;
-        cardUid[3] = (serial >> 24) & 0xFF;
-    }
+    m1_select_uid(cardUid);
     return 0;
 }
 

@@ -51,18 +51,10 @@ int16_t dv_beep(int32_t icdev, int16_t time)
  */
 int16_t rf_card(int32_t icdev, int16_t mode, unsigned char *snr, unsigned char *snrlen)
 {
-    unsigned int serial;
     (void)mode;
     if (!is_open(icdev))
         return PD_NOT_OPEN;
-    serial = m1_select();
-    if (snr)
-    {
-        snr[0] = serial & 0xFF;
-        snr[1] = (serial >> 8) & 0xFF;
-        snr[2] = (serial >> 16) & 0xFF;
-        snr[3] = (serial >> 24) & 0xFF;
-    }
+    m1_select_uid(snr);
     if (snrlen)
         snrlen[0] = 4;
     return 0;
