@@ -36,7 +36,10 @@ namespace MemoryCard
             {
                 if (obj != null && obj != DBNull.Value)
                 {
-                    int.TryParse(obj.ToString().Trim(), out tempResult);
+                    if (!int.TryParse(obj.ToString().Trim(), out tempResult))
+                    {
+                        tempResult = defaultValue;
+                    }
                 }
             }
             catch (Exception)
@@ -58,7 +61,10 @@ namespace MemoryCard
             {
                 if (obj != null && obj != DBNull.Value)
                 {
-                    ushort.TryParse(obj.ToString().Trim(), out tempResult);
+                    if (!ushort.TryParse(obj.ToString().Trim(), out tempResult))
+                    {
+                        tempResult = defaultValue;
+                    }
                 }
             }
             catch (Exception)

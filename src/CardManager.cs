@@ -314,6 +314,7 @@ namespace MemoryCard
                 // a thread that cannot host a window fails, and the caller gets "失败#发生异常".
                 FrmSetting f = new FrmSetting(appDir);
                 f.ShowDialog();
+                f.Dispose();
             }
             catch (Exception ex)
             {

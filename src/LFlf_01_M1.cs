@@ -342,9 +342,11 @@ namespace MemoryCard
                     // Block 9 holds the encrypted decimal text of the balance multiplied by 10000.
                     cardRtn = BririRix.Decrypt(cardRtn);
                     var vipamt = 0;
-                    // If the decrypted text is not a valid int, the result is silently 0, so the
-                    // balance reads as "0".
-                    int.TryParse(cardRtn, out vipamt);
+                    // A blank block reads as "0"; decrypted text that is not a valid int is an error.
+                    if (!int.TryParse(cardRtn, out vipamt) && cardRtn.Length > 0)
+                    {
+                        throw new ApplicationException("卡内金额格式错误!");
+                    }
                     // Example: a stored value of 123456 gives a balance of 12.3456.
                     decimal d = vipamt / 10000M;
                     vipAmt = d.ToString();
@@ -791,13 +793,23 @@ namespace MemoryCard
 
                 // 卡数据清空,密码，卡号，余额为0
                 cardData = new byte[16];
-                // The return codes of these three writes are not checked, so the method reports
-                // success once the key change has succeeded.
                 i = lf_write(_hDev, 08, cardData);
+                if (i != 0)
+                {
+                    throw new ApplicationException("写卡号失败!");
+                }
 
                 i = lf_write(_hDev, 09, cardData);
+                if (i != 0)
+                {
+                    throw new ApplicationException("写卡金额失败!");
+                }
 
                 i = lf_write(_hDev, 10, cardData);
+                if (i != 0)
+                {
+                    throw new ApplicationException("写卡密码失败!");
+                }
 
                 if (isRinging == "1") { Ringing(10); }
                 strRtn = "0";

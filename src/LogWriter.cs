@@ -171,9 +171,7 @@ namespace MemoryCard
                             StringBuilder sb = new StringBuilder();
                             sb.Append("时间：\r\n");
                             sb.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff"));
-                            // There is no line break after the timestamp here, so the time and
-                            // this label run together on one line, unlike the error log format.
-                            sb.Append("日志信息：\r\n");
+                            sb.Append("\r\n日志信息：\r\n");
                             sb.Append(msg.Trim());//日志信息
                             sb.Append("\r\n--------------------------------------------------------------------\r\n\r\n");
 

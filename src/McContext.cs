@@ -228,11 +228,8 @@ namespace MemoryCard
                     }
                     if (retDict.TryGetValue("reader_vip_baud", out strValue))
                     {
-                        // If TryParse fails it sets baud to 0, not 9600, so an unparsable value
-                        // stores a baud rate of 0.
-                        ushort baud = 9600;
-                        ushort.TryParse(strValue, out baud);
-                        _settingParam.RWBaudRate = baud;
+                        // An unparsable value keeps the 9600 default.
+                        _settingParam.RWBaudRate = BririRix.TryToUShort(strValue, 9600);
                     }
                     if (retDict.TryGetValue("reader_sav_ictype", out strValue))
                     {
@@ -322,11 +319,8 @@ namespace MemoryCard
                     }
                     if (fileNameDict.TryGetValue("vip_baud", out strValue))
                     {
-                        ushort baud = 9600;
-                        // A failed parse stores 0, not the 9600 default, just as on the branch
-                        // path.
-                        ushort.TryParse(strValue, out baud);
-                        _settingParam.RWBaudRate = baud;
+                        // A failed parse keeps the 9600 default, just as on the branch path.
+                        _settingParam.RWBaudRate = BririRix.TryToUShort(strValue, 9600);
                     }
                 }
                 //从数据库

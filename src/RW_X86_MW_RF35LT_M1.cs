@@ -273,7 +273,10 @@ namespace MemoryCard
                 str = str.TrimEnd(new char[] { '\0' });
                 str = BririRix.Decrypt(str);
                 int tempInt = 0;
-                int.TryParse(str, out tempInt);
+                if (!int.TryParse(str, out tempInt) && str.Length > 0)
+                {
+                    throw new ApplicationException("卡内金额格式错误!");
+                }
                 decimal tempDec = (decimal)tempInt / 10000;
                 vipAmt = tempDec.ToString();
                 rtnStr = "0";
@@ -679,10 +682,22 @@ namespace MemoryCard
                 tData = new byte[16];
                 //4 写会员卡号
                 resInt = rf_write(_hDev, 8, tData);
+                if (resInt != 0)
+                {
+                    throw new ApplicationException("写卡号失败!");
+                }
                 //5 写会员卡余额
                 resInt = rf_write(_hDev, 9, tData);
+                if (resInt != 0)
+                {
+                    throw new ApplicationException("写卡金额失败!");
+                }
                 //6 写会员卡密码
                 resInt = rf_write(_hDev, 10, tData);
+                if (resInt != 0)
+                {
+                    throw new ApplicationException("写卡密码失败!");
+                }
                 //7 响铃
                 if (isRinging == "1") { Ringing(10); }
                 //8 结束

@@ -313,9 +313,11 @@ namespace MemoryCard
                 // Block 9 stores the balance encrypted, as text.
                 s = BririRix.Decrypt(s);
                 int amt = 0;
-                // A value that won't parse leaves amt at 0, so a blank or corrupt block reads as a
-                // zero balance instead of an error.
-                int.TryParse(s, out amt);
+                // A blank block reads as a zero balance; text that won't parse is an error.
+                if (!int.TryParse(s, out amt) && s.Length > 0)
+                {
+                    throw new System.ApplicationException("卡内金额格式错误!");
+                }
                 // Stored in units of 1/10000. For example, 1234500 is read as 123.45, since
                 // decimal keeps the scale and prints "123.45".
                 decimal d = (decimal)amt / (decimal)10000;
@@ -802,11 +804,21 @@ namespace MemoryCard
 
                 //将会员卡卡号,会员卡金额,会员卡密码全部清空
                 data = new byte[16];
-                // The status of each clear is overwritten and never checked, so the method returns
-                // "0" even if these writes fail.
                 st = rf_write(_hDev, 8, data);
+                if (st != 0)
+                {
+                    throw new System.ApplicationException("写卡号失败!");
+                }
                 st = rf_write(_hDev, 9, data);
+                if (st != 0)
+                {
+                    throw new System.ApplicationException("写卡金额失败!");
+                }
                 st = rf_write(_hDev, 10, data);
+                if (st != 0)
+                {
+                    throw new System.ApplicationException("写卡密码失败!");
+                }
 
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")

@@ -208,12 +208,15 @@ namespace MemoryCard
                     if (ReadFlie(this.filePath, out dt))
                     {
                         // The balance is stored encrypted, as an integer count of 1/10000 units.
-                        // For example, 1234500 becomes 123.45. If decryption gives text that is
-                        // not a number, the balance reads as 0 without any error.
+                        // For example, 1234500 becomes 123.45. A blank block reads as 0; text that
+                        // does not decrypt to a number is an error.
                         string s = System.Text.Encoding.ASCII.GetString(dt).TrimEnd(new char[] { '\0' });
                         s = BririRix.Decrypt(s);
                         int amt = 0;
-                        int.TryParse(s, out amt);
+                        if (!int.TryParse(s, out amt) && s.Length > 0)
+                        {
+                            throw new ApplicationException("卡内金额格式错误！");
+                        }
                         vipAmt = ((decimal)amt / 10000).ToString();
 
                         strErr.Append("0");

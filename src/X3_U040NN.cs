@@ -53,12 +53,11 @@ namespace MemoryCard
         McContext _mcContext = McContext.GetMcContext();
 
         /// <summary>
-        /// Asks the DLL to turn a negative return code into text; language code 0 is passed. The
-        /// StringBuilder starts with its default capacity.
+        /// Asks the DLL to turn a negative return code into text; language code 0 is passed.
         /// </summary>
         private string GetErrorMsg(int rst)
         {
-            StringBuilder msg = new StringBuilder();
+            StringBuilder msg = new StringBuilder(256);
             getErrDescription(rst, 0, msg);
             return msg.ToString();
         }
@@ -233,7 +232,8 @@ namespace MemoryCard
 
                 strAmt = BririRix.Decrypt(strAmt);
                 decimal amt;
-                decimal.TryParse(strAmt, out amt);
+                if (!decimal.TryParse(strAmt, out amt) && strAmt.Length > 0)
+                    throw new ApplicationException("读卡金额失败#卡内金额格式错误");
                 // The stored value is in ten-thousandths. For example, 125000 becomes 12.5.
                 amt /= 10000;
 
@@ -545,14 +545,19 @@ namespace MemoryCard
                  if (rst < 0)
                      throw new ApplicationException("还原出厂读写密码失败#" + GetErrorMsg(rst));
 
-                 // The same zeroed buffer is reused for all three data blocks. The return codes of
-                 // these writes are not checked before success is reported.
+                 // The same zeroed buffer is reused for all three data blocks.
                  resultTemp = new byte[16];
-                   mwMifareWrite(_handle, 8, resultTemp);
+                 rst = mwMifareWrite(_handle, 8, resultTemp);
+                 if (rst < 0)
+                     throw new ApplicationException("写卡号失败#" + GetErrorMsg(rst));
 
-                   mwMifareWrite(_handle, 9, resultTemp);
+                 rst = mwMifareWrite(_handle, 9, resultTemp);
+                 if (rst < 0)
+                     throw new ApplicationException("写入金额失败#" + GetErrorMsg(rst));
 
-                    mwMifareWrite(_handle, 10, resultTemp);
+                 rst = mwMifareWrite(_handle, 10, resultTemp);
+                 if (rst < 0)
+                     throw new ApplicationException("写入密码失败#" + GetErrorMsg(rst));
 
                 if (isRinging == "1")
                     Ringing(3);
@@ -604,9 +609,11 @@ namespace MemoryCard
             
                 byte[] result = new byte[20];
               
-                // 20 is passed as ctime and 1 as cmd. The return code is not checked, so input is
-                // whatever the buffer holds, which may be empty.
-                mwPassGetInputExt(_handle, 20,1,length, result);
+                // 20 is passed as ctime and 1 as cmd. A negative return code (a timeout or an
+                // error) is a failure.
+                rst = mwPassGetInputExt(_handle, 20,1,length, result);
+                if (rst < 0)
+                    throw new ApplicationException("读取密码键盘失败#" + this.GetErrorMsg(rst));
 
                 // The 20-byte buffer is zero-filled, so trailing NUL characters are trimmed from
                 // the decoded text.

@@ -328,7 +328,10 @@ namespace MemoryCard
                 //解密
                 s = BririRix.Decrypt(s);
                 int iAmt = 0;
-                int.TryParse(s, out iAmt);
+                if (!int.TryParse(s, out iAmt) && s.Length > 0)
+                {
+                    throw new System.ApplicationException("卡内金额格式错误!");
+                }
                 decimal v = iAmt / 10000M;
                 vipAmt = v.ToString();
                 ret = "0";
@@ -673,8 +676,20 @@ namespace MemoryCard
 
                 rb16 = new Byte[16];
                 rnt = rf_write(_hDev, 8, rb16);
+                if (rnt != 0)
+                {
+                    throw new System.ApplicationException("写卡号失败!");
+                }
                 rnt = rf_write(_hDev, 9, rb16);
+                if (rnt != 0)
+                {
+                    throw new System.ApplicationException("写卡金额失败!");
+                }
                 rnt = rf_write(_hDev, 10, rb16);
+                if (rnt != 0)
+                {
+                    throw new System.ApplicationException("写卡密码失败!");
+                }
 
                 //3 响铃
                 if (isRinging == "1")

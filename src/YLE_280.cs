@@ -293,7 +293,10 @@ namespace MemoryCard
                 amtStr = BririRix.Decrypt(amtStr);
 
                 int i = 0;
-                int.TryParse(amtStr, out i);
+                if (!int.TryParse(amtStr, out i) && amtStr.Length > 0)
+                {
+                    throw new ApplicationException("卡内金额格式错误!");
+                }
                 decimal amt = (decimal)i / 10000;
                 vipAmt = amt.ToString();
                 ret = "0";
@@ -675,8 +678,20 @@ namespace MemoryCard
                 }
                 ReadBuf = new byte[16];
                 hr = YLE280_WriteBlock(8, ReadBuf, 0);
+                if (hr != 0)
+                {
+                    throw new ApplicationException("写卡号失败!");
+                }
                 hr = YLE280_WriteBlock(9, ReadBuf, 0);
+                if (hr != 0)
+                {
+                    throw new ApplicationException("写卡金额失败!");
+                }
                 hr = YLE280_WriteBlock(10, ReadBuf, 0);
+                if (hr != 0)
+                {
+                    throw new ApplicationException("写卡密码失败!");
+                }
                 if (isRinging == "1")
                 {
                     this.Ringing(10);

@@ -606,10 +606,10 @@ namespace MemoryCard
 					new SqlParameter("@sys_var_name_" + index, item.sys_var_name),					
 					new SqlParameter("@sys_var_value_" + index, item.sys_var_value),					
 					new SqlParameter("@is_changed_" + index, item.is_changed),					
-					new SqlParameter("@sys_var_desc_" + index, item.sys_var_desc),					
+					new SqlParameter("@sys_var_desc_" + index, item.sys_var_desc ?? (object)DBNull.Value),					
 					new SqlParameter("@sys_ver_flag_" + index, item.sys_ver_flag),					
-					new SqlParameter("@sys_inited_" + index, item.sys_inited),					
-					new SqlParameter("@memo_" + index, item.memo),					
+					new SqlParameter("@sys_inited_" + index, item.sys_inited ?? (object)DBNull.Value),					
+					new SqlParameter("@memo_" + index, item.memo ?? (object)DBNull.Value),					
 					new SqlParameter("@branch_no_" + index, item.branch_no),					
 					new SqlParameter("@oper_id_" + index, item.oper_id)};
             return parameters;

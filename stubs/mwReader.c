@@ -38,8 +38,8 @@ static int is_open(void *handle)
 }
 
 /*
- * Writes the text for errcode into message, at most 16 characters and the NUL, as the caller's
- * buffer may be no larger. The texts are ASCII whatever the language code.
+ * Writes the text for errcode into message, at most 16 characters and the NUL. The texts are
+ * ASCII whatever the language code.
  */
 int32_t getErrDescription(int32_t errcode, int32_t languageCode, char *message)
 {

@@ -46,6 +46,15 @@ namespace MemoryCard.Tests
             Assert.Equal("COM2", p.RWPort);
             Assert.Equal(19200, p.RWBaudRate);
             Assert.Equal("SLE4442", p.CardType);
+
+            // A baud left empty is saved as the 9600 default.
+            Assert.Equal("0", WithDialog(dir, f =>
+            {
+                f.cmbBaud.Text = "";
+                f.btnOK.PerformClick();
+            }));
+            Assert.Equal("0", new CardManager().Init("zm9", "", "", "", dir));
+            Assert.Equal(9600, McContext.GetMcContext().SParam.RWBaudRate);
         }
 
         [Fact]

@@ -71,5 +71,27 @@ namespace MemoryCard.Tests
             Assert.Equal("0", card.Write("", "", "0", "1"));
             Assert.Equal("0", card.BlankOut("", "1"));
         }
+
+        /// <summary>
+        /// A balance block that holds text but not an encrypted number, here the card number put
+        /// there by the device itself, is refused; a blank one reads as 0.
+        /// </summary>
+        [Fact]
+        public void BalanceThatIsNotANumberIsRefused()
+        {
+            CardManager card = Init("135790");
+            Assert.Equal("0", card.MakCard("1"));
+            Assert.Equal("0", card.Read("1", "1"));
+            byte[] request = new byte[18];
+            request[0] = 2;
+            request[1] = 1;
+            System.Text.Encoding.ASCII.GetBytes("8800123").CopyTo(request, 2);
+            System.IO.File.WriteAllBytes("GBTAX", request);
+            Assert.Equal(0, TBOX.TaxComm("RF_WRITE_CARD_EX", 0, 0));
+            Assert.Equal("失败#卡内金额格式错误！", card.Read("1", "1"));
+            Assert.Equal("0", card.Write("", "", "0", "1"));
+            Assert.Equal("0", card.Write("", "0", "1", "1"));
+            Assert.Equal("0", card.BlankOut("", "1"));
+        }
     }
 }
