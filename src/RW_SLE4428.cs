@@ -53,7 +53,7 @@ namespace MemoryCard
         [DllImport("MWIC_32.dll", EntryPoint = "asc_hex",
             ExactSpelling = true, SetLastError = true, CharSet = CharSet.Ansi,
             CallingConvention = CallingConvention.StdCall)]
-        public static extern Int16 asc_hex(StringBuilder asc, StringBuilder hex, long le);
+        public static extern Int16 asc_hex(StringBuilder asc, byte[] hex, long le);
         [DllImport("MWIC_32.dll", EntryPoint = "rsct_4428",
             ExactSpelling = true, SetLastError = true, CharSet = CharSet.Ansi,
             CallingConvention = CallingConvention.StdCall)]
@@ -88,7 +88,7 @@ namespace MemoryCard
             try
             {
                 icd = getcardInfo();
-                StringBuilder rdstu = new StringBuilder();
+                StringBuilder rdstu = new StringBuilder(33);
                 if (srd_4428(icd, 32, 32, rdstu) != 0)
                 {
                     dv_beep(icd, 20);
@@ -150,7 +150,7 @@ namespace MemoryCard
             try
             {
                 icd = getcardInfo();
-                StringBuilder rdstu = new StringBuilder();
+                StringBuilder rdstu = new StringBuilder(33);
                 if (srd_4428((short)icd, 96, 32, rdstu) != 0)
                 {
                     dv_beep(icd, 20);
@@ -204,7 +204,7 @@ namespace MemoryCard
             try
             {
                 icd = getcardInfo();
-                StringBuilder rdstu = new StringBuilder();
+                StringBuilder rdstu = new StringBuilder(33);
                 if (srd_4428((short)icd, 64, 32, rdstu) != 0)
                 {
                     dv_beep(icd, 20);
@@ -321,7 +321,7 @@ namespace MemoryCard
                     throw new ApplicationException(errMsg);
                 }
 
-                StringBuilder st1 = new StringBuilder();
+                StringBuilder st1 = new StringBuilder(33);
                 if (srd_4428(ret, 32, 32, st1) != 0)
                 {
                     dv_beep(ret, 20);
@@ -389,7 +389,7 @@ namespace MemoryCard
             {
                 icd = getcardInfo();
 
-                StringBuilder st1 = new StringBuilder();
+                StringBuilder st1 = new StringBuilder(33);
                 if (srd_4428(icd, 32, 32, st1) != 0)
                 {
                     dv_beep(icd, 20);
@@ -528,7 +528,6 @@ namespace MemoryCard
                         "提示", MessageBoxButtons.YesNo);
                     if (dltREt == System.Windows.Forms.DialogResult.No)
                     {
-                        ic_exit(icd);
                         throw new ApplicationException("取消写卡!");
                     }
                 }
@@ -537,9 +536,9 @@ namespace MemoryCard
                     pass = "FFFF";
                 StringBuilder hx = new StringBuilder();
                 hx.Append(pass);
-                StringBuilder as1 = new StringBuilder();
+                byte[] as1 = new byte[2];
                 shortFlag = asc_hex(hx, as1, 2);
-                byte[] sc = System.Text.Encoding.Default.GetBytes(as1.ToString());
+                byte[] sc = as1;
                 if (csc_4428(icd, 2, sc) != 0)
                 {
                     throw new ApplicationException("密码校验失败! 请确认后台数据库中的IC卡标识设置正确");
@@ -547,16 +546,16 @@ namespace MemoryCard
 
                 hx.Remove(0, hx.Length);
                 hx.Append("3624");
-                as1.Remove(0, as1.Length);
+                Array.Clear(as1, 0, as1.Length);
                 shortFlag = asc_hex(hx, as1, 2);
-                byte[] xmm = System.Text.Encoding.Default.GetBytes(as1.ToString());
+                byte[] xmm = as1;
                 if (wsc_4428(icd, 2, xmm) != 0)
                 {
                     throw new ApplicationException("改密码失败!");
                 }
 
                 st1.Remove(0, st1.Length);
-                st1.Append("CYDEVO");
+                st1.Append("CYDEVO\0");
                 byte[] ls = System.Text.Encoding.Default.GetBytes(st1.ToString());
                 if (swr_4428(icd, 32, 7, ls) != 0)
                 {
@@ -687,9 +686,9 @@ namespace MemoryCard
 
             StringBuilder hx = new StringBuilder();
             hx.Append("3624");
-            StringBuilder as1 = new StringBuilder();
+            byte[] as1 = new byte[2];
             Int16 shortFlag = asc_hex(hx, as1, 2);
-            byte[] sc = System.Text.Encoding.Default.GetBytes(as1.ToString());
+            byte[] sc = as1;
             if (csc_4428(icdev, 2, sc) != 0)
             {
                 ic_exit(icdev);
@@ -752,9 +751,9 @@ namespace MemoryCard
 
             StringBuilder hx = new StringBuilder();
             hx.Append("FFFF");
-            StringBuilder as1 = new StringBuilder();
+            byte[] as1 = new byte[2];
             Int16 shortFlag = asc_hex(hx, as1, 2);
-            byte[] sc = System.Text.Encoding.Default.GetBytes(as1.ToString());
+            byte[] sc = as1;
             if (csc_4428(icdev, 2, sc) != 0)
             {
                 ic_exit(icdev);
@@ -763,23 +762,22 @@ namespace MemoryCard
 
             hx.Remove(0, hx.Length);
             hx.Append("3624");
-            as1.Remove(0, as1.Length);
+            Array.Clear(as1, 0, as1.Length);
             shortFlag = asc_hex(hx, as1, 2);
-            byte[] xmm = System.Text.Encoding.Default.GetBytes(as1.ToString());
+            byte[] xmm = as1;
             if (wsc_4428(icdev, 2, xmm) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("改密码失败!");
             }
             st1.Remove(0, st1.Length);
-            st1.Append("CYDEVO");
+            st1.Append("CYDEVO\0");
             byte[] ls = System.Text.Encoding.Default.GetBytes(st1.ToString());
             if (swr_4428(icdev, (128), 7, ls) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("写卡失败!");
             }
-            ic_exit(icdev);
             return true;
         }
 

@@ -36,7 +36,7 @@ namespace MemoryCard
         public static extern short csc_4442(int icdev, int len, [MarshalAs(UnmanagedType.LPArray)] Byte[] p_string);
 
         [DllImport("Mwic_32.dll", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-        public extern static short asc_hex(StringBuilder asc, StringBuilder hex, Int64 le);//从ASCII码串到十六进制串的转换
+        public extern static short asc_hex(StringBuilder asc, byte[] hex, Int64 le);//从ASCII码串到十六进制串的转换
 
         [DllImport("Mwic_32.dll", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         public extern static int rsct_4442(int icdev, out int counter);//读sle4442卡内被校验次数
@@ -57,7 +57,7 @@ namespace MemoryCard
             try
             {
                 int icdev = getcardInfo();
-                StringBuilder sbVipNo = new StringBuilder();
+                StringBuilder sbVipNo = new StringBuilder(33);
                 if (srd_4442(icdev, 32, 32, sbVipNo) != 0) //最大长度为32
                 {
                     dv_beep(icdev, 20);
@@ -116,7 +116,7 @@ namespace MemoryCard
             try
             {
                 int icdev = getcardInfo();
-                StringBuilder sbVipAmt = new StringBuilder();
+                StringBuilder sbVipAmt = new StringBuilder(33);
                 if (srd_4442((short)icdev, 96, 32, sbVipAmt) != 0) //最大长度为32
                 {
                     dv_beep(icdev, 20);
@@ -172,7 +172,7 @@ namespace MemoryCard
             try
             {
                 int icdev = getcardInfo();
-                StringBuilder sbVipPwd = new StringBuilder();
+                StringBuilder sbVipPwd = new StringBuilder(33);
                 if (srd_4442(icdev, 64, 32, sbVipPwd) != 0) //最大长度为32
                 {
                     dv_beep(icdev, 20);
@@ -281,7 +281,7 @@ namespace MemoryCard
                 }
 
                 //增强安全性,取出卡中的卡号    
-                StringBuilder sbVipNo = new StringBuilder();
+                StringBuilder sbVipNo = new StringBuilder(33);
                 if (srd_4442(icdev, 32, 32, sbVipNo) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -349,7 +349,7 @@ namespace MemoryCard
             {
                 icdev = getcardInfo();
                 //增强安全性,取出卡中的卡号
-                StringBuilder sbVipNo = new StringBuilder();
+                StringBuilder sbVipNo = new StringBuilder(33);
                 if (srd_4442(icdev, 32, 32, sbVipNo) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -383,7 +383,7 @@ namespace MemoryCard
 
                 string strVipPwd = vipPwd.PadRight(31) + "/";
                 strVipPwd = BririRix.Encrypt(strVipPwd);
-                Byte[] dest = Encoding.Default.GetBytes(strVipPwd.Trim());
+                Byte[] dest = Encoding.Default.GetBytes(strVipPwd);
                 int ts = swr_4442(icdev, 64, 32, dest);
                 if (ts != 0)
                 {
@@ -459,25 +459,33 @@ namespace MemoryCard
                     throw new ApplicationException(msg);
                 }
                 StringBuilder asc = new StringBuilder();
-                StringBuilder hex = new StringBuilder();
+                byte[] hex = new byte[3];
 
                 asc.Append("FFFFFF");
-                hex.Remove(0, hex.Length);
+                Array.Clear(hex, 0, hex.Length);
 
                 mRet = asc_hex(asc, hex, 3);//密码参数//ASCII-HEX转换
 
-                Byte[] dest = Encoding.Default.GetBytes(hex.ToString());
+                Byte[] dest = hex;
 
                 if (wsc_4442(icdev, 3, dest) != 0)//写入密码
                 {
+                    ic_exit(icdev);
                     throw new ApplicationException("恢复出厂密码失败!");
                 }
-                Byte[] pass1 = new Byte[6] { 255, 255, 255, 255, 255, 255 };
+                Byte[] pass1 = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
 
                 if (Swr_4442(icdev, 128, 7, pass1) != 0)
+                {
+                    ic_exit(icdev);
                     throw new ApplicationException("写卡失败!");
+                }
                 if (Swr_4442(icdev, 32, 7, pass1) != 0)
+                {
+                    ic_exit(icdev);
                     throw new ApplicationException("写卡失败!");
+                }
+                ic_exit(icdev);
 
                 #endregion
             }
@@ -550,21 +558,20 @@ namespace MemoryCard
                         System.Windows.Forms.DialogResult mDresult = System.Windows.Forms.MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString() + "次,少于正常的3次。\r\n可能是在其它设备上被错误读写。\r\n多次尝试不正确的密码可能导致IC卡报废。\r\n是否继续？", "提示", System.Windows.Forms.MessageBoxButtons.YesNo);
                         if (mDresult == System.Windows.Forms.DialogResult.No)
                         {
-                            ic_exit(icdev);
                             throw new ApplicationException("取消写卡!");
                         }
                     }
 
                     if (strIcrwPass.Length == 0) strIcrwPass = "FFFFFF";
                     StringBuilder asc = new StringBuilder();
-                    StringBuilder hex = new StringBuilder();
+                    byte[] hex = new byte[3];
 
                     asc.Append(strIcrwPass);
-                    hex.Remove(0, hex.Length);
+                    Array.Clear(hex, 0, hex.Length);
 
                     mRet = asc_hex(asc, hex, 3);//密码参数
 
-                    Byte[] dest = Encoding.Default.GetBytes(hex.ToString());
+                    Byte[] dest = hex;
 
                     if (csc_4442(icdev, 3, dest) != 0)//校验密码
                     {
@@ -573,11 +580,11 @@ namespace MemoryCard
 
                     asc.Remove(0, asc.Length);
                     asc.Append("000000");
-                    hex.Remove(0, hex.Length);
+                    Array.Clear(hex, 0, hex.Length);
 
                     mRet = asc_hex(asc, hex, 3);//密码参数
 
-                    Byte[] pass2 = Encoding.Default.GetBytes(hex.ToString());
+                    Byte[] pass2 = hex;
 
                     if (wsc_4442(icdev, 3, pass2) != 0)//写入密码
                     {
@@ -585,7 +592,7 @@ namespace MemoryCard
                     }
 
                     sbResult.Remove(0, sbResult.Length);
-                    sbResult.Append("CYDEVO");
+                    sbResult.Append("CYDEVO\0");
                     Byte[] pass3 = Encoding.Default.GetBytes(sbResult.ToString());
 
                     if (Swr_4442(icdev, 32, 7, pass3) != 0)
@@ -689,10 +696,10 @@ namespace MemoryCard
                 }
 
                 StringBuilder asc = new StringBuilder();
-                StringBuilder hex = new StringBuilder();
+                byte[] hex = new byte[3];
                 asc.Append("000000");
                 short mRet = asc_hex(asc, hex, 3);//ASCII-HEX转换
-                Byte[] dest = Encoding.Default.GetBytes(hex.ToString());
+                Byte[] dest = hex;
                 if (csc_4442(icdev, 3, dest) != 0)//校验密码
                 {
                     ic_exit(icdev);
@@ -763,10 +770,10 @@ namespace MemoryCard
             //读原密码
             StringBuilder sb = new StringBuilder();
             sb.Append("FFFFFF");
-            StringBuilder hex = new StringBuilder();
+            byte[] hex = new byte[3];
             short mRet = asc_hex(sb, hex, 3);//密码参数//ASCII-HEX转换
 
-            Byte[] dest = Encoding.Default.GetBytes(hex.ToString());
+            Byte[] dest = hex;
             //检查旧密码
 
             if (csc_4442(icdev, 3, dest) != 0)//校验密码
@@ -778,10 +785,10 @@ namespace MemoryCard
             //更改密码为新密码
             sb.Remove(0, sb.Length);
             sb.Append("000000");
-            hex.Remove(0, hex.Length);
+            Array.Clear(hex, 0, hex.Length);
 
             mRet = asc_hex(sb, hex, 3);//密码参数
-            Byte[] pass2 = Encoding.Default.GetBytes(hex.ToString());
+            Byte[] pass2 = hex;
 
             if (wsc_4442(icdev, 3, pass2) != 0)//写入密码
             {
@@ -789,7 +796,7 @@ namespace MemoryCard
                 throw new ApplicationException("改密码失败!");
             }
             strBuilder.Remove(0, strBuilder.Length);
-            strBuilder.Append("CYDEVO");
+            strBuilder.Append("CYDEVO\0");
             Byte[] pass3 = Encoding.Default.GetBytes(strBuilder.ToString());
 
             if (swr_4442(icdev, 128, 7, pass3) != 0)
@@ -797,7 +804,6 @@ namespace MemoryCard
                 ic_exit(icdev);
                 throw new ApplicationException("写卡失败!");
             }
-            ic_exit(icdev);
             return true;
         }
 

@@ -108,7 +108,7 @@ namespace MemoryCard
             try
             {
                 icdev = getcardInfo();
-                StringBuilder vipno = new StringBuilder();
+                StringBuilder vipno = new StringBuilder(33);
                 if (srd_4442(icdev, 0x20, 32, vipno) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -169,7 +169,7 @@ namespace MemoryCard
             try
             {
                 icdev = getcardInfo();
-                StringBuilder vipAmount = new StringBuilder();
+                StringBuilder vipAmount = new StringBuilder(33);
                 if (srd_4442(icdev, 0x60, 32, vipAmount) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -228,7 +228,7 @@ namespace MemoryCard
             try
             {
                 icdev = getcardInfo();
-                StringBuilder vipPswd = new StringBuilder();
+                StringBuilder vipPswd = new StringBuilder(33);
                 if (srd_4442(icdev, 0x40, 32, vipPswd) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -348,7 +348,7 @@ namespace MemoryCard
                 }
 
                 //检查卡序号是否与输入一致
-                StringBuilder vipno = new StringBuilder();
+                StringBuilder vipno = new StringBuilder(33);
                 if (srd_4442(icdev, 0x20, 32, vipno) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -422,7 +422,7 @@ namespace MemoryCard
             try
             {
                 icdev = getcardInfo();
-                StringBuilder vipPswd = new StringBuilder();
+                StringBuilder vipPswd = new StringBuilder(33);
                 if (srd_4442(icdev, 0x20, 32, vipPswd) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -457,7 +457,7 @@ namespace MemoryCard
                 // 写卡密码
                 string writedata2 = vipPwd.PadRight(31) + "/";
                 writedata2 = BririRix.Encrypt(writedata2);
-                byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2.Trim());
+                byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2);
                 short reValue = swr_4442(icdev, 0x40, 32, clearData2);
                 if (reValue != 0)
                 {
@@ -591,7 +591,6 @@ namespace MemoryCard
                     result = MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString() + "次,少于正常的3次。可能是在其它设备上被错误读写。多次尝试不正确的密码可能导致IC卡报废。是否继续？", "提示", MessageBoxButtons.YesNo);
                     if (result == DialogResult.No)
                     {
-                        ic_exit(icdev);
                         throw new ApplicationException("取消写卡!");
                     }
                 }
@@ -623,7 +622,7 @@ namespace MemoryCard
 
                 // 写数据
                 r_temp2.Remove(0, r_temp2.Length);
-                r_temp2.Append("CYDEVO");
+                r_temp2.Append("CYDEVO\0");
                 byte[] bWriteData = Encoding.Default.GetBytes(r_temp2.ToString());
                 if (swr_4442(icdev, 128, 7, bWriteData) != 0)
                     throw new ApplicationException("写卡失败!");
@@ -760,7 +759,7 @@ namespace MemoryCard
         /// 制卡更改密码
         /// </summary>
         /// <param name="icdev">读卡对象</param>
-        /// <returns>成功或者失败(读卡对象被释放)</returns>
+        /// <returns>成功(读卡对象仍打开)或者失败(读卡对象被释放)</returns>
         private bool of_convert_icrw_pass(int icdev)
         {
             //检查密码
@@ -842,14 +841,13 @@ namespace MemoryCard
 
             // 写新数据
             r_temp2.Remove(0, r_temp2.Length);
-            r_temp2.Append("CYDEVO");
+            r_temp2.Append("CYDEVO\0");
             byte[] bWriteData = Encoding.Default.GetBytes(r_temp2.ToString());
             if (swr_4442(icdev, 128, 7, bWriteData) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("写卡失败!");
             }
-            ic_exit(icdev);
             return true;
         }
 
