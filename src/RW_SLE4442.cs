@@ -462,7 +462,6 @@ namespace MemoryCard
                 byte[] hex = new byte[3];
 
                 asc.Append("FFFFFF");
-                Array.Clear(hex, 0, hex.Length);
 
                 mRet = asc_hex(asc, hex, 3);//密码参数//ASCII-HEX转换
 
@@ -567,7 +566,6 @@ namespace MemoryCard
                     byte[] hex = new byte[3];
 
                     asc.Append(strIcrwPass);
-                    Array.Clear(hex, 0, hex.Length);
 
                     mRet = asc_hex(asc, hex, 3);//密码参数
 
