@@ -158,7 +158,7 @@ namespace MemoryCard
             uint snr = 0;
 
             // A negative port means the configured port string could not be parsed.
-            short port = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数未初始!");
             _hDev = lf_init(port, _mcContext.SParam.RWBaudRate);
             if (_hDev < 0)
@@ -340,7 +340,7 @@ namespace MemoryCard
 
                     cardRtn = cardRtn.TrimEnd('\0');
                     // Block 9 holds the encrypted decimal text of the balance multiplied by 10000.
-                    cardRtn = BririRix.Decrypt(cardRtn);
+                    cardRtn = StringHelper.Decrypt(cardRtn);
                     var vipamt = 0;
                     // A blank block reads as "0"; decrypted text that is not a valid int is an error.
                     if (!int.TryParse(cardRtn, out vipamt) && cardRtn.Length > 0)
@@ -556,7 +556,7 @@ namespace MemoryCard
                 // The cast to int truncates toward zero. For example, 12.34567 becomes 123456, and
                 // reads back as 12.3456.
                 var vipamt = (int)(vipAmt * 10000); //扩大一万倍，精确到小数点后4位
-                strcardNo = BririRix.Encrypt(vipamt.ToString());
+                strcardNo = StringHelper.Encrypt(vipamt.ToString());
 
                 byte[] cardData = new byte[16];
                 byte[] CardAmt = Encoding.Default.GetBytes(strcardNo);

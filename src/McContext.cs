@@ -229,7 +229,7 @@ namespace MemoryCard
                     if (retDict.TryGetValue("reader_vip_baud", out strValue))
                     {
                         // An unparsable value keeps the 9600 default.
-                        _settingParam.RWBaudRate = BririRix.TryToUShort(strValue, 9600);
+                        _settingParam.RWBaudRate = StringHelper.TryToUShort(strValue, 9600);
                     }
                     if (retDict.TryGetValue("reader_sav_ictype", out strValue))
                     {
@@ -257,7 +257,7 @@ namespace MemoryCard
                         // item_desc_update holds the base key in encrypted form. It is used only
                         // when the decrypted text is exactly 6 characters; otherwise the earlier
                         // BaseRwPass stays.
-                        strValue = BririRix.Decrypt(strValue);
+                        strValue = StringHelper.Decrypt(strValue);
                         if (strValue.Length == 6)
                         {
                             _settingParam.BaseRwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
@@ -320,7 +320,7 @@ namespace MemoryCard
                     if (fileNameDict.TryGetValue("vip_baud", out strValue))
                     {
                         // A failed parse keeps the 9600 default, just as on the branch path.
-                        _settingParam.RWBaudRate = BririRix.TryToUShort(strValue, 9600);
+                        _settingParam.RWBaudRate = StringHelper.TryToUShort(strValue, 9600);
                     }
                 }
                 //从数据库
@@ -384,7 +384,7 @@ namespace MemoryCard
                     }
                     if (retDict.TryGetValue("item_desc_update", out strValue) && !string.IsNullOrEmpty(strValue))
                     {
-                        strValue = BririRix.Decrypt(strValue);
+                        strValue = StringHelper.Decrypt(strValue);
                         if (strValue.Length == 6)
                         {
                             _settingParam.BaseRwPass = new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };

@@ -115,7 +115,7 @@ namespace MemoryCard
                 }
                 temStr = temStr.TrimEnd(new char[] { '\0' });
                 if (temStr.Length >= 32) temStr = temStr.Substring(0, 32);
-                temStr = BririRix.Decrypt(temStr).Trim();
+                temStr = StringHelper.Decrypt(temStr).Trim();
                 if (temStr.Length > 0) temStr = temStr.Remove(temStr.Length - 1);
                 temStr = temStr.PadLeft(32).Substring(0, 32).Trim();
                 ic_exit(icd);
@@ -166,7 +166,7 @@ namespace MemoryCard
                 }
                 temStr = temStr.TrimEnd(new char[] { '\0' });
                 if (temStr.Length > 32) temStr = temStr.Substring(0, 32);
-                string tstr = BririRix.Decrypt(temStr).Trim();
+                string tstr = StringHelper.Decrypt(temStr).Trim();
                 if (tstr.Length > 0) tstr = tstr.Remove(tstr.Length - 1).Trim();
                 decimal tmon = 0;
                 if (decimal.TryParse(tstr, out tmon))
@@ -220,7 +220,7 @@ namespace MemoryCard
                 }
                 temStr = temStr.TrimEnd(new char[] { '\0' });
                 if (temStr.Length > 32) temStr = temStr.Substring(0, 32);
-                temStr = BririRix.Decrypt(temStr).Trim();
+                temStr = StringHelper.Decrypt(temStr).Trim();
                 if (temStr.Length > 0) temStr = temStr.Remove(temStr.Length - 1);
                 temStr = temStr.PadLeft(32).Substring(0, 32).Trim();
                 ic_exit(icd);
@@ -256,7 +256,7 @@ namespace MemoryCard
             {
                 int icd = getcardInfo();
                 string temStr = vipNo.PadRight(31) + "/";
-                temStr = BririRix.Encrypt(temStr);
+                temStr = StringHelper.Encrypt(temStr);
                 byte[] wdstu = System.Text.Encoding.Default.GetBytes(temStr);
                 int ret = swr_4428(icd, 32, 32, wdstu);
                 if (ret != 0)
@@ -304,7 +304,7 @@ namespace MemoryCard
             {
                 money = vipAmt;
                 newVipNo = vipNo;
-                port = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+                port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
                 if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
                 baudRate = _mcContext.SParam.RWBaudRate;
                 ret = auto_init(port, baudRate);
@@ -337,7 +337,7 @@ namespace MemoryCard
                 }
                 num2 = num2.TrimEnd(new char[] { '\0' });
                 if (num2.Length >= 32) num2 = num2.Substring(0, 32);
-                num2 = BririRix.Decrypt(num2).Trim();
+                num2 = StringHelper.Decrypt(num2).Trim();
                 if (num2.Length > 0) num2 = num2.Remove(num2.Length - 1).Trim();
                 num2 = num2.PadLeft(32).Substring(0, 32).Trim();
                 if (num2 != newVipNo)
@@ -349,7 +349,7 @@ namespace MemoryCard
 
                 newVipNo = money.ToString();
                 newVipNo = newVipNo.PadRight(31) + "/";
-                newVipNo = BririRix.Encrypt(newVipNo);
+                newVipNo = StringHelper.Encrypt(newVipNo);
                 byte[] wsct = System.Text.Encoding.Default.GetBytes(newVipNo);
                 if (swr_4428(ret, 96, 32, wsct) != 0)
                 {
@@ -406,7 +406,7 @@ namespace MemoryCard
                 }
                 num2 = num2.TrimEnd(new char[] { '\0' });
                 if (num2.Length > 32) num2 = num2.Substring(0, 32);
-                num2 = BririRix.Decrypt(num2).Trim();
+                num2 = StringHelper.Decrypt(num2).Trim();
                 if (num2.Length > 0) num2 = num2.Remove(num2.Length - 1);
                 num2 = num2.PadLeft(32).Substring(0, 32).Trim();
                 if (num2 != vipNo)
@@ -417,7 +417,7 @@ namespace MemoryCard
                 }
 
                 string temStr = vipPwd.PadRight(31) + "/";
-                temStr = BririRix.Encrypt(temStr);
+                temStr = StringHelper.Encrypt(temStr);
                 byte[] wst = System.Text.Encoding.Default.GetBytes(temStr);
                 int ret;
                 if ((ret = swr_4428(icd, 64, 32, wst)) != 0)
@@ -469,7 +469,7 @@ namespace MemoryCard
                 string pass = _mcContext.SParam.SLE4442RwPass;
                 int counter;
                 Int16 shortFlag;
-                Int16 port = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+                Int16 port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
                 if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
                 int baudRate = _mcContext.SParam.RWBaudRate;
                 icd = auto_init(port, baudRate);
@@ -479,7 +479,7 @@ namespace MemoryCard
                 }
 
                 pass = pass ?? "";
-                pass = BririRix.Decrypt(pass);
+                pass = StringHelper.Decrypt(pass);
 
                 //卡上电复位
                 if (turn_on(icd) != 0)
@@ -610,7 +610,7 @@ namespace MemoryCard
         {
             string errMsg;
 
-            Int16 port = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            Int16 port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数未初始!");
             int icd = -1;
             int baudRate = _mcContext.SParam.RWBaudRate;

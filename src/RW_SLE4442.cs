@@ -83,7 +83,7 @@ namespace MemoryCard
                 {
                     strVipNo = strVipNo.Substring(0, 32);
                 }
-                strVipNo = BririRix.Decrypt(strVipNo).Trim();//解密
+                strVipNo = StringHelper.Decrypt(strVipNo).Trim();//解密
 
                 if (strVipNo.Length > 0)
                     strVipNo = strVipNo.Remove(strVipNo.Length - 1);//去除最后加的尾字符
@@ -137,7 +137,7 @@ namespace MemoryCard
                 {
                     strVipAmt = strVipAmt.Substring(0, 32);
                 }
-                string strVipAmt1 = BririRix.Decrypt(strVipAmt).Trim();
+                string strVipAmt1 = StringHelper.Decrypt(strVipAmt).Trim();
                 if (strVipAmt1.Length > 0)
                     strVipAmt1 = strVipAmt1.Remove(strVipAmt1.Length - 1).Trim();
 
@@ -192,7 +192,7 @@ namespace MemoryCard
                 {
                     strVipPwd = strVipPwd.Substring(0, 32);
                 }
-                strVipPwd = BririRix.Decrypt(strVipPwd).Trim();
+                strVipPwd = StringHelper.Decrypt(strVipPwd).Trim();
                 if (strVipPwd.Length > 0)
                     strVipPwd = strVipPwd.Remove(strVipPwd.Length - 1).Trim();
 
@@ -223,7 +223,7 @@ namespace MemoryCard
             {
                 int icdev = getcardInfo();
                 string strVip = vipNo.PadRight(31) + "/";
-                strVip = BririRix.Encrypt(strVip);
+                strVip = StringHelper.Encrypt(strVip);
                 Byte[] dest = Encoding.Default.GetBytes(strVip);
                 int ts = swr_4442(icdev, 32, 32, dest);
                 if (ts != 0)
@@ -260,7 +260,7 @@ namespace MemoryCard
                 decimal vipAmt1 = vipAmt;
                 string vipNo1 = vipNo;
 
-                short port = BririRix.GetPortNum(this._mcContext.SParam.RWPort);
+                short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
                 if (port < 0)
                 {
                     throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
@@ -300,7 +300,7 @@ namespace MemoryCard
                 {
                     strCheckNo = strCheckNo.Substring(0, 32);
                 }
-                strCheckNo = BririRix.Decrypt(strCheckNo).Trim();
+                strCheckNo = StringHelper.Decrypt(strCheckNo).Trim();
                 if (strCheckNo.Length > 0)
                     strCheckNo = strCheckNo.Remove(strCheckNo.Length - 1).Trim();
 
@@ -315,7 +315,7 @@ namespace MemoryCard
 
                 string strVipAmt = vipAmt1.ToString();
                 strVipAmt = strVipAmt.PadRight(31) + "/";
-                strVipAmt = BririRix.Encrypt(strVipAmt);
+                strVipAmt = StringHelper.Encrypt(strVipAmt);
                 Byte[] dest = Encoding.Default.GetBytes(strVipAmt);
                 if (swr_4442(icdev, 96, 32, dest) != 0)
                 {
@@ -372,7 +372,7 @@ namespace MemoryCard
                 {
                     strCheckNo = strCheckNo.Substring(0, 32);
                 }
-                string strCheckNo1 = BririRix.Decrypt(strCheckNo).Trim();
+                string strCheckNo1 = StringHelper.Decrypt(strCheckNo).Trim();
                 if (strCheckNo1.Length > 0) strCheckNo1 = strCheckNo1.Remove(strCheckNo1.Length - 1).Trim();
 
                 if (strCheckNo1 != vipNo)
@@ -382,7 +382,7 @@ namespace MemoryCard
                 }
 
                 string strVipPwd = vipPwd.PadRight(31) + "/";
-                strVipPwd = BririRix.Encrypt(strVipPwd);
+                strVipPwd = StringHelper.Encrypt(strVipPwd);
                 Byte[] dest = Encoding.Default.GetBytes(strVipPwd);
                 int ts = swr_4442(icdev, 64, 32, dest);
                 if (ts != 0)
@@ -440,7 +440,7 @@ namespace MemoryCard
             string strIcrwPass = this._mcContext.SParam.SLE4442RwPass;//读取参数设置的密码类型
             int mRet;
 
-            short port = BririRix.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
             int baud = this._mcContext.SParam.RWBaudRate;
             icdev = auto_init(port, baud);
@@ -508,7 +508,7 @@ namespace MemoryCard
             int mRet;
             int counter;
 
-            short port = BririRix.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
             int baud = this._mcContext.SParam.RWBaudRate;
             icdev = auto_init(port, baud);
@@ -520,7 +520,7 @@ namespace MemoryCard
                 }
 
                 if (strIcrwPass == null) strIcrwPass = "";
-                strIcrwPass = BririRix.Decrypt(strIcrwPass);
+                strIcrwPass = StringHelper.Decrypt(strIcrwPass);
 
                 //先检查是否为新卡、旧卡
                 StringBuilder sbResult = new StringBuilder();
@@ -630,7 +630,7 @@ namespace MemoryCard
         private int getcardInfo()
         {
             short port;
-            port = BririRix.GetPortNum(this._mcContext.SParam.RWPort);
+            port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数未初始!");
             int icdev = -1;
             int baud = this._mcContext.SParam.RWBaudRate;

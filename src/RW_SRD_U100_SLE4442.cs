@@ -132,7 +132,7 @@ namespace MemoryCard
                 {
                     vip = vip.Substring(0, 32);
                 }
-                vip = BririRix.Decrypt(vip).Trim();
+                vip = StringHelper.Decrypt(vip).Trim();
                 if (vip.Length>0)
                     vip=vip.Remove(vip.Length-1);
                 vip = vip.PadLeft(32).Substring(0, 32).Trim();
@@ -188,7 +188,7 @@ namespace MemoryCard
                 {
                     vipAmtStr = vipAmtStr.Substring(0, 32);
                 }
-                string sVipAmt = BririRix.Decrypt(vipAmtStr).Trim();
+                string sVipAmt = StringHelper.Decrypt(vipAmtStr).Trim();
                 if (sVipAmt.Length > 0)
                     sVipAmt = sVipAmt.Remove(sVipAmt.Length - 1).Trim();   //去掉最后一个字节
                 decimal amt;
@@ -248,7 +248,7 @@ namespace MemoryCard
                     vipPwdStr = vipPwdStr.Substring(0, 32);
                 }
                 //字符解码
-                string sVipPwd = BririRix.Decrypt(vipPwdStr).Trim();
+                string sVipPwd = StringHelper.Decrypt(vipPwdStr).Trim();
                 if (sVipPwd.Length > 0)
                     sVipPwd = sVipPwd.Remove(sVipPwd.Length - 1).Trim();   //去掉最后一个字节
 
@@ -284,7 +284,7 @@ namespace MemoryCard
             {
                 int icdev = getcardInfo();
                 string writedata = vipNo.PadRight(31) + "/";
-                writedata = BririRix.Encrypt(writedata);
+                writedata = StringHelper.Encrypt(writedata);
                 byte[] clearData = System.Text.Encoding.Default.GetBytes(writedata);
                 short reValue = swr_4442(icdev, 0x20, 32, clearData);
                 if (reValue != 0)
@@ -330,7 +330,7 @@ namespace MemoryCard
                 string vNo = vipNo;
                 // 检查读写器参数
                 int rport;
-                rport = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+                rport = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
                 if (rport < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
                 icdev = ic_usbinit();
                 if (icdev < 0)
@@ -366,7 +366,7 @@ namespace MemoryCard
                 {
                     readvipno = readvipno.Substring(0, 32);
                 }
-                readvipno = BririRix.Decrypt(readvipno).Trim();
+                readvipno = StringHelper.Decrypt(readvipno).Trim();
                 if (readvipno.Length > 0)
                     readvipno = readvipno.Remove(readvipno.Length - 1).Trim();   //去掉最后一个字节
 
@@ -381,7 +381,7 @@ namespace MemoryCard
                 string writedata2 = amt.ToString();
 
                 writedata2 = writedata2.PadRight(31) + "/";
-                writedata2 = BririRix.Encrypt(writedata2);
+                writedata2 = StringHelper.Encrypt(writedata2);
                 byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2);
                 if (swr_4442(icdev, 0x60, 32, clearData2) != 0)
                 {
@@ -445,7 +445,7 @@ namespace MemoryCard
                     rVipPwd = rVipPwd.Substring(0, 32);
                 }
                 //字符解码
-                string readvipno = BririRix.Decrypt(rVipPwd).Trim();
+                string readvipno = StringHelper.Decrypt(rVipPwd).Trim();
                 if (readvipno.Length > 0)
                     readvipno = readvipno.Remove(readvipno.Length - 1).Trim();   //去掉最后一个字节
                 if (readvipno != vipNo)
@@ -456,7 +456,7 @@ namespace MemoryCard
 
                 // 写卡密码
                 string writedata2 = vipPwd.PadRight(31) + "/";
-                writedata2 = BririRix.Encrypt(writedata2);
+                writedata2 = StringHelper.Encrypt(writedata2);
                 byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2);
                 short reValue = swr_4442(icdev, 0x40, 32, clearData2);
                 if (reValue != 0)
@@ -538,7 +538,7 @@ namespace MemoryCard
                 string password = _mcContext.SParam.SLE4442RwPass;
                 int rport;
                 int iResult;
-                rport = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+                rport = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
                 if (rport < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
                 icdev = ic_usbinit();
                 if (icdev < 0)
@@ -548,7 +548,7 @@ namespace MemoryCard
                 }
 
                 password = password ?? "";
-                password = BririRix.Decrypt(password);
+                password = StringHelper.Decrypt(password);
 
                 // 读出数据判断卡是否为新卡
                 StringBuilder r_temp2 = new StringBuilder();
@@ -562,7 +562,7 @@ namespace MemoryCard
                 string r_data2 = r_temp2.ToString();
                 if (r_data2.Length > 7) r_data2 = r_data2.Substring(0, 7);
                 byte[] cardVipFlag = new byte[] { 255, 255, 255, 255, 255, 255 };
-                if (r_data2.ToString().IndexOf(Encoding.Default.GetString(cardVipFlag)) >= 0 && (password == "" || password == BririRix.Decrypt(Encoding.Default.GetString(new byte[] { 255, 255, 255, 255, 255, 255 }))) || r_data2.ToString() == "CYDEVO" && password.Length == 6)
+                if (r_data2.ToString().IndexOf(Encoding.Default.GetString(cardVipFlag)) >= 0 && (password == "" || password == StringHelper.Decrypt(Encoding.Default.GetString(new byte[] { 255, 255, 255, 255, 255, 255 }))) || r_data2.ToString() == "CYDEVO" && password.Length == 6)
                 {
                 }
                 else if (r_data2.ToString() == "CYDEVO" && password.Length == 0)
@@ -667,7 +667,7 @@ namespace MemoryCard
         /// <returns>成功返回读卡器对象,失败抛出异常</returns>
         private int getcardInfo()
         {
-            short retValue = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            short retValue = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (retValue < 0) throw new ApplicationException("读写器参数未初始!");
             int icdev = -1;
             icdev = ic_usbinit();

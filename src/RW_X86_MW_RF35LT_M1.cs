@@ -141,7 +141,7 @@ namespace MemoryCard
             uint tSnr = 0;
 
             //初始化通信端口
-            short intPort = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            short intPort = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (intPort < 0)
                 throw new ApplicationException("读写器参数未初始!");
 
@@ -271,7 +271,7 @@ namespace MemoryCard
                 int strPoint = str.IndexOf('\0');
                 if (strPoint > 0) { str = str.Substring(0, strPoint); }
                 str = str.TrimEnd(new char[] { '\0' });
-                str = BririRix.Decrypt(str);
+                str = StringHelper.Decrypt(str);
                 int tempInt = 0;
                 if (!int.TryParse(str, out tempInt) && str.Length > 0)
                 {
@@ -462,7 +462,7 @@ namespace MemoryCard
                 }
                 //3 写会员卡余额
                 int tmpAmt = (int)(vipAmt * 10000);
-                cardNo = BririRix.Encrypt(tmpAmt.ToString());
+                cardNo = StringHelper.Encrypt(tmpAmt.ToString());
                 bufData = new byte[16];
                 byte[] bufDt = Encoding.Default.GetBytes(cardNo);
                 if (bufDt.Length > 16)

@@ -122,7 +122,7 @@ namespace MemoryCard
             uint snr = 0;
 
             //rf_init
-            short port = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             // A negative port means the reader settings were never set up; stop before touching
             // the device.
             if (port < 0) throw new System.ApplicationException("读写器参数未初始!");
@@ -311,7 +311,7 @@ namespace MemoryCard
                 }
                 s = s.TrimEnd('\0');
                 // Block 9 stores the balance encrypted, as text.
-                s = BririRix.Decrypt(s);
+                s = StringHelper.Decrypt(s);
                 int amt = 0;
                 // A blank block reads as a zero balance; text that won't parse is an error.
                 if (!int.TryParse(s, out amt) && s.Length > 0)
@@ -548,7 +548,7 @@ namespace MemoryCard
                 //写入卡的余额
                 int amt = (int)(vipAmt * 10000);
 
-                s = BririRix.Encrypt(amt.ToString());
+                s = StringHelper.Encrypt(amt.ToString());
                 data = new byte[16];
                 byte[] amtdata = System.Text.Encoding.Default.GetBytes(s);
                 // The encrypted text must fit in the 16-byte block; anything longer is cut and

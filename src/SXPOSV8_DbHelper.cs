@@ -175,8 +175,8 @@ namespace MemoryCard
                     }
                     foreach (DataRow _dataRow in dataTable.Rows)
                     {
-                        string sys_var_id = BririRix.TryToString(_dataRow["sys_var_id"], string.Empty);
-                        string sys_var_value = BririRix.TryToString(_dataRow["sys_var_value"], string.Empty);
+                        string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
+                        string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
                         // Rows with an empty id are skipped. For duplicate ids the first row wins,
                         // so Add never throws on a repeated key.
                         if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
@@ -254,8 +254,8 @@ namespace MemoryCard
                 }
                 foreach (DataRow _dataRow in dataTable.Rows)
                 {
-                    string sys_var_id = BririRix.TryToString(_dataRow["sys_var_id"], string.Empty);
-                    string sys_var_value = BririRix.TryToString(_dataRow["sys_var_value"], string.Empty);
+                    string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
+                    string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
                     if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
                     {
                         _d.Add(sys_var_id, sys_var_value);
@@ -476,8 +476,8 @@ namespace MemoryCard
                 }
                 foreach (DataRow _dataRow in dataTable.Rows)
                 {
-                    string sys_var_id = BririRix.TryToString(_dataRow["sys_var_id"], string.Empty);
-                    string sys_var_value = BririRix.TryToString(_dataRow["sys_var_value"], string.Empty);
+                    string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
+                    string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
                     if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
                     {
                         _d.Add(sys_var_id, sys_var_value);

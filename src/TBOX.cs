@@ -49,7 +49,7 @@ namespace MemoryCard
         {
             System.Text.StringBuilder strErr = new StringBuilder();
             short iret = -1;
-            short port = BririRix.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
             // GetPortNum returns -1 when the port text cannot be turned into a number.
             if (port == -1)
             {
@@ -211,7 +211,7 @@ namespace MemoryCard
                         // For example, 1234500 becomes 123.45. A blank block reads as 0; text that
                         // does not decrypt to a number is an error.
                         string s = System.Text.Encoding.ASCII.GetString(dt).TrimEnd(new char[] { '\0' });
-                        s = BririRix.Decrypt(s);
+                        s = StringHelper.Decrypt(s);
                         int amt = 0;
                         if (!int.TryParse(s, out amt) && s.Length > 0)
                         {
@@ -393,7 +393,7 @@ namespace MemoryCard
                 // 123456. An amount whose scaled value exceeds int range throws OverflowException,
                 // which is caught and reported as "发生异常".
                 int intVipAmt = (int)(vipAmt * 10000);
-                string s = BririRix.Encrypt(intVipAmt.ToString());
+                string s = StringHelper.Encrypt(intVipAmt.ToString());
                 // Encrypted text longer than 16 bytes is cut to 16, which would then not decrypt
                 // correctly on read.
                 byte[] t = System.Text.Encoding.Default.GetBytes(s);

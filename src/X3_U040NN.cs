@@ -230,7 +230,7 @@ namespace MemoryCard
 
                 string strAmt = this.GetString(result);
 
-                strAmt = BririRix.Decrypt(strAmt);
+                strAmt = StringHelper.Decrypt(strAmt);
                 decimal amt;
                 if (!decimal.TryParse(strAmt, out amt) && strAmt.Length > 0)
                     throw new ApplicationException("读卡金额失败#卡内金额格式错误");
@@ -361,7 +361,7 @@ namespace MemoryCard
                // Scales to ten-thousandths and truncates toward zero. For example, 12.34567
                // becomes 123456, then the text is encrypted. The encrypted text must fit in 16
                // bytes.
-               string strAmt = BririRix.Encrypt(((int)(vipAmt * 10000)).ToString());
+               string strAmt = StringHelper.Encrypt(((int)(vipAmt * 10000)).ToString());
                if (System.Text.Encoding.Default.GetByteCount(strAmt) > 16)
                  throw new ApplicationException("写入金额数据超长");
                byte[] result = GetBytes(strAmt);

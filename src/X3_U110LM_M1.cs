@@ -189,7 +189,7 @@ namespace MemoryCard
             Byte[] SNRLEN = new Byte[5];
 
             //1. 初始化读写器
-            System.Int16 p = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            System.Int16 p = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (p < 0)
                 throw new System.ApplicationException("读写器参数未初始!");
 
@@ -326,7 +326,7 @@ namespace MemoryCard
                 }
                 s = s.TrimEnd('\0');
                 //解密
-                s = BririRix.Decrypt(s);
+                s = StringHelper.Decrypt(s);
                 int iAmt = 0;
                 if (!int.TryParse(s, out iAmt) && s.Length > 0)
                 {
@@ -516,7 +516,7 @@ namespace MemoryCard
                 //加密 金额
                 int iAmt = (int)(vipAmt * 10000);
 
-                CardVipNo = BririRix.Encrypt(iAmt.ToString());
+                CardVipNo = StringHelper.Encrypt(iAmt.ToString());
 
                 rb16 = new Byte[16];
                 Byte[] ss = Encoding.Default.GetBytes(CardVipNo);

@@ -153,7 +153,7 @@ namespace MemoryCard
             byte[] buffer = new byte[5];
             byte[] res = new byte[5];
             byte[] cardSn = new byte[10];
-            short iPort = BririRix.GetPortNum(_mcContext.SParam.RWPort);
+            short iPort = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             iPort++;
             if (iPort < 0)
                 throw new ApplicationException("读写器参数未初始!");
@@ -290,7 +290,7 @@ namespace MemoryCard
                     amtStr = amtStr.Substring(0, vInx);
                 }
                 amtStr = amtStr.TrimEnd('\0');
-                amtStr = BririRix.Decrypt(amtStr);
+                amtStr = StringHelper.Decrypt(amtStr);
 
                 int i = 0;
                 if (!int.TryParse(amtStr, out i) && amtStr.Length > 0)
@@ -473,7 +473,7 @@ namespace MemoryCard
                     throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
                 int iAmt = (int)(vipAmt * 10000);
-                storeVipNo = BririRix.Encrypt(iAmt.ToString());
+                storeVipNo = StringHelper.Encrypt(iAmt.ToString());
                 ReadBuf = new byte[16];
  
                 byte[] sArr = Encoding.Default.GetBytes(storeVipNo);

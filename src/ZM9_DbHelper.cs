@@ -172,8 +172,8 @@ namespace MemoryCard
 
                     foreach (DataRow item in paramData.Rows)
                     {
-                        string sys_var_id = MemoryCard.BririRix.TryToString(item["sys_var_id"], String.Empty);
-                        string sys_var_value = MemoryCard.BririRix.TryToString(item["sys_var_value"], String.Empty);
+                        string sys_var_id = StringHelper.TryToString(item["sys_var_id"], String.Empty);
+                        string sys_var_value = StringHelper.TryToString(item["sys_var_value"], String.Empty);
                         // When an id comes back in more than one row, only the first row read is
                         // kept. Rows with an empty or null id are ignored.
                         if (!String.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
@@ -250,8 +250,8 @@ namespace MemoryCard
 
                 foreach (DataRow item in paramData.Rows)
                 {
-                    string sys_var_id = MemoryCard.BririRix.TryToString(item["sys_var_id"], String.Empty);
-                    string sys_var_value = MemoryCard.BririRix.TryToString(item["sys_var_value"], String.Empty);
+                    string sys_var_id = StringHelper.TryToString(item["sys_var_id"], String.Empty);
+                    string sys_var_value = StringHelper.TryToString(item["sys_var_value"], String.Empty);
                     // The first row read wins for a duplicate id, and rows with an empty id are
                     // skipped.
                     if (!String.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
@@ -477,8 +477,8 @@ namespace MemoryCard
 
                 foreach (DataRow item in paramData.Rows)
                 {
-                    string sys_var_id = MemoryCard.BririRix.TryToString(item["sys_var_id"], String.Empty);
-                    string sys_var_value = MemoryCard.BririRix.TryToString(item["sys_var_value"], String.Empty);
+                    string sys_var_id = StringHelper.TryToString(item["sys_var_id"], String.Empty);
+                    string sys_var_value = StringHelper.TryToString(item["sys_var_value"], String.Empty);
                     if (!String.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
                     {
                         dicParams.Add(sys_var_id, sys_var_value);

@@ -5,7 +5,7 @@ namespace MemoryCard
     /// <summary>
     /// 字符串帮助类
     /// </summary>
-    internal static class BririRix
+    internal static class StringHelper
     {
         /// <summary>
         /// 把 object 转成 字符串
