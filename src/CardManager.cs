@@ -2,7 +2,6 @@ using System;
 using System.Text;
 
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace MemoryCard
 {
@@ -170,7 +169,7 @@ namespace MemoryCard
         /// </summary>
         public string Read(string type,string ringing)
         {
-            string vipCardNo = string.Empty;
+            string readValue = string.Empty;
             string resultCode = string.Empty;
             try
             {
@@ -186,15 +185,15 @@ namespace MemoryCard
                     {
                         if (type == "0")
                         {
-                            resultCode = currentCard.ReadVipNo(out vipCardNo,ringing);
+                            resultCode = currentCard.ReadVipNo(out readValue,ringing);
                         }
                         else if (type == "1")
                         {
-                            resultCode = currentCard.ReadVipAmt(out vipCardNo, ringing);
+                            resultCode = currentCard.ReadVipAmt(out readValue, ringing);
                         }
                         else if (type == "2")
                         {
-                            resultCode = currentCard.ReadVipPwd(out vipCardNo, ringing);
+                            resultCode = currentCard.ReadVipPwd(out readValue, ringing);
                         }
                         else
                         {
@@ -222,7 +221,7 @@ namespace MemoryCard
             }
             if (resultCode == "0")
             {
-                return vipCardNo;
+                return readValue;
             }
             else
             {
@@ -329,56 +328,56 @@ namespace MemoryCard
         /// </summary>
         public string MakCard(string ringing)
         {
-            string vipCardNo = string.Empty;
+            string result = string.Empty;
             try
             {
-                vipCardNo = InitRW();
-                if (vipCardNo == "0")
+                result = InitRW();
+                if (result == "0")
                 {
                     ICardRW currentCard = McContext.GetMcContext().CurrentCardRW;
                     if (currentCard == null)
                     {
-                        vipCardNo = "失败#未初始化读写卡器";
+                        result = "失败#未初始化读写卡器";
                     }
                     else
                     {
-                        vipCardNo = currentCard.MakCard(ringing);
+                        result = currentCard.MakCard(ringing);
                     }
                 }
             }
             catch (Exception ex)
             {
-                vipCardNo = "失败#发生异常";
+                result = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
             }
-            return vipCardNo;
+            return result;
         }
 
         public string SetIcrwPass(string ringing)
         {
-            string vipCardNo = string.Empty;
+            string result = string.Empty;
             try
             {
-                vipCardNo = InitRW();
-                if (vipCardNo == "0")
+                result = InitRW();
+                if (result == "0")
                 {
                     ICardRW currentCard = McContext.GetMcContext().CurrentCardRW;
                     if (currentCard == null)
                     {
-                        vipCardNo = "失败#未初始化读写卡器";
+                        result = "失败#未初始化读写卡器";
                     }
                     else
                     {
-                        vipCardNo = currentCard.SetIcrwPass(ringing);
+                        result = currentCard.SetIcrwPass(ringing);
                     }
                 }
             }
             catch (Exception ex)
             {
-                vipCardNo = "失败#发生异常";
+                result = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
             }
-            return vipCardNo;
+            return result;
         }
 
         public string BlankOut(string cardId, string ringing)

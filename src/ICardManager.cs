@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace MemoryCard
 {
@@ -8,28 +7,28 @@ namespace MemoryCard
     /////接口定义。注意和实现类相同。
     public interface ICardManager
     {
-        [DispIdAttribute(1)]
+        [DispId(1)]
         string Init(string productVer, string basePWD, string M1PWD, string agentid, string appDir);
 
-        [DispIdAttribute(2)]
+        [DispId(2)]
         string Read(string type, string ringing);
 
-        [DispIdAttribute(3)]
+        [DispId(3)]
         string Write(string cardId, string data, string type, string ringing);
 
-        [DispIdAttribute(4)]
+        [DispId(4)]
         string MakCard(string ringing);
 
-        [DispIdAttribute(5)]
+        [DispId(5)]
         string BlankOut(string cardId, string ringing);
 
-        [DispIdAttribute(6)]
+        [DispId(6)]
         string Setting(string dir);
 
-        [DispIdAttribute(7)]
+        [DispId(7)]
         string SetIcrwPass(string ringing);
 
-        [DispIdAttribute(8)]
+        [DispId(8)]
         string GetKeyboardInput(ref string input, int length);
     }
 
