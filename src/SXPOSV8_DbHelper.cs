@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data;
@@ -105,7 +104,7 @@ namespace MemoryCard
         {
             SettingParam setting = McContext.GetMcContext().SParam;
             DataTable dataTable = new DataTable();
-            Dictionary<string, string> _d = new Dictionary<string, string>();
+            Dictionary<string, string> dicParams = new Dictionary<string, string>();
             // A null or empty POS list returns an empty dictionary without touching the database,
             // even when commParamList has entries. The common parameters are only added as a union
             // onto the POS query.
@@ -129,11 +128,10 @@ namespace MemoryCard
                             // common list, so names never repeat.
                             foreach (string s in posParamList)
                             {
-                                string _itemValue = s;
                                 string paramName = "@var_id_" + paramIndex.ToString();
                                 strSql.Append(paramName);
                                 strSql.Append(",");
-                                command.Parameters.Add(new SQLiteParameter(paramName, _itemValue));
+                                command.Parameters.Add(new SQLiteParameter(paramName, s));
                                 paramIndex++;
                             }
                             // Drops the trailing comma left by the loop. This is valid only
@@ -150,13 +148,12 @@ namespace MemoryCard
                                 strSql.Append(" union select sys_var_id,sys_var_value from t_sys_system where sys_var_id in (");
                                 foreach (string s in commParamList)
                                 {
-                                    string _itemValue = s;
                                     // paramIndex is not reset here. With 3 POS ids, the common ids
                                     // start at @var_id_3.
                                     string paramName = "@var_id_" + paramIndex.ToString();
                                     strSql.Append(paramName);
                                     strSql.Append(",");
-                                    command.Parameters.Add(new SQLiteParameter(paramName, _itemValue));
+                                    command.Parameters.Add(new SQLiteParameter(paramName, s));
                                     paramIndex++;
                                 }
                                 strSql.Remove(strSql.Length - 1, 1);
@@ -173,24 +170,24 @@ namespace MemoryCard
                             dap.Fill(dataTable);
                         }
                     }
-                    foreach (DataRow _dataRow in dataTable.Rows)
+                    foreach (DataRow dataRow in dataTable.Rows)
                     {
-                        string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
-                        string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
+                        string sys_var_id = StringHelper.TryToString(dataRow["sys_var_id"], string.Empty);
+                        string sys_var_value = StringHelper.TryToString(dataRow["sys_var_value"], string.Empty);
                         // Rows with an empty id are skipped. For duplicate ids the first row wins,
                         // so Add never throws on a repeated key.
-                        if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
+                        if (!string.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
                         {
-                            _d.Add(sys_var_id, sys_var_value);
+                            dicParams.Add(sys_var_id, sys_var_value);
                         }
                     }
                 }
-                catch (Exception _ex)
+                catch (Exception ex)
                 {
-                    LogWriter.WriteErrLog(_ex);
+                    LogWriter.WriteErrLog(ex);
                 }
             }
-            return _d;
+            return dicParams;
         }
 
         /// <summary>
@@ -203,7 +200,7 @@ namespace MemoryCard
         {
             SettingParam setting = McContext.GetMcContext().SParam;
             DataTable dataTable = new DataTable();
-            Dictionary<string, string> _d = new Dictionary<string, string>();
+            Dictionary<string, string> dicParams = new Dictionary<string, string>();
             // Same query shape as the local loader, but with no try/catch: connection or SQL
             // errors reach the caller.
             if (posParamList != null && posParamList.Count > 0)
@@ -219,13 +216,12 @@ namespace MemoryCard
                         strSql.Append("select sys_var_id,sys_var_value from t_sys_system_branch where branch_no = @branch_no and sys_var_id in (");
                         foreach (string s in posParamList)
                         {
-                            string _itemValue = s;
                             string paramName = "@var_id_" + paramIndex.ToString();
                             strSql.Append(paramName);
                             strSql.Append(",");
                             // A null id is sent as DBNull. Since IN never matches NULL, such an
                             // entry simply finds nothing.
-                            command.Parameters.Add(new SqlParameter(paramName, (object)_itemValue ?? DBNull.Value));
+                            command.Parameters.Add(new SqlParameter(paramName, (object)s ?? DBNull.Value));
                             paramIndex++;
                         }
                         strSql.Remove(strSql.Length - 1, 1);
@@ -236,11 +232,10 @@ namespace MemoryCard
                             strSql.Append(" union select sys_var_id,sys_var_value from t_sys_system where sys_var_id in (");
                             foreach (string s in commParamList)
                             {
-                                string _itemValue = s;
                                 string paramName = "@var_id_" + paramIndex.ToString();
                                 strSql.Append(paramName);
                                 strSql.Append(",");
-                                command.Parameters.Add(new SqlParameter(paramName, (object)_itemValue ?? DBNull.Value));
+                                command.Parameters.Add(new SqlParameter(paramName, (object)s ?? DBNull.Value));
                                 paramIndex++;
                             }
                             strSql.Remove(strSql.Length - 1, 1);
@@ -252,17 +247,17 @@ namespace MemoryCard
                         dap.Fill(dataTable);
                     }
                 }
-                foreach (DataRow _dataRow in dataTable.Rows)
+                foreach (DataRow dataRow in dataTable.Rows)
                 {
-                    string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
-                    string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
-                    if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
+                    string sys_var_id = StringHelper.TryToString(dataRow["sys_var_id"], string.Empty);
+                    string sys_var_value = StringHelper.TryToString(dataRow["sys_var_value"], string.Empty);
+                    if (!string.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
                     {
-                        _d.Add(sys_var_id, sys_var_value);
+                        dicParams.Add(sys_var_id, sys_var_value);
                     }
                 }
             }
-            return _d;
+            return dicParams;
         }
 
         /// <summary>
@@ -272,7 +267,7 @@ namespace MemoryCard
         /// <returns>是否保存成功</returns>
         public bool B_SaveParamToLocalDb(Dictionary<string, string> paramData)
         {
-            bool _b = false;
+            bool haveSave = false;
             SettingParam setting = McContext.GetMcContext().SParam;
             SQLiteTransaction tr = null;
             try
@@ -311,10 +306,10 @@ namespace MemoryCard
                     }
 
                     // The commit sits inside the using block, so it happens before the connection
-                    // is disposed. _b is only set after a commit that succeeded.
+                    // is disposed. haveSave is only set after a commit that succeeded.
                     tr.Commit();
                 }
-                _b = true;
+                haveSave = true;
             }
             catch (Exception ex)
             {
@@ -332,7 +327,7 @@ namespace MemoryCard
                 }
                 LogWriter.WriteErrLog(ex);
             }
-            return _b;
+            return haveSave;
         }
 
         /// <summary>
@@ -342,7 +337,7 @@ namespace MemoryCard
         /// <returns>是否保存成功</returns>
         public bool B_SaveParamToServerDb(Dictionary<string, string> paramData)
         {
-            bool _b = false;
+            bool haveSave = false;
             SettingParam setting = McContext.GetMcContext().SParam;
             SqlTransaction tr = null;
             try
@@ -377,7 +372,7 @@ namespace MemoryCard
 
                     tr.Commit();
                 }
-                _b = true;
+                haveSave = true;
             }
             catch (Exception ex)
             {
@@ -392,7 +387,7 @@ namespace MemoryCard
                 }
                 LogWriter.WriteErrLog(ex);
             }
-            return _b;
+            return haveSave;
         }
 
         /// <summary>
@@ -403,7 +398,7 @@ namespace MemoryCard
         public Dictionary<string, string> S_LoadParamFromLocalFile(Dictionary<string, string> dicParams)
         {
             SettingParam setting = McContext.GetMcContext().SParam;
-            Dictionary<string, string> _d = null;
+            Dictionary<string, string> dicParams2 = null;
             try
             {
                 // LocalConnStr is passed to File.Exists, so it is treated as a file path here. If
@@ -411,27 +406,26 @@ namespace MemoryCard
                 // dictionary.
                 if (File.Exists(setting.LocalConnStr) && dicParams != null && dicParams.Count > 0)
                 {
-                    _d = new Dictionary<string, string>();
-                    string sys_var_value = string.Empty;
+                    dicParams2 = new Dictionary<string, string>();
                     // Every key from the input is copied into the result with an empty value;
                     // nothing is read from the file.
-                    foreach (KeyValuePair<string, string> _dataRow in dicParams)
+                    foreach (KeyValuePair<string, string> item in dicParams)
                     {
-                        if (_d.ContainsKey(_dataRow.Key))
+                        if (dicParams2.ContainsKey(item.Key))
                         {
-                            _d.Remove(_dataRow.Key);
+                            dicParams2.Remove(item.Key);
                         }
-                        _d.Add(_dataRow.Key, sys_var_value);
+                        dicParams2.Add(item.Key, string.Empty);
                     }
                 }
             }
-            catch (Exception _ex)
+            catch (Exception ex)
             {
                 // On error the result is null, which callers must tell apart from an empty result.
-                _d = null;
-                LogWriter.WriteErrLog(_ex);
+                dicParams2 = null;
+                LogWriter.WriteErrLog(ex);
             }
-            return _d;
+            return dicParams2;
         }
 
         /// <summary>
@@ -443,7 +437,7 @@ namespace MemoryCard
         {
             SettingParam setting = McContext.GetMcContext().SParam;
             DataTable dataTable = new DataTable();
-            Dictionary<string, string> _d = new Dictionary<string, string>();
+            Dictionary<string, string> dicParams = new Dictionary<string, string>();
             if (posParamList != null && posParamList.Count > 0)
             {
                 using (SqlConnection connection = new SqlConnection(setting.ServerConnStr))
@@ -474,17 +468,17 @@ namespace MemoryCard
                         dap.Fill(dataTable);
                     }
                 }
-                foreach (DataRow _dataRow in dataTable.Rows)
+                foreach (DataRow dataRow in dataTable.Rows)
                 {
-                    string sys_var_id = StringHelper.TryToString(_dataRow["sys_var_id"], string.Empty);
-                    string sys_var_value = StringHelper.TryToString(_dataRow["sys_var_value"], string.Empty);
-                    if (!string.IsNullOrEmpty(sys_var_id) && !_d.ContainsKey(sys_var_id))
+                    string sys_var_id = StringHelper.TryToString(dataRow["sys_var_id"], string.Empty);
+                    string sys_var_value = StringHelper.TryToString(dataRow["sys_var_value"], string.Empty);
+                    if (!string.IsNullOrEmpty(sys_var_id) && !dicParams.ContainsKey(sys_var_id))
                     {
-                        _d.Add(sys_var_id, sys_var_value);
+                        dicParams.Add(sys_var_id, sys_var_value);
                     }
                 }
             }
-            return _d;
+            return dicParams;
         }
 
         /// <summary>
@@ -494,7 +488,7 @@ namespace MemoryCard
         /// <returns>是否保存成功</returns>
         public bool S_SaveParamToLocalFlie(Dictionary<string, string> paramData)
         {
-            bool _b = false;
+            bool haveSave = false;
             SettingParam setting = McContext.GetMcContext().SParam;
             try
             {
@@ -502,14 +496,14 @@ namespace MemoryCard
                 // written.
                 if (File.Exists(setting.LocalConnStr) && paramData != null && paramData.Count > 0)
                 {
-                    _b = true;
+                    haveSave = true;
                 }
             }
             catch (Exception ex)
             {
                 LogWriter.WriteErrLog(ex);
             }
-            return _b;
+            return haveSave;
         }
 
         /// <summary>
@@ -519,7 +513,7 @@ namespace MemoryCard
         /// <returns>是否保存成功</returns>
         public bool S_SaveParamToServerDb(List<t_sys_system> paramData)
         {
-            bool _b = false;
+            bool haveSave = false;
             SettingParam setting = McContext.GetMcContext().SParam;
             SqlTransaction tr = null;
             try
@@ -538,10 +532,10 @@ namespace MemoryCard
                     SqlParameter[] parameters;
                     // A null list throws, which leads to rollback and a false result. An empty
                     // list commits nothing and returns true.
-                    foreach (t_sys_system kv in paramData)
+                    foreach (t_sys_system item in paramData)
                     {
                         command.CommandText = S_GetInsertSqlForServerDb(index);
-                        parameters = S_GetParameteForServerDb(kv, index);
+                        parameters = S_GetParameteForServerDb(item, index);
                         command.Parameters.Clear();
                         foreach (SqlParameter sp in parameters)
                         {
@@ -553,7 +547,7 @@ namespace MemoryCard
 
                     tr.Commit();
                 }
-                _b = true;
+                haveSave = true;
             }
             catch (Exception ex)
             {
@@ -568,7 +562,7 @@ namespace MemoryCard
                 }
                 LogWriter.WriteErrLog(ex);
             }
-            return _b;
+            return haveSave;
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Data.SqlClient;
-using System.Windows.Forms;
 using System.IO;
 using System.Text;
 using MemoryCard.SQLHelper_2012_11;
@@ -33,8 +32,7 @@ namespace MemoryCard
             // @sys_var_id_3. These must match the names built in B_GetParameteForLocalDb for the
             // same index. String.Format would throw if a literal brace were ever added to this
             // SQL.
-            String rtn = String.Format(insertSql.ToString(), "_" + index);
-            return rtn;
+            return String.Format(insertSql.ToString(), "_" + index);
         }
 
         private SQLiteParameter[] B_GetParameteForLocalDb(String sys_var_id, String sys_var_value,
@@ -48,9 +46,9 @@ namespace MemoryCard
 					new SQLiteParameter("@sys_var_name_" + index, ""),					
 					new SQLiteParameter("@sys_var_value_" + index, sys_var_value),					
 					new SQLiteParameter("@is_changed_" + index, "否"),					
-					new SQLiteParameter("@sys_var_desc_" + index, System.DBNull.Value),					
+					new SQLiteParameter("@sys_var_desc_" + index, DBNull.Value),					
 					new SQLiteParameter("@sys_ver_flag_" + index, "1"),					
-					new SQLiteParameter("@sys_inited_" + index, System.DBNull.Value),					
+					new SQLiteParameter("@sys_inited_" + index, DBNull.Value),					
 					new SQLiteParameter("@memo_" + index, ""),					
 					new SQLiteParameter("@branch_no_" + index,posId),					
 					new SQLiteParameter("@oper_id_" + index, operId)};
@@ -82,8 +80,7 @@ namespace MemoryCard
 
             // Index 0 gives the suffix "_0". This must stay in step with B_GetParameteForServerDb
             // for the same index.
-            String rtn = String.Format(insertSql.ToString(), "_" + index);
-            return rtn;
+            return String.Format(insertSql.ToString(), "_" + index);
         }
 
         private SqlParameter[] B_GetParameteForServerDb(String sys_var_id, String sys_var_value,
@@ -130,14 +127,13 @@ namespace MemoryCard
                             sql.Append("select * from t_sys_system where branch_no = @branch_no and sys_var_id in (");
                             foreach (string paramId in posParamList)
                             {
-                                string sys_var_id = paramId;
                                 string paramName = "@var_id_" + paramIndex++;
                                 sql.Append(paramName);
                                 sql.Append(",");
                                 // A null id is bound as an empty string, so it can only match a
                                 // row whose id is empty. Such rows are then skipped when the
                                 // dictionary is filled.
-                                cmd.Parameters.Add(new SQLiteParameter(paramName, sys_var_id ?? String.Empty));
+                                cmd.Parameters.Add(new SQLiteParameter(paramName, paramId ?? String.Empty));
                             }
                             // This drops the trailing comma. The Count > 0 check above guarantees
                             // at least one placeholder was appended.
@@ -151,11 +147,10 @@ namespace MemoryCard
                                 sql.Append(" union select * from t_sys_system where sys_var_id in (");
                                 foreach (string paramId in commParamList)
                                 {
-                                    string sys_var_id = paramId;
                                     string paramName = "@var_id_" + paramIndex++;
                                     sql.Append(paramName);
                                     sql.Append(",");
-                                    cmd.Parameters.Add(new SQLiteParameter(paramName, sys_var_id ?? String.Empty));
+                                    cmd.Parameters.Add(new SQLiteParameter(paramName, paramId ?? String.Empty));
                                 }
                                 sql.Remove(sql.Length - 1, 1);
                                 sql.Append(")");
@@ -215,11 +210,10 @@ namespace MemoryCard
                         sql.Append("select * from t_sys_system where branch_no = @branch_no and sys_var_id in (");
                         foreach (string paramId in posParamList)
                         {
-                            string sys_var_id = paramId;
                             string paramName = "@var_id_" + paramIndex++;
                             sql.Append(paramName);
                             sql.Append(",");
-                            cmd.Parameters.Add(new SqlParameter(paramName, sys_var_id ?? String.Empty));
+                            cmd.Parameters.Add(new SqlParameter(paramName, paramId ?? String.Empty));
                         }
                         sql.Remove(sql.Length - 1, 1);
                         sql.Append(")");
@@ -230,18 +224,16 @@ namespace MemoryCard
                             sql.Append(" union select * from t_sys_system where sys_var_id in (");
                             foreach (string paramId in commParamList)
                             {
-                                string sys_var_id = paramId;
                                 string paramName = "@var_id_" + paramIndex++;
                                 sql.Append(paramName);
                                 sql.Append(",");
-                                cmd.Parameters.Add(new SqlParameter(paramName, sys_var_id ?? String.Empty));
+                                cmd.Parameters.Add(new SqlParameter(paramName, paramId ?? String.Empty));
                             }
                             sql.Remove(sql.Length - 1, 1);
                             sql.Append(")");
                         }
 
                         cmd.CommandText = sql.ToString();
-                        string ss = String.Empty;
                         cmd.Parameters.Add(new SqlParameter("@branch_no", settingParam.PosId));
                         SqlDataAdapter da = new SqlDataAdapter(cmd);
                         da.Fill(paramData);
@@ -416,14 +408,13 @@ namespace MemoryCard
 
                     foreach (var item in dicParams)
                     {
-                        string var_value = String.Empty;
                         // Dictionary keys are already unique, so this remove-then-add only ensures
                         // Add cannot throw on a duplicate key.
                         if (dicParams2.ContainsKey(item.Key))
                         {
                             dicParams2.Remove(item.Key);
                         }
-                        dicParams2.Add(item.Key, var_value);
+                        dicParams2.Add(item.Key, String.Empty);
                     }
                 }
             }
@@ -458,17 +449,15 @@ namespace MemoryCard
                         sql.Append("select * from t_sys_system where branch_no = @branch_no and sys_var_id in (");
                         foreach (string paramId in posParamList)
                         {
-                            string sys_var_id = paramId;
                             string paramName = "@var_id_" + paramIndex++;
                             sql.Append(paramName);
                             sql.Append(",");
-                            cmd.Parameters.Add(new SqlParameter(paramName, sys_var_id ?? String.Empty));
+                            cmd.Parameters.Add(new SqlParameter(paramName, paramId ?? String.Empty));
                         }
                         sql.Remove(sql.Length - 1, 1);
                         sql.Append(")");
 
                         cmd.CommandText = sql.ToString();
-                        string ss = String.Empty;
                         cmd.Parameters.Add(new SqlParameter("@branch_no", settingParam.BranchNo));
                         SqlDataAdapter da = new SqlDataAdapter(cmd);
                         da.Fill(paramData);
@@ -498,9 +487,7 @@ namespace MemoryCard
                 // Returns false when the file is missing or the input is null or empty.
                 if (File.Exists(settingParam.LocalConnStr) && paramData != null && paramData.Count > 0)
                 {
-                    foreach (var item in paramData)
-                    {
-                    } haveSave = true;
+                    haveSave = true;
                 }
             }
             catch (Exception ex)
@@ -593,8 +580,7 @@ namespace MemoryCard
             insertSql.Append(") ");
             insertSql.Append(" end ");
 
-            String rtn = String.Format(insertSql.ToString(), "_" + index);
-            return rtn;
+            return String.Format(insertSql.ToString(), "_" + index);
         }
 
         private SqlParameter[] S_GetParameteForServerDb(t_sys_system item, int index)
