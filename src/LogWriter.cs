@@ -37,25 +37,25 @@ namespace MemoryCard
                     {
                         string dir = string.Empty;
                         if (appDir.Length > 0)
-                            dir = System.IO.Path.Combine(appDir, "MemoryCardErrLog");
+                            dir = Path.Combine(appDir, "MemoryCardErrLog");
                         else
-                            dir = System.IO.Path.Combine(Application.StartupPath, "MemoryCardErrLog");
-                        string file = System.IO.Path.Combine(dir,
+                            dir = Path.Combine(Application.StartupPath, "MemoryCardErrLog");
+                        string file = Path.Combine(dir,
                             DateTime.Now.ToString("yyyyMMdd") + ".log");
-                        if (!System.IO.Directory.Exists(dir))
+                        if (!Directory.Exists(dir))
                         {
-                            System.IO.Directory.CreateDirectory(dir);
+                            Directory.CreateDirectory(dir);
                         }
-                        if (!System.IO.File.Exists(file))
+                        if (!File.Exists(file))
                         {
-                            fs = System.IO.File.Create(file);
+                            fs = File.Create(file);
                         }
                         else
                         {
                             // Clears attributes such as ReadOnly, which would otherwise make the
                             // append open fail.
-                            System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal);
-                            fs = System.IO.File.Open(file, System.IO.FileMode.Append);
+                            File.SetAttributes(file, FileAttributes.Normal);
+                            fs = File.Open(file, FileMode.Append);
                         }
 
                         if (fs != null)
@@ -104,7 +104,7 @@ namespace MemoryCard
 
                             // The file is always written as UTF-8, with no byte-order mark,
                             // whatever the card text encoding.
-                            byte[] data = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
+                            byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
                             fs.Write(data, 0, data.Length);
                             fs.Flush();
                         }
@@ -147,23 +147,23 @@ namespace MemoryCard
                     {
                         string dir = string.Empty;
                         if (appDir.Length > 0)
-                            dir = System.IO.Path.Combine(appDir, "MemoryCardErrLog");
+                            dir = Path.Combine(appDir, "MemoryCardErrLog");
                         else
-                            dir = System.IO.Path.Combine(Application.StartupPath, "MemoryCardErrLog");
-                        string file = System.IO.Path.Combine(dir,
+                            dir = Path.Combine(Application.StartupPath, "MemoryCardErrLog");
+                        string file = Path.Combine(dir,
                             DateTime.Now.ToString("yyyyMMdd") + ".log");
-                        if (!System.IO.Directory.Exists(dir))
+                        if (!Directory.Exists(dir))
                         {
-                            System.IO.Directory.CreateDirectory(dir);
+                            Directory.CreateDirectory(dir);
                         }
-                        if (!System.IO.File.Exists(file))
+                        if (!File.Exists(file))
                         {
-                            fs = System.IO.File.Create(file);
+                            fs = File.Create(file);
                         }
                         else
                         {
-                            System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal);
-                            fs = System.IO.File.Open(file, System.IO.FileMode.Append);
+                            File.SetAttributes(file, FileAttributes.Normal);
+                            fs = File.Open(file, FileMode.Append);
                         }
 
                         if (fs != null)
@@ -175,7 +175,7 @@ namespace MemoryCard
                             sb.Append(msg.Trim());//日志信息
                             sb.Append("\r\n--------------------------------------------------------------------\r\n\r\n");
 
-                            byte[] data = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
+                            byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
                             fs.Write(data, 0, data.Length);
                             fs.Flush();
                         }
