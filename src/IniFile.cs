@@ -33,9 +33,9 @@ namespace MemoryCard
         /// Writes through the Win32 profile API, which creates the file, section or key if any of
         /// them is absent.
         /// </summary>
-        internal static long SetLocalSysParam(string section, string key, string value, string filepatch)
+        internal static long SetLocalSysParam(string section, string key, string value, string filePath)
         {
-            return WritePrivateProfileString(section, key, value, filepatch);
+            return WritePrivateProfileString(section, key, value, filePath);
         }
 
         /// <summary>
@@ -45,14 +45,14 @@ namespace MemoryCard
         /// <param name="key">键名称。</param>
         /// <param name="def">默认值。</param>
         /// <returns>节名称项下的键名称所对应的值</returns>
-        internal static string GetLocalSysParam(string section, string key, string def, string filepatch)
+        internal static string GetLocalSysParam(string section, string key, string def, string filePath)
         {
             // Values longer than 254 characters are cut off, because the buffer holds 255
             // characters including the terminating null.
             StringBuilder temp = new StringBuilder(255);
             // When the section or key is missing, the API copies def into temp, so the caller gets
             // def back. The returned length is not checked.
-            int i = GetPrivateProfileString(section, key, def, temp, 255, filepatch);
+            GetPrivateProfileString(section, key, def, temp, 255, filePath);
             return temp.ToString();
         }
     }

@@ -76,43 +76,43 @@ namespace MemoryCard
             {
                 try
                 {
-                    //卡类型
-                    string cardType = string.Empty;
+                    //读写器类型
+                    string rwType = string.Empty;
                     //串口
                     string com = string.Empty;
                     //串口波特率
                     string baud = string.Empty;
                     //卡类型
-                    string cardType2 = string.Empty;
+                    string cardType = string.Empty;
                     string iniPath = string.Empty;
                     // An empty appDir falls back to the process working directory, which may
                     // differ from the executable folder when the program is started from a
                     // shortcut or another process.
-                    if (this.appDir.Length > 0)
+                    if (appDir.Length > 0)
                     {
-                        iniPath = this.appDir + "\\" + IniFile.FileName;
+                        iniPath = appDir + "\\" + IniFile.FileName;
                     }
                     else
                     {
                         iniPath = Environment.CurrentDirectory + "\\" + IniFile.FileName;
                     }
-                    cardType = IniFile.GetLocalSysParam("ICCard", "vip_viptype", "", iniPath);
+                    rwType = IniFile.GetLocalSysParam("ICCard", "vip_viptype", "", iniPath);
                     // These two reader names from the settings file are swapped for other reader
                     // types before use, so RWType never holds either original name.
-                    if (cardType == "明泰MRF-35")
-                        cardType = "明华RF-35LT";//修改为此处写预结算的标准方式
-                    else if(cardType=="天宝TBOX")//解决读金卡
-                        cardType = "T2收款机";
+                    if (rwType == "明泰MRF-35")
+                        rwType = "明华RF-35LT";//修改为此处写预结算的标准方式
+                    else if(rwType=="天宝TBOX")//解决读金卡
+                        rwType = "T2收款机";
 
                     com = IniFile.GetLocalSysParam("ICCard", "vip_com", "", iniPath);
                     baud = IniFile.GetLocalSysParam("ICCard", "vip_baud", "", iniPath);
-                    cardType2 = IniFile.GetLocalSysParam("ICCard", "pos_sav_ictype", "", iniPath);
+                    cardType = IniFile.GetLocalSysParam("ICCard", "pos_sav_ictype", "", iniPath);
 
                     // A missing reader type becomes "NONE", not an empty string, so later code
                     // sees an explicit no-reader value.
-                    if (cardType.Length > 0)
+                    if (rwType.Length > 0)
                     {
-                        _settingParam.RWType = cardType;
+                        _settingParam.RWType = rwType;
                     }
                     else
                     {
@@ -126,7 +126,7 @@ namespace MemoryCard
                     {
                         _settingParam.RWBaudRate = Convert.ToUInt16(baud);
                     }
-                    _settingParam.CardType = cardType2;
+                    _settingParam.CardType = cardType;
 
                     // Only a key of exactly 6 characters is used; any other length keeps the
                     // earlier BaseRwPass. Each char is cast to a byte, so "123456" gives 0x31 0x32
@@ -434,18 +434,18 @@ namespace MemoryCard
         /// 保存参数到本地文件
         /// </summary>
         /// <param name="sParam"></param>
-        /// <param name="filepatch"></param>
-        internal int SaveParamsToLocal(SettingParam sParam,string filepatch)
+        /// <param name="filePath"></param>
+        internal int SaveParamsToLocal(SettingParam sParam,string filePath)
         {
             // Always returns 1, even when sParam is null or nothing is written, so the result
             // carries no success information.
             int ret = 1;
             if (sParam != null)
             {
-                IniFile.SetLocalSysParam("ICCard", "vip_viptype", sParam.RWType, filepatch);
-                IniFile.SetLocalSysParam("ICCard", "vip_com", sParam.RWPort, filepatch);
-                IniFile.SetLocalSysParam("ICCard", "vip_baud", sParam.RWBaudRate.ToString(), filepatch);
-                IniFile.SetLocalSysParam("ICCard", "pos_sav_ictype", sParam.CardType, filepatch);
+                IniFile.SetLocalSysParam("ICCard", "vip_viptype", sParam.RWType, filePath);
+                IniFile.SetLocalSysParam("ICCard", "vip_com", sParam.RWPort, filePath);
+                IniFile.SetLocalSysParam("ICCard", "vip_baud", sParam.RWBaudRate.ToString(), filePath);
+                IniFile.SetLocalSysParam("ICCard", "pos_sav_ictype", sParam.CardType, filePath);
             }
             return ret;
         }

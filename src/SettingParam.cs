@@ -217,7 +217,7 @@ namespace MemoryCard
             get { return _SLE4442RwPass; }
             set 
             {
-                if (value != null && !string.IsNullOrEmpty(value))
+                if (!string.IsNullOrEmpty(value))
                 {
                     _SLE4442RwPass = value;
                 }
