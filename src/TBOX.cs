@@ -11,7 +11,7 @@ namespace MemoryCard
     /// GBTAX, in the application folder. Each command's data is written to that file first, and
     /// results are read back from it after the call.
     /// </summary>
-    class TBOX : RwBase, MemoryCard.ICardRW
+    class TBOX : RwBase, ICardRW
     {
         [DllImport("gbbb.dll", EntryPoint = "SetBaud")]
         public static extern short SetBaud(short iComNo, ushort pmBaud);
@@ -37,7 +37,7 @@ namespace MemoryCard
             {
                 path = Application.StartupPath;
             }
-            this.filePath = path + "\\GBTAX";
+            filePath = path + "\\GBTAX";
         }
 
         /// <summary>
@@ -47,15 +47,15 @@ namespace MemoryCard
         /// </summary>
         internal override uint Init(int pwdType)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             short iret = -1;
-            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             // GetPortNum returns -1 when the port text cannot be turned into a number.
             if (port == -1)
             {
                 throw new ApplicationException("读写器端口参数未初始化");
             }
-            iret = SetBaud(port, this._mcContext.SParam.RWBaudRate);
+            iret = SetBaud(port, _mcContext.SParam.RWBaudRate);
             if (iret != 0)
             {
                 strErr.Append("读卡器初始化失败！编号：");
@@ -91,7 +91,7 @@ namespace MemoryCard
 
             // The key must be in GBTAX before RF_LOAD_PWD runs, because the command reads it from
             // the file.
-            if (WriteFlie(this.filePath, dt))
+            if (WriteFlie(filePath, dt))
             {
                 iret = TaxComm("RF_LOAD_PWD", 0, 0);
             }
@@ -119,7 +119,7 @@ namespace MemoryCard
         /// <returns>返回值, 0成功, 否则失败</returns>
         public string ReadVipNo(out string vipNo, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
 
             vipNo = string.Empty;
 
@@ -130,24 +130,23 @@ namespace MemoryCard
                 Init(0);
                 int iret = -1;
 
-                string strFile = this.filePath;
                 byte[] dt = null;
                 // The first byte, 2, prefixes every read and write request here. The second byte
                 // picks the field: 0 is the card number, 1 the balance and 2 the password.
                 byte[] rdFlag = new byte[2];
                 rdFlag[0] = 2;
-                if (WriteFlie(strFile, rdFlag))
+                if (WriteFlie(filePath, rdFlag))
                 {
                     iret = TaxComm("RF_READ_CARD_EX", 0, 0);
                 }
 
                 if (iret == 0)
                 {
-                    if (ReadFlie(this.filePath, out dt))
+                    if (ReadFlie(filePath, out dt))
                     {
                         // NUL padding is removed and the text trimmed, so a number written shorter
                         // than 16 bytes reads back unchanged.
-                        vipNo = System.Text.Encoding.ASCII.GetString(dt).Replace("\0", "").Trim();
+                        vipNo = Encoding.ASCII.GetString(dt).Replace("\0", "").Trim();
                         strErr.Append("0");
                     }
                     else
@@ -185,7 +184,7 @@ namespace MemoryCard
         /// <returns>返回值, 0成功, 否则失败</returns>
         public string ReadVipAmt(out string vipAmt, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
 
             vipAmt = string.Empty;
 
@@ -193,24 +192,23 @@ namespace MemoryCard
             {
                 Init(0);
                 int iret = -1;
-                string strFile = this.filePath;
                 byte[] dt = null;
                 byte[] rdFlag = new byte[2];
                 rdFlag[0] = 2;
                 rdFlag[1] = 1;
-                if (WriteFlie(strFile, rdFlag))
+                if (WriteFlie(filePath, rdFlag))
                 {
                     iret = TaxComm("RF_READ_CARD_EX", 0, 0);
                 }
 
                 if (iret == 0)
                 {
-                    if (ReadFlie(this.filePath, out dt))
+                    if (ReadFlie(filePath, out dt))
                     {
                         // The balance is stored encrypted, as an integer count of 1/10000 units.
                         // For example, 1234500 becomes 123.45. A blank block reads as 0; text that
                         // does not decrypt to a number is an error.
-                        string s = System.Text.Encoding.ASCII.GetString(dt).TrimEnd(new char[] { '\0' });
+                        string s = Encoding.ASCII.GetString(dt).TrimEnd(new char[] { '\0' });
                         s = StringHelper.Decrypt(s);
                         int amt = 0;
                         if (!int.TryParse(s, out amt) && s.Length > 0)
@@ -254,7 +252,7 @@ namespace MemoryCard
         /// <returns>返回值, 0成功, 否则失败</returns>
         public string ReadVipPwd(out string vipPwd, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
 
             vipPwd = string.Empty;
 
@@ -262,22 +260,20 @@ namespace MemoryCard
             {
                 Init(0);
                 int iret = -1;
-                string strFile = this.filePath;
                 byte[] dt = null;
-                string ret = string.Empty;
                 byte[] rdFlag = new byte[2];
                 rdFlag[0] = 2;
                 rdFlag[1] = 2;
-                if (WriteFlie(strFile, rdFlag))
+                if (WriteFlie(filePath, rdFlag))
                 {
                     iret = TaxComm("RF_READ_CARD_EX", 0, 0);
                 }
 
                 if (iret == 0)
                 {
-                    if (ReadFlie(this.filePath, out dt))
+                    if (ReadFlie(filePath, out dt))
                     {
-                        vipPwd = System.Text.Encoding.ASCII.GetString(dt).Replace("\0", "").Trim();
+                        vipPwd = Encoding.ASCII.GetString(dt).Replace("\0", "").Trim();
                         strErr.Append("0");
                     }
                     else
@@ -313,7 +309,7 @@ namespace MemoryCard
         /// <returns>返回值,  0成功, 否则失败</returns>
         public string WriteVipNo(string vipNo, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             try
             {
                 int iret = -1;
@@ -328,14 +324,14 @@ namespace MemoryCard
 
                 // Non-ASCII characters become '?', so a number containing them is written in
                 // changed form.
-                byte[] t = System.Text.Encoding.ASCII.GetBytes(vipNo);
+                byte[] textBytes = Encoding.ASCII.GetBytes(vipNo);
                 byte[] dt = new byte[18];
                 dt[0] = 2;
                 dt[1] = 0;
-                System.Array.Copy(t, 0, dt, 2, t.Length);
+                Array.Copy(textBytes, 0, dt, 2, textBytes.Length);
 
                 Init(0);
-                if (WriteFlie(this.filePath, dt))
+                if (WriteFlie(filePath, dt))
                 {
                     iret = TaxComm("RF_WRITE_CARD_EX", 0, 0);
                 }
@@ -372,7 +368,7 @@ namespace MemoryCard
         /// <returns>返回值,  0成功, 否则失败</returns>
         public string WriteVipAmt(string vipNo, decimal vipAmt, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             try
             {
                 string oldVipNo = string.Empty;
@@ -396,21 +392,21 @@ namespace MemoryCard
                 string s = StringHelper.Encrypt(intVipAmt.ToString());
                 // Encrypted text longer than 16 bytes is cut to 16, which would then not decrypt
                 // correctly on read.
-                byte[] t = System.Text.Encoding.Default.GetBytes(s);
+                byte[] textBytes = Encoding.Default.GetBytes(s);
                 byte[] dt = new byte[18];
 
                 dt[0] = 2;
                 dt[1] = 1;
                 int len = 16;
-                if (t.Length < len)
+                if (textBytes.Length < len)
                 {
-                    len = t.Length;
+                    len = textBytes.Length;
                 }
-                System.Array.Copy(t, 0, dt, 2, len);
+                Array.Copy(textBytes, 0, dt, 2, len);
 
                 int iret = -1;
                 Init(0);
-                if (WriteFlie(this.filePath, dt))
+                if (WriteFlie(filePath, dt))
                 {
                     iret = TaxComm("RF_WRITE_CARD_EX", 0, 0);
                 }
@@ -447,7 +443,7 @@ namespace MemoryCard
         /// <returns>返回值, 0成功, 否则失败</returns>
         public string WriteVipPwd(string vipNo, string vipPwd, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             try
             {
                 string oldVipNo = string.Empty;
@@ -464,20 +460,20 @@ namespace MemoryCard
                 }
                 // Encoding.Default depends on the system code page, so non-ASCII passwords can
                 // give different bytes on machines with different settings.
-                byte[] t = System.Text.Encoding.Default.GetBytes(vipPwd.Trim());
+                byte[] textBytes = Encoding.Default.GetBytes(vipPwd.Trim());
                 int len = 16;
-                if (t.Length < 16)
+                if (textBytes.Length < 16)
                 {
-                    len = t.Length;
+                    len = textBytes.Length;
                 }
                 byte[] dt = new byte[18];
                 dt[0] = 2;
                 dt[1] = 2;
-                System.Array.Copy(t, 0, dt, 2, len);
+                Array.Copy(textBytes, 0, dt, 2, len);
 
                 int iret = -1;
                 Init(0);
-                if (WriteFlie(this.filePath, dt))
+                if (WriteFlie(filePath, dt))
                 {
                     iret = TaxComm("RF_WRITE_CARD_EX", 0, 0);
                 }
@@ -512,19 +508,19 @@ namespace MemoryCard
         /// <returns>返回值</returns>
         public string MakCard(string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             try
             {
-                byte[] t = this._mcContext.SParam.RwPass;
+                byte[] rwPass = _mcContext.SParam.RwPass;
                 byte[] dt = new byte[7];
                 dt[0] = 2;
                 // The key is expected to be 6 bytes. A longer RwPass overflows the 7-byte buffer
                 // and throws, and a null one throws as well; both surface as "发生异常".
-                System.Array.Copy(t, 0, dt, 1, t.Length);
+                Array.Copy(rwPass, 0, dt, 1, rwPass.Length);
 
                 int iret = -1;
                 Init(1);
-                if (WriteFlie(this.filePath, dt))
+                if (WriteFlie(filePath, dt))
                 {
                     iret = TaxComm("RF_MODIFY_PWD_EX", 0, 0);
                 }
@@ -560,7 +556,7 @@ namespace MemoryCard
         /// <returns>返回值,  0成功, 否则失败</returns>
         public string BlankOut(string vipNo, string isRinging)
         {
-            System.Text.StringBuilder strErr = new StringBuilder();
+            StringBuilder strErr = new StringBuilder();
             try
             {
                 string oldVipNo = string.Empty;
@@ -575,14 +571,14 @@ namespace MemoryCard
                     strErr.Append("失败#写的卡号与卡的卡号不一致，不能修改!");
                     return strErr.ToString();
                 }
-                byte[] t = this._mcContext.SParam.BaseRwPass;
+                byte[] baseRwPass = _mcContext.SParam.BaseRwPass;
                 byte[] dt = new byte[7];
                 dt[0] = 2;
-                System.Array.Copy(t, 0, dt, 1, t.Length);
+                Array.Copy(baseRwPass, 0, dt, 1, baseRwPass.Length);
 
                 int iret = -1;
                 Init(0);
-                if (WriteFlie(this.filePath, dt))
+                if (WriteFlie(filePath, dt))
                 {
                     iret = TaxComm("RF_MODIFY_PWD_EX", 0, 0);
                 }
