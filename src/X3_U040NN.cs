@@ -97,7 +97,7 @@ namespace MemoryCard
 
             // len is the last non-zero index, so len + 1 is the byte count. For example,
             // "A12\0..." gives len 2 and 3 bytes decoded.
-            return System.Text.Encoding.Default.GetString(data, 0, len + 1);
+            return Encoding.Default.GetString(data, 0, len + 1);
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace MemoryCard
         /// </summary>
         private byte[] GetBytes(string msg)
         {
-            byte[] data = System.Text.Encoding.Default.GetBytes(msg);
+            byte[] data = Encoding.Default.GetBytes(msg);
             if (data.Length > 16)
                 return new byte[16];
             else if (data.Length < 16)
@@ -130,7 +130,7 @@ namespace MemoryCard
             _handle = IntPtr.Zero;
             int rst = mwDevOpen("USB", string.Empty, out _handle);
             if (rst < 0)
-                throw new ApplicationException("打开读卡器失败#" + this.GetErrorMsg(rst));
+                throw new ApplicationException("打开读卡器失败#" + GetErrorMsg(rst));
 
             byte[] uid=new byte[10];
             rst = mwOpenCard(_handle, 1, uid);
@@ -187,7 +187,7 @@ namespace MemoryCard
                     Ringing(3);
 
                 // The number is stored as plain text in block 8.
-                vipNo =this.GetString(result);
+                vipNo =GetString(result);
 
                 cardResult = "0";
             }
@@ -228,7 +228,7 @@ namespace MemoryCard
                 if (isRinging == "1")
                     Ringing(3);
 
-                string strAmt = this.GetString(result);
+                string strAmt = GetString(result);
 
                 strAmt = StringHelper.Decrypt(strAmt);
                 decimal amt;
@@ -244,7 +244,7 @@ namespace MemoryCard
             catch (ApplicationException ax)
             {
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -276,13 +276,13 @@ namespace MemoryCard
                 if (isRinging == "1")
                     Ringing(3);
 
-                vipPwd = this.GetString(result);
+                vipPwd = GetString(result);
                 cardResult = "0";
             }
             catch (ApplicationException ax)
             {
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -301,7 +301,7 @@ namespace MemoryCard
              int rst;
              // This check runs before the try block, so overly long input throws to the caller
              // instead of returning "失败#".
-             if (System.Text.Encoding.Default.GetByteCount(vipNo) > 16)
+             if (Encoding.Default.GetByteCount(vipNo) > 16)
                  throw new ApplicationException("写卡号长度超长");
                 byte[] vipNodata = GetBytes(vipNo);
             string cardResult = string.Empty;
@@ -321,7 +321,7 @@ namespace MemoryCard
             catch (ApplicationException ax)
             {
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -354,22 +354,22 @@ namespace MemoryCard
                 if (rst < 0)
                     throw new ApplicationException("读卡号失败#" + GetErrorMsg(rst));
                 
-                string cardVipNoNew = this.GetString(resultTemp);
-                if (!vipNo.Equals(cardVipNoNew, StringComparison.CurrentCultureIgnoreCase))
+                string oldVipNo = GetString(resultTemp);
+                if (!vipNo.Equals(oldVipNo, StringComparison.CurrentCultureIgnoreCase))
                     throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额");
 
                // Scales to ten-thousandths and truncates toward zero. For example, 12.34567
                // becomes 123456, then the text is encrypted. The encrypted text must fit in 16
                // bytes.
                string strAmt = StringHelper.Encrypt(((int)(vipAmt * 10000)).ToString());
-               if (System.Text.Encoding.Default.GetByteCount(strAmt) > 16)
+               if (Encoding.Default.GetByteCount(strAmt) > 16)
                  throw new ApplicationException("写入金额数据超长");
-               byte[] result = GetBytes(strAmt);
+               byte[] blockData = GetBytes(strAmt);
 
 
 
 
-                rst = mwMifareWrite(_handle, 9, result);
+                rst = mwMifareWrite(_handle, 9, blockData);
 
                 if (rst < 0)
                     throw new ApplicationException("写入金额失败#" + GetErrorMsg(rst));
@@ -380,7 +380,7 @@ namespace MemoryCard
             {
                
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -414,24 +414,24 @@ namespace MemoryCard
                 if (rst < 0)
                     throw new ApplicationException("读卡号失败#" + GetErrorMsg(rst));
 
-                string cardVipNoNew = this.GetString(resultTemp);
+                string oldVipNo = GetString(resultTemp);
                 // Same card-number guard as the balance write. The message text speaks of the
                 // balance but applies to the PIN too.
-                if (!vipNo.Equals(cardVipNoNew, StringComparison.CurrentCultureIgnoreCase))
+                if (!vipNo.Equals(oldVipNo, StringComparison.CurrentCultureIgnoreCase))
                     throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额");
 
                 // The PIN is stored as plain text, padded with zeros to 16 bytes.
-                if (System.Text.Encoding.Default.GetByteCount(vipPwd) > 16)
+                if (Encoding.Default.GetByteCount(vipPwd) > 16)
                     throw new ApplicationException("写入密码数据超长");
 
-                byte[] result = GetBytes(vipPwd);
+                byte[] blockData = GetBytes(vipPwd);
 
 
 
 
 
 
-                rst = mwMifareWrite(_handle, 10, result);
+                rst = mwMifareWrite(_handle, 10, blockData);
 
                 if (rst < 0)
                     throw new ApplicationException("写入密码失败#" + GetErrorMsg(rst));
@@ -442,7 +442,7 @@ namespace MemoryCard
             catch (ApplicationException ax)
             {
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -494,7 +494,7 @@ namespace MemoryCard
             {
                
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -528,8 +528,8 @@ namespace MemoryCard
                  if (rst < 0)
                      throw new ApplicationException("读卡号失败#" + GetErrorMsg(rst));
 
-                 string cardVipNoNew = this.GetString(resultTemp);
-                 if (!vipNo.Equals(cardVipNoNew, StringComparison.CurrentCultureIgnoreCase))
+                 string oldVipNo = GetString(resultTemp);
+                 if (!vipNo.Equals(oldVipNo, StringComparison.CurrentCultureIgnoreCase))
                      throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额");
 
                  // Same trailer layout as MakCard, but with BaseRwPass in the first six bytes.
@@ -568,7 +568,7 @@ namespace MemoryCard
             {
                
                 if (isRinging == "1")
-                    this.Ringing(6);
+                    Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
@@ -605,7 +605,7 @@ namespace MemoryCard
             {
                  int rst = mwDevOpen("USB", string.Empty, out _handle);
                 if (rst < 0)
-                    throw new ApplicationException("打开读卡器失败#" + this.GetErrorMsg(rst));
+                    throw new ApplicationException("打开读卡器失败#" + GetErrorMsg(rst));
             
                 byte[] result = new byte[20];
               
@@ -613,18 +613,18 @@ namespace MemoryCard
                 // error) is a failure.
                 rst = mwPassGetInputExt(_handle, 20,1,length, result);
                 if (rst < 0)
-                    throw new ApplicationException("读取密码键盘失败#" + this.GetErrorMsg(rst));
+                    throw new ApplicationException("读取密码键盘失败#" + GetErrorMsg(rst));
 
                 // The 20-byte buffer is zero-filled, so trailing NUL characters are trimmed from
                 // the decoded text.
-                input = System.Text.Encoding.Default.GetString(result).TrimEnd(new char[] { '\0' });
+                input = Encoding.Default.GetString(result).TrimEnd(new char[] { '\0' });
                 cardResult = "0";
               
             }
             catch (ApplicationException ax)
             {
                 // This beeps on every ApplicationException, with no isRinging switch.
-                this.Ringing(6);
+                Ringing(6);
 
                 cardResult = "失败#" + ax.Message;
             }
