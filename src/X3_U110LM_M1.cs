@@ -6,9 +6,6 @@ namespace MemoryCard
 {
     internal class X3_U110LM_M1 : RwBase, ICardRW
     {
-        public int icdev;
-        public int ICstate;
-
         #region "X3_U110LM_M1内部函数声明"
 
         //打开串口
@@ -219,7 +216,7 @@ namespace MemoryCard
             Byte[] key = new Byte[6];
             for (int i = 0; i < 6; i++) key[i] = System.Byte.MaxValue;
             //校验第8块，模式=验证A密钥(密码由key[]确定)
-            rnt = rf_authentication_key(_hDev, 0, 8, key);
+            rnt = rf_authentication_key(_hDev, _LoadMode, 8, key);
             if (rnt != 0)
             {
                 throw new System.ApplicationException("验证卡密码失败!");
@@ -430,12 +427,12 @@ namespace MemoryCard
             {
                 int rnt = -1;
                 //1.初始化读写器
-                uint iniRet = Init(0);
+                Init(0);
                 Byte[] rb16 = new Byte[16];
 
-                Byte[] ss = Encoding.Default.GetBytes(vipNo.Trim());
-                if (ss.Length > 16) System.Array.Copy(ss, rb16, 16);
-                else System.Array.Copy(ss, rb16, ss.Length);                       
+                Byte[] sArr = Encoding.Default.GetBytes(vipNo.Trim());
+                if (sArr.Length > 16) Array.Copy(sArr, rb16, 16);
+                else Array.Copy(sArr, rb16, sArr.Length);
 
                 rnt = rf_write(_hDev, 8, rb16);
                 if (rnt != 0)
@@ -491,7 +488,7 @@ namespace MemoryCard
                 Byte[] rb16 = new Byte[16];
 
                 //1.初始化读写器
-                uint iniRet = Init(0);               
+                Init(0);
 
                 //2.写金额前，先判断卡号是否正确
                 //a.先读卡号
@@ -519,9 +516,9 @@ namespace MemoryCard
                 CardVipNo = StringHelper.Encrypt(iAmt.ToString());
 
                 rb16 = new Byte[16];
-                Byte[] ss = Encoding.Default.GetBytes(CardVipNo);
-                if (ss.Length > 16) System.Array.Copy(ss, rb16, 16);
-                else System.Array.Copy(ss, rb16, ss.Length);
+                Byte[] sArr = Encoding.Default.GetBytes(CardVipNo);
+                if (sArr.Length > 16) Array.Copy(sArr, rb16, 16);
+                else Array.Copy(sArr, rb16, sArr.Length);
 
                 rnt = rf_write(_hDev, 9, rb16);
                 if (rnt != 0)
@@ -575,7 +572,7 @@ namespace MemoryCard
                 Byte[] rb16 = new Byte[16];
 
                 //1.初始化读写器
-                uint iniRet = Init(0);
+                Init(0);
 
                 //2.写金额、密码前，先判断卡号是否正确
                 //a.先读卡号
@@ -598,9 +595,9 @@ namespace MemoryCard
                     throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
 
                 rb16 = new Byte[16];
-                Byte[] ss = Encoding.Default.GetBytes(vipPwd.Trim());
-                if (ss.Length > 16) System.Array.Copy(ss, rb16, 16);
-                else System.Array.Copy(ss, rb16, ss.Length);
+                Byte[] sArr = Encoding.Default.GetBytes(vipPwd.Trim());
+                if (sArr.Length > 16) Array.Copy(sArr, rb16, 16);
+                else Array.Copy(sArr, rb16, sArr.Length);
 
                 rnt = rf_write(_hDev, 10, rb16);
                 if (rnt != 0)
