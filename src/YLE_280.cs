@@ -1,15 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using System.Text;
 
 namespace MemoryCard
 {
     class YLE_280 : RwBase, ICardRW
     {
-        public int icdev;
-        public int ICstate;
-
         /// <summary>
         /// 控制字
         /// </summary>
@@ -150,8 +146,6 @@ namespace MemoryCard
         internal override uint Init(int pwdType)
         {
             int hr = -1;
-            byte[] buffer = new byte[5];
-            byte[] res = new byte[5];
             byte[] cardSn = new byte[10];
             short iPort = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             iPort++;
@@ -191,7 +185,7 @@ namespace MemoryCard
                 throw new ApplicationException("装载密钥失败!");
             }
 
-            hr = YLE280_Authentication(2, 8, 0);
+            hr = YLE280_Authentication(2, 8, _LoadMode);
             if (hr != 0)
             {
                 throw new ApplicationException("验证卡密码失败!");
@@ -211,7 +205,7 @@ namespace MemoryCard
  
                 Init(0);
  
-                hr = YLE280_ReadBlock(8, ReadBuf, 0);
+                hr = YLE280_ReadBlock(8, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡号失败!");
@@ -274,7 +268,7 @@ namespace MemoryCard
  
                 Init(0);
  
-                hr = YLE280_ReadBlock(9, ReadBuf, 0);
+                hr = YLE280_ReadBlock(9, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡金额失败!");
@@ -345,7 +339,7 @@ namespace MemoryCard
  
                 Init(0);
  
-                hr = YLE280_ReadBlock(10, ReadBuf, 0);
+                hr = YLE280_ReadBlock(10, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡密码失败!");
@@ -397,11 +391,11 @@ namespace MemoryCard
             try
             {
                 int hr = -1;
-                uint i = this.Init(0);
+                Init(0);
                 byte[] WriteBuf = new byte[16];
                 byte[] sArr = Encoding.Default.GetBytes(vipNo.Trim());
                 if (sArr.Length > 16) Array.Copy(sArr, WriteBuf, 16); else Array.Copy(sArr, WriteBuf, sArr.Length);
-                hr = YLE280_WriteBlock(8, WriteBuf, 0);
+                hr = YLE280_WriteBlock(8, WriteBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡号失败!");
@@ -454,9 +448,9 @@ namespace MemoryCard
                 //先验证卡号
                 string storeVipNo = null;
                 byte[] ReadBuf = new byte[16];
-                uint i = this.Init(0);
+                Init(0);
 
-                hr = YLE280_ReadBlock(8, ReadBuf, 0);
+                hr = YLE280_ReadBlock(8, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡号失败!");
@@ -478,7 +472,7 @@ namespace MemoryCard
  
                 byte[] sArr = Encoding.Default.GetBytes(storeVipNo);
                 if (sArr.Length > 16) Array.Copy(sArr, ReadBuf, 16); else Array.Copy(sArr, ReadBuf, sArr.Length);
-                hr = YLE280_WriteBlock(9, ReadBuf, 0);
+                hr = YLE280_WriteBlock(9, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡金额失败!");
@@ -529,10 +523,10 @@ namespace MemoryCard
             {
                 int hr = -1;
                 byte[] ReadBuf = new byte[16];
-                uint i = this.Init(0);
+                Init(0);
                 string val = null;
 
-                hr = YLE280_ReadBlock(8, ReadBuf, 0);
+                hr = YLE280_ReadBlock(8, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡号失败!");
@@ -547,7 +541,7 @@ namespace MemoryCard
 
                 byte[] sArr = Encoding.Default.GetBytes(vipPwd.Trim());
                 if (sArr.Length > 16) Array.Copy(sArr, ReadBuf, 16); else Array.Copy(sArr, ReadBuf, sArr.Length);
-                hr = YLE280_WriteBlock(10, ReadBuf, 0);
+                hr = YLE280_WriteBlock(10, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡密码失败!");
@@ -600,7 +594,7 @@ namespace MemoryCard
                 
  
                 //先验证卡
-                uint i = this.Init(1);
+                Init(1);
 
                 hr = YLE280_ModifyKey(11, _mcContext.SParam.RwPass, _mcContext.SParam.BaseRwPass, _inCtrlWord, 0);
                 if (hr != 0)
@@ -660,7 +654,7 @@ namespace MemoryCard
                 this.Init(0);
 
  
-                hr = YLE280_ReadBlock(8, ReadBuf, 0);
+                hr = YLE280_ReadBlock(8, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("读卡号失败!");
@@ -677,17 +671,17 @@ namespace MemoryCard
                     throw new ApplicationException("还原出厂读写密码失败!");
                 }
                 ReadBuf = new byte[16];
-                hr = YLE280_WriteBlock(8, ReadBuf, 0);
+                hr = YLE280_WriteBlock(8, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡号失败!");
                 }
-                hr = YLE280_WriteBlock(9, ReadBuf, 0);
+                hr = YLE280_WriteBlock(9, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡金额失败!");
                 }
-                hr = YLE280_WriteBlock(10, ReadBuf, 0);
+                hr = YLE280_WriteBlock(10, ReadBuf, _LoadMode);
                 if (hr != 0)
                 {
                     throw new ApplicationException("写卡密码失败!");
