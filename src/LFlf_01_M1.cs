@@ -163,11 +163,11 @@ namespace MemoryCard
             _hDev = lf_init(port, _mcContext.SParam.RWBaudRate);
             if (_hDev < 0)
             {
-                var strlog = _hDev.ToString() + ",初始读写器失败!";
+                var msg = _hDev.ToString() + ",初始读写器失败!";
                 // _hDev is reset before throwing, so the caller's cleanup only sees a device that
                 // was never opened.
                 _hDev = -1;
-                throw new ApplicationException(strlog);
+                throw new ApplicationException(msg);
             }
 
             short i = 0;
@@ -341,14 +341,14 @@ namespace MemoryCard
                     cardRtn = cardRtn.TrimEnd('\0');
                     // Block 9 holds the encrypted decimal text of the balance multiplied by 10000.
                     cardRtn = StringHelper.Decrypt(cardRtn);
-                    var vipamt = 0;
+                    var amt = 0;
                     // A blank block reads as "0"; decrypted text that is not a valid int is an error.
-                    if (!int.TryParse(cardRtn, out vipamt) && cardRtn.Length > 0)
+                    if (!int.TryParse(cardRtn, out amt) && cardRtn.Length > 0)
                     {
                         throw new ApplicationException("卡内金额格式错误!");
                     }
                     // Example: a stored value of 123456 gives a balance of 12.3456.
-                    decimal d = vipamt / 10000M;
+                    decimal d = amt / 10000M;
                     vipAmt = d.ToString();
 
                     strRtn = "0";
@@ -464,9 +464,9 @@ namespace MemoryCard
                 // The text is stored in the default code page and is truncated to 16 bytes. Text
                 // that is shorter is padded with zero bytes, which the read methods later trim
                 // off.
-                byte[] CardVipNo = Encoding.Default.GetBytes(vipNo.Trim());
-                if (CardVipNo.Length > 16) Array.Copy(CardVipNo, cardData, 16);
-                else Array.Copy(CardVipNo, cardData, CardVipNo.Length);
+                byte[] noBytes = Encoding.Default.GetBytes(vipNo.Trim());
+                if (noBytes.Length > 16) Array.Copy(noBytes, cardData, 16);
+                else Array.Copy(noBytes, cardData, noBytes.Length);
 
                 i = lf_write(_hDev, 08, cardData);
                 if (i != 0)
@@ -555,15 +555,15 @@ namespace MemoryCard
 
                 // The cast to int truncates toward zero. For example, 12.34567 becomes 123456, and
                 // reads back as 12.3456.
-                var vipamt = (int)(vipAmt * 10000); //扩大一万倍，精确到小数点后4位
-                strcardNo = StringHelper.Encrypt(vipamt.ToString());
+                var amt = (int)(vipAmt * 10000); //扩大一万倍，精确到小数点后4位
+                string amtText = StringHelper.Encrypt(amt.ToString());
 
                 byte[] cardData = new byte[16];
-                byte[] CardAmt = Encoding.Default.GetBytes(strcardNo);
+                byte[] amtBytes = Encoding.Default.GetBytes(amtText);
                 // The encrypted text must fit in one 16-byte block. Any bytes beyond 16 are
                 // dropped before the write.
-                if (CardAmt.Length > 16) Array.Copy(CardAmt, cardData, 16);
-                else Array.Copy(CardAmt, cardData, CardAmt.Length);
+                if (amtBytes.Length > 16) Array.Copy(amtBytes, cardData, 16);
+                else Array.Copy(amtBytes, cardData, amtBytes.Length);
 
                 i = lf_write(_hDev, 09, cardData);
                 if (i != 0)
@@ -647,9 +647,9 @@ namespace MemoryCard
                 data = new byte[16];
                 // The PIN is stored as plain text in block 10, in the default code page, and is
                 // limited to 16 bytes.
-                byte[] strPwdTemp = Encoding.Default.GetBytes(vipPwd.Trim());
-                if (strPwdTemp.Length > 16) Array.Copy(strPwdTemp, data, 16);
-                else Array.Copy(strPwdTemp, data, strPwdTemp.Length);
+                byte[] pwdBytes = Encoding.Default.GetBytes(vipPwd.Trim());
+                if (pwdBytes.Length > 16) Array.Copy(pwdBytes, data, 16);
+                else Array.Copy(pwdBytes, data, pwdBytes.Length);
 
                 i = lf_write(_hDev, 10, data);
                 if (i != 0)
