@@ -148,9 +148,9 @@ namespace MemoryCard
             _hDev = rf_init(intPort, _mcContext.SParam.RWBaudRate);
             if (_hDev < 0)
             {
-                string depict = _hDev.ToString() + ",初始读写器失败!";
+                string msg = _hDev.ToString() + ",初始读写器失败!";
                 _hDev = -1;
-                throw new ApplicationException(depict);
+                throw new ApplicationException(msg);
             }
             //载入密码
             byte[] key = pwdType == 0 ? _mcContext.SParam.RwPass : _mcContext.SParam.BaseRwPass;
@@ -218,7 +218,7 @@ namespace MemoryCard
             catch (ApplicationException ex)
             {
                 if (isRinging == "1") { Ringing(50); }
-                System.Text.StringBuilder tempStr = new System.Text.StringBuilder();
+                StringBuilder tempStr = new StringBuilder();
                 tempStr.Append("失败#");
                 tempStr.Append(ex.Message);
                 rtnStr = tempStr.ToString();
@@ -272,19 +272,19 @@ namespace MemoryCard
                 if (strPoint > 0) { str = str.Substring(0, strPoint); }
                 str = str.TrimEnd(new char[] { '\0' });
                 str = StringHelper.Decrypt(str);
-                int tempInt = 0;
-                if (!int.TryParse(str, out tempInt) && str.Length > 0)
+                int amt = 0;
+                if (!int.TryParse(str, out amt) && str.Length > 0)
                 {
                     throw new ApplicationException("卡内金额格式错误!");
                 }
-                decimal tempDec = (decimal)tempInt / 10000;
+                decimal tempDec = (decimal)amt / 10000;
                 vipAmt = tempDec.ToString();
                 rtnStr = "0";
             }
             catch (ApplicationException ex)
             {
                 if (isRinging == "1") { Ringing(50); }
-                System.Text.StringBuilder tempStr = new System.Text.StringBuilder();
+                StringBuilder tempStr = new StringBuilder();
                 tempStr.Append("失败#");
                 tempStr.Append(ex.Message);
                 rtnStr = tempStr.ToString();
@@ -340,7 +340,7 @@ namespace MemoryCard
             catch (ApplicationException ex)
             {
                 if (isRinging == "1") { Ringing(50); }
-                System.Text.StringBuilder tempStr = new System.Text.StringBuilder();
+                StringBuilder tempStr = new StringBuilder();
                 tempStr.Append("失败#");
                 tempStr.Append(ex.Message);
                 rtnStr = tempStr.ToString();
@@ -380,11 +380,11 @@ namespace MemoryCard
                 uint tSnr = Init(0);
                 //2 写会员卡号
                 byte[] bufDt = new byte[16];
-                byte[] bufData = Encoding.Default.GetBytes(vipNo.Trim());
-                if (bufData.Length > 16)
-                    Array.Copy(bufData, bufDt, 16);
+                byte[] noBytes = Encoding.Default.GetBytes(vipNo.Trim());
+                if (noBytes.Length > 16)
+                    Array.Copy(noBytes, bufDt, 16);
                 else
-                    Array.Copy(bufData, bufDt, bufData.Length);
+                    Array.Copy(noBytes, bufDt, noBytes.Length);
 
                 resInt = rf_write(_hDev, 8, bufDt);
                 if (resInt != 0)
@@ -405,7 +405,7 @@ namespace MemoryCard
             catch (ApplicationException ex)
             {
                 if (isRinging == "1") { Ringing(50); }
-                System.Text.StringBuilder tempStr = new System.Text.StringBuilder();
+                StringBuilder tempStr = new StringBuilder();
                 tempStr.Append("失败#");
                 tempStr.Append(ex.Message);
                 rtnStr = tempStr.ToString();
@@ -461,14 +461,14 @@ namespace MemoryCard
                     throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
                 //3 写会员卡余额
-                int tmpAmt = (int)(vipAmt * 10000);
-                cardNo = StringHelper.Encrypt(tmpAmt.ToString());
+                int amt = (int)(vipAmt * 10000);
+                string amtText = StringHelper.Encrypt(amt.ToString());
                 bufData = new byte[16];
-                byte[] bufDt = Encoding.Default.GetBytes(cardNo);
-                if (bufDt.Length > 16)
-                    Array.Copy(bufDt, bufData, 16);
+                byte[] amtBytes = Encoding.Default.GetBytes(amtText);
+                if (amtBytes.Length > 16)
+                    Array.Copy(amtBytes, bufData, 16);
                 else
-                    Array.Copy(bufDt, bufData, bufDt.Length);
+                    Array.Copy(amtBytes, bufData, amtBytes.Length);
                 resInt = rf_write(_hDev, 9, bufData);
                 if (resInt != 0)
                 {
@@ -544,11 +544,11 @@ namespace MemoryCard
                 }
                 //3 写会员卡密码
                 tData = new byte[16];
-                byte[] tDt = Encoding.Default.GetBytes(vipPwd.Trim());
-                if (tDt.Length > 16)
-                    Array.Copy(tDt, tData, 16);
+                byte[] pwdBytes = Encoding.Default.GetBytes(vipPwd.Trim());
+                if (pwdBytes.Length > 16)
+                    Array.Copy(pwdBytes, tData, 16);
                 else
-                    Array.Copy(tDt, tData, tDt.Length);
+                    Array.Copy(pwdBytes, tData, pwdBytes.Length);
                 resInt = rf_write(_hDev, 10, tData);
                 if (resInt != 0)
                 {
@@ -706,7 +706,7 @@ namespace MemoryCard
             catch (ApplicationException ex)
             {
                 if (isRinging == "1") { Ringing(50); }
-                System.Text.StringBuilder tempStr = new System.Text.StringBuilder();
+                StringBuilder tempStr = new StringBuilder();
                 tempStr.Append("失败#");
                 tempStr.Append(ex.Message);
                 rtnStr = tempStr.ToString();
