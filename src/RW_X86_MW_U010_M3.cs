@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Data.SQLite;
 using System.Runtime.InteropServices;
 
 namespace MemoryCard
@@ -131,9 +130,9 @@ namespace MemoryCard
             // the message, then clear the handle so nothing later uses it.
             if (_hDev < 0)
             {
-                string strTemp = _hDev.ToString() + ",初始读写器失败!";
+                string msg = _hDev.ToString() + ",初始读写器失败!";
                 _hDev = INVALID_HANDLE_VALUE;
-                throw new System.ApplicationException(strTemp);
+                throw new System.ApplicationException(msg);
             }
 
             //rf_load_key是载入验证卡密码
@@ -175,7 +174,7 @@ namespace MemoryCard
                 throw new System.ApplicationException("验证卡密码失败!");
             }
 
-            // The card serial number; the write methods take it, but none of them use it further.
+            // The card serial number; no method in this class uses it.
             return snr;
         }
 
@@ -216,7 +215,7 @@ namespace MemoryCard
                 }
 
                 //返回读取到的值                
-                string s = System.Text.Encoding.Default.GetString(data);
+                string s = Encoding.Default.GetString(data);
                 // Block 8 holds the card number padded with zero bytes; cut at the first zero.
                 // When index is 0 the block starts with a zero and the result is empty after
                 // TrimEnd.
@@ -245,7 +244,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Only unexpected exceptions are logged; ApplicationException errors go back to
                 // the caller in the return string without logging.
@@ -303,7 +302,7 @@ namespace MemoryCard
                 }
 
                 //返回读取到的值
-                string s = System.Text.Encoding.Default.GetString(data);
+                string s = Encoding.Default.GetString(data);
                 int index = s.IndexOf('\0');
                 if (index > 0)
                 {
@@ -320,7 +319,7 @@ namespace MemoryCard
                 }
                 // Stored in units of 1/10000. For example, 1234500 is read as 123.45, since
                 // decimal keeps the scale and prints "123.45".
-                decimal d = (decimal)amt / (decimal)10000;
+                decimal d = (decimal)amt / 10000;
                 vipAmt = d.ToString();
 
                 retVal = "0";
@@ -339,7 +338,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -393,7 +392,7 @@ namespace MemoryCard
                 }
 
                 //返回读取到的值
-                string s = System.Text.Encoding.Default.GetString(data);
+                string s = Encoding.Default.GetString(data);
                 // Unlike the card number, the password is not cut at the first zero byte; only
                 // trailing zeros are removed.
                 vipPwd = s.TrimEnd('\0');
@@ -414,7 +413,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -450,15 +449,15 @@ namespace MemoryCard
             {
                 int st = -1;
 
-                uint snr = Init(0);
+                Init(0);
 
                 //写卡号
                 byte[] data = new byte[16];
                 // The encoded text is cut to one 16-byte block and zero-padded. With a multibyte
                 // Default encoding, the cut can split a character.
-                byte[] bss = Encoding.Default.GetBytes(vipNo.Trim());
-                if (bss.Length > 16) Array.Copy(bss, data, 16);
-                else Array.Copy(bss, data, bss.Length);
+                byte[] noBytes = Encoding.Default.GetBytes(vipNo.Trim());
+                if (noBytes.Length > 16) Array.Copy(noBytes, data, 16);
+                else Array.Copy(noBytes, data, noBytes.Length);
                 st = rf_write(_hDev, 8, data);
                 if (st != 0)
                 {
@@ -487,7 +486,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -525,7 +524,7 @@ namespace MemoryCard
                 int st = -1;
                 string s = null;
                 byte[] data = new byte[16];
-                uint snr = Init(0);
+                Init(0);
 
                 //验证卡号是否一致
                 st = rf_read(_hDev, 8, data);
@@ -533,14 +532,14 @@ namespace MemoryCard
                 {
                     throw new System.ApplicationException("读卡号失败!");
                 }
-                s = System.Text.Encoding.Default.GetString(data);
+                s = Encoding.Default.GetString(data);
                 int index = s.IndexOf('\0');
                 if (index > 0)
                 {
                     s = s.Substring(0, index);
                 }
                 s = s.TrimEnd('\0');
-                if (!s.Equals(vipNo.Trim(), System.StringComparison.InvariantCultureIgnoreCase))
+                if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
@@ -548,13 +547,13 @@ namespace MemoryCard
                 //写入卡的余额
                 int amt = (int)(vipAmt * 10000);
 
-                s = StringHelper.Encrypt(amt.ToString());
+                string amtText = StringHelper.Encrypt(amt.ToString());
                 data = new byte[16];
-                byte[] amtdata = System.Text.Encoding.Default.GetBytes(s);
+                byte[] amtBytes = Encoding.Default.GetBytes(amtText);
                 // The encrypted text must fit in the 16-byte block; anything longer is cut and
                 // will not decrypt back.
-                if (amtdata.Length > 16) Array.Copy(amtdata, data, 16);
-                else Array.Copy(amtdata, data, amtdata.Length);
+                if (amtBytes.Length > 16) Array.Copy(amtBytes, data, 16);
+                else Array.Copy(amtBytes, data, amtBytes.Length);
 
                 st = rf_write(_hDev, 9, data);
                 if (st != 0)
@@ -584,7 +583,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -621,7 +620,7 @@ namespace MemoryCard
             {
                 int st = -1;
                 byte[] data = new byte[16];
-                uint snr = Init(0);
+                Init(0);
 
                 //验证卡号是否一致
                 string s = null;
@@ -630,20 +629,20 @@ namespace MemoryCard
                 {
                     throw new System.ApplicationException("读卡号失败!");
                 }
-                s = System.Text.Encoding.Default.GetString(data);
+                s = Encoding.Default.GetString(data);
                 // No cut at the first zero byte here, unlike WriteVipAmt; only trailing zeros are
                 // removed before the comparison.
                 s = s.TrimEnd('\0');
-                if (!s.Equals(vipNo.Trim(), System.StringComparison.InvariantCultureIgnoreCase))
+                if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
 
                 //写卡的密码
                 data = new byte[16];
-                byte[] amtdata = System.Text.Encoding.Default.GetBytes(vipPwd.Trim());
-                if (amtdata.Length > 16) Array.Copy(amtdata, data, 16);
-                else Array.Copy(amtdata, data, amtdata.Length);
+                byte[] pwdBytes = Encoding.Default.GetBytes(vipPwd.Trim());
+                if (pwdBytes.Length > 16) Array.Copy(pwdBytes, data, 16);
+                else Array.Copy(pwdBytes, data, pwdBytes.Length);
 
                 st = rf_write(_hDev, 10, data);
                 if (st != 0)
@@ -673,7 +672,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -740,7 +739,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -787,9 +786,9 @@ namespace MemoryCard
                 {
                     throw new System.ApplicationException("读卡号失败!");
                 }
-                s = System.Text.Encoding.Default.GetString(data);
+                s = Encoding.Default.GetString(data);
                 s = s.TrimEnd('\0');
-                if (!s.Equals(vipNo.Trim(), System.StringComparison.InvariantCultureIgnoreCase))
+                if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     throw new System.ApplicationException("写的卡号与卡的卡号不一致，不能修改!");
                 }
@@ -842,7 +841,7 @@ namespace MemoryCard
                 sbMessage.Append(ex.Message);
                 retVal = sbMessage.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 retVal = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -876,7 +875,7 @@ namespace MemoryCard
                 // above 65535 wraps when cast to ushort.
                 rf_beep(_hDev, (ushort)time);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 LogWriter.WriteErrLog(ex);
             }
