@@ -124,7 +124,7 @@ namespace MemoryCard
             short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             // A negative port means the reader settings were never set up; stop before touching
             // the device.
-            if (port < 0) throw new System.ApplicationException("读写器参数未初始!");
+            if (port < 0) throw new ApplicationException("读写器参数未初始!");
             _hDev = rf_init(port, _mcContext.SParam.RWBaudRate);
             // A negative return from rf_init is an error code rather than a handle; keep it for
             // the message, then clear the handle so nothing later uses it.
@@ -132,7 +132,7 @@ namespace MemoryCard
             {
                 string msg = _hDev.ToString() + ",初始读写器失败!";
                 _hDev = INVALID_HANDLE_VALUE;
-                throw new System.ApplicationException(msg);
+                throw new ApplicationException(msg);
             }
 
             //rf_load_key是载入验证卡密码
@@ -143,7 +143,7 @@ namespace MemoryCard
             short st = rf_load_key(_hDev, _LoadMode, 2, key);
             if (st != 0)
             {
-                throw new System.ApplicationException("载入密码失败!");
+                throw new ApplicationException("载入密码失败!");
             }
 
             //rf_authentication
@@ -163,7 +163,7 @@ namespace MemoryCard
 
             if (!bResult)
             {
-                throw new System.ApplicationException(
+                throw new ApplicationException(
                     string.Format("寻卡失败，请将卡放置到刷卡区域{0}", st));
             }
 
@@ -171,7 +171,7 @@ namespace MemoryCard
             st = rf_authentication(_hDev, _LoadMode, 2);
             if (st != 0)
             {
-                throw new System.ApplicationException("验证卡密码失败!");
+                throw new ApplicationException("验证卡密码失败!");
             }
 
             // The card serial number; no method in this class uses it.
@@ -205,7 +205,7 @@ namespace MemoryCard
                 st = rf_read(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -229,7 +229,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -292,7 +292,7 @@ namespace MemoryCard
                 st = rf_read(_hDev, 9, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡金额失败!");
+                    throw new ApplicationException("读卡金额失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -315,7 +315,7 @@ namespace MemoryCard
                 // A blank block reads as a zero balance; text that won't parse is an error.
                 if (!int.TryParse(s, out amt) && s.Length > 0)
                 {
-                    throw new System.ApplicationException("卡内金额格式错误!");
+                    throw new ApplicationException("卡内金额格式错误!");
                 }
                 // Stored in units of 1/10000. For example, 1234500 is read as 123.45, since
                 // decimal keeps the scale and prints "123.45".
@@ -325,7 +325,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -382,7 +382,7 @@ namespace MemoryCard
                 st = rf_read(_hDev, 10, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡密码失败!");
+                    throw new ApplicationException("读卡密码失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -400,7 +400,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -461,7 +461,7 @@ namespace MemoryCard
                 st = rf_write(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡号失败!");
+                    throw new ApplicationException("写卡号失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -473,7 +473,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -530,7 +530,7 @@ namespace MemoryCard
                 st = rf_read(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
                 s = Encoding.Default.GetString(data);
                 int index = s.IndexOf('\0');
@@ -541,7 +541,7 @@ namespace MemoryCard
                 s = s.TrimEnd('\0');
                 if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
-                    throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
+                    throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
 
                 //写入卡的余额
@@ -558,7 +558,7 @@ namespace MemoryCard
                 st = rf_write(_hDev, 9, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡金额失败!");
+                    throw new ApplicationException("写卡金额失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -570,7 +570,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -627,7 +627,7 @@ namespace MemoryCard
                 st = rf_read(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
                 s = Encoding.Default.GetString(data);
                 // No cut at the first zero byte here, unlike WriteVipAmt; only trailing zeros are
@@ -635,7 +635,7 @@ namespace MemoryCard
                 s = s.TrimEnd('\0');
                 if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
-                    throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
+                    throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
                 }
 
                 //写卡的密码
@@ -647,7 +647,7 @@ namespace MemoryCard
                 st = rf_write(_hDev, 10, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡密码失败!");
+                    throw new ApplicationException("写卡密码失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -659,7 +659,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -714,7 +714,7 @@ namespace MemoryCard
                 st = rf_changeb3(_hDev, 2, _mcContext.SParam.RwPass, 0, 0, 0, 1, 0, _mcContext.SParam.BaseRwPass);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("更改读写密码失败!");
+                    throw new ApplicationException("更改读写密码失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -726,7 +726,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")
@@ -784,13 +784,13 @@ namespace MemoryCard
                 st = rf_read(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
                 s = Encoding.Default.GetString(data);
                 s = s.TrimEnd('\0');
                 if (!s.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
-                    throw new System.ApplicationException("写的卡号与卡的卡号不一致，不能修改!");
+                    throw new ApplicationException("写的卡号与卡的卡号不一致，不能修改!");
                 }
 
                 //将卡的读写密码改为基础密码
@@ -798,7 +798,7 @@ namespace MemoryCard
                 st = rf_changeb3(_hDev, 2, _mcContext.SParam.BaseRwPass, 0, 0, 0, 1, 0, _mcContext.SParam.RwPass);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("还原出厂读写密码失败!");
+                    throw new ApplicationException("还原出厂读写密码失败!");
                 }
 
                 //将会员卡卡号,会员卡金额,会员卡密码全部清空
@@ -806,17 +806,17 @@ namespace MemoryCard
                 st = rf_write(_hDev, 8, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡号失败!");
+                    throw new ApplicationException("写卡号失败!");
                 }
                 st = rf_write(_hDev, 9, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡金额失败!");
+                    throw new ApplicationException("写卡金额失败!");
                 }
                 st = rf_write(_hDev, 10, data);
                 if (st != 0)
                 {
-                    throw new System.ApplicationException("写卡密码失败!");
+                    throw new ApplicationException("写卡密码失败!");
                 }
 
                 //读写成功后是否响铃1响铃，0不响铃
@@ -828,7 +828,7 @@ namespace MemoryCard
                 retVal = "0";
 
             }
-            catch (System.ApplicationException ex)
+            catch (ApplicationException ex)
             {
                 //读写成功后是否响铃1响铃，0不响铃
                 if (isRinging == "1")

@@ -186,13 +186,13 @@ namespace MemoryCard
             Byte[] SNRLEN = new Byte[5];
 
             //1. 初始化读写器
-            System.Int16 p = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
+            Int16 p = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (p < 0)
-                throw new System.ApplicationException("读写器参数未初始!");
+                throw new ApplicationException("读写器参数未初始!");
 
             _hDev = ic_init(p);
             if (_hDev < 0)
-                throw new System.ApplicationException("初始读写器失败!");
+                throw new ApplicationException("初始读写器失败!");
             
             //2.寻射频卡
             bool findKard = false;
@@ -209,17 +209,17 @@ namespace MemoryCard
             }
             if(!findKard)
             {
-                throw new System.ApplicationException(string.Format("寻卡失败，请将卡放置到刷卡区域{0}", rnt));
+                throw new ApplicationException(string.Format("寻卡失败，请将卡放置到刷卡区域{0}", rnt));
             }
 
             //3.验证密码
             Byte[] key = new Byte[6];
-            for (int i = 0; i < 6; i++) key[i] = System.Byte.MaxValue;
+            for (int i = 0; i < 6; i++) key[i] = Byte.MaxValue;
             //校验第8块，模式=验证A密钥(密码由key[]确定)
             rnt = rf_authentication_key(_hDev, _LoadMode, 8, key);
             if (rnt != 0)
             {
-                throw new System.ApplicationException("验证卡密码失败!");
+                throw new ApplicationException("验证卡密码失败!");
             }
             return errcode;
         }
@@ -242,7 +242,7 @@ namespace MemoryCard
 
                 if(rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
 
                 //3 响铃
@@ -260,7 +260,7 @@ namespace MemoryCard
                 vipNo = s.TrimEnd('\0');
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -306,7 +306,7 @@ namespace MemoryCard
 
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡金额失败!");
+                    throw new ApplicationException("读卡金额失败!");
                 }
 
                 //3 响铃
@@ -327,13 +327,13 @@ namespace MemoryCard
                 int iAmt = 0;
                 if (!int.TryParse(s, out iAmt) && s.Length > 0)
                 {
-                    throw new System.ApplicationException("卡内金额格式错误!");
+                    throw new ApplicationException("卡内金额格式错误!");
                 }
                 decimal v = iAmt / 10000M;
                 vipAmt = v.ToString();
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -378,7 +378,7 @@ namespace MemoryCard
                 rnt = rf_read(_hDev, 10, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡密码失败!");
+                    throw new ApplicationException("读卡密码失败!");
                 }
 
                 //3 响铃
@@ -391,7 +391,7 @@ namespace MemoryCard
                 vipPwd = s.TrimEnd('\0');
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -437,7 +437,7 @@ namespace MemoryCard
                 rnt = rf_write(_hDev, 8, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡号失败!");
+                    throw new ApplicationException("写卡号失败!");
                 }
 
                 //3 响铃
@@ -448,7 +448,7 @@ namespace MemoryCard
 
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -495,7 +495,7 @@ namespace MemoryCard
                 rnt = rf_read(_hDev, 8, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
 
                 CardVipNo = Encoding.Default.GetString(rb16);
@@ -508,7 +508,7 @@ namespace MemoryCard
 
                 //b.比较
                 if (!CardVipNo.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
-                    throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
+                    throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
 
                 //加密 金额
                 int iAmt = (int)(vipAmt * 10000);
@@ -523,7 +523,7 @@ namespace MemoryCard
                 rnt = rf_write(_hDev, 9, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡金额失败!");
+                    throw new ApplicationException("写卡金额失败!");
                 }
 
                 //3 响铃
@@ -533,7 +533,7 @@ namespace MemoryCard
                 }
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -579,7 +579,7 @@ namespace MemoryCard
                 rnt = rf_read(_hDev, 8, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
 
                 CardVipNo = Encoding.Default.GetString(rb16);
@@ -592,7 +592,7 @@ namespace MemoryCard
 
                 //b.比较
                 if (!CardVipNo.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
-                    throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
+                    throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改余额!");
 
                 rb16 = new Byte[16];
                 Byte[] sArr = Encoding.Default.GetBytes(vipPwd.Trim());
@@ -602,7 +602,7 @@ namespace MemoryCard
                 rnt = rf_write(_hDev, 10, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡密码失败!");
+                    throw new ApplicationException("写卡密码失败!");
                 }
 
                 //3 响铃
@@ -612,7 +612,7 @@ namespace MemoryCard
                 }
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -662,30 +662,30 @@ namespace MemoryCard
                 rnt = rf_read(_hDev, 8, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("读卡号失败!");
+                    throw new ApplicationException("读卡号失败!");
                 }
 
                 CardVipNo = Encoding.Default.GetString(rb16).TrimEnd('\0');
 
                 //b.比较
                 if (!CardVipNo.Equals(vipNo.Trim(), StringComparison.InvariantCultureIgnoreCase))
-                    throw new System.ApplicationException("要写的卡号与卡的卡号不一致，不能修改!");
+                    throw new ApplicationException("要写的卡号与卡的卡号不一致，不能修改!");
 
                 rb16 = new Byte[16];
                 rnt = rf_write(_hDev, 8, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡号失败!");
+                    throw new ApplicationException("写卡号失败!");
                 }
                 rnt = rf_write(_hDev, 9, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡金额失败!");
+                    throw new ApplicationException("写卡金额失败!");
                 }
                 rnt = rf_write(_hDev, 10, rb16);
                 if (rnt != 0)
                 {
-                    throw new System.ApplicationException("写卡密码失败!");
+                    throw new ApplicationException("写卡密码失败!");
                 }
 
                 //3 响铃
@@ -695,7 +695,7 @@ namespace MemoryCard
                 }
                 ret = "0";
             }
-            catch (System.ApplicationException appEx)
+            catch (ApplicationException appEx)
             {
                 //响铃
                 if (isRinging == "1")
@@ -729,7 +729,7 @@ namespace MemoryCard
             try
             {
                 if (_hDev >= 0)
-                    dv_beep(_hDev, (System.Int16)time);
+                    dv_beep(_hDev, (Int16)time);
             }
             catch (Exception ex)
             {

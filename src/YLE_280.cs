@@ -212,7 +212,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 string cardStr = Encoding.Default.GetString(ReadBuf);
                 int vInx = cardStr.IndexOf('\0');
@@ -228,7 +228,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -275,7 +275,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 string amtStr = Encoding.Default.GetString(ReadBuf);
                 int vInx = amtStr.IndexOf('\0');
@@ -299,7 +299,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -346,7 +346,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 string pwdStr = Encoding.Default.GetString(ReadBuf);
                 vipPwd = pwdStr.TrimEnd('\0');
@@ -356,7 +356,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -402,7 +402,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 ret = "0";
             }
@@ -410,7 +410,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -479,7 +479,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 ret = "0";
             }
@@ -487,7 +487,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -548,7 +548,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 ret = "0";
             }
@@ -556,7 +556,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -603,7 +603,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 ret = "0";
             }
@@ -611,7 +611,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
@@ -651,7 +651,7 @@ namespace MemoryCard
 
  
                 //先验证卡
-                this.Init(0);
+                Init(0);
 
  
                 hr = YLE280_ReadBlock(8, ReadBuf, _LoadMode);
@@ -688,7 +688,7 @@ namespace MemoryCard
                 }
                 if (isRinging == "1")
                 {
-                    this.Ringing(10);
+                    Ringing(10);
                 }
                 ret = "0";
             }
@@ -696,7 +696,7 @@ namespace MemoryCard
             {
                 if (isRinging == "1")
                 {
-                    this.Ringing(50);
+                    Ringing(50);
                 }
                 StringBuilder sbTemp = new StringBuilder();
                 sbTemp.Append("失败#");
