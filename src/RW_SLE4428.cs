@@ -98,12 +98,12 @@ namespace MemoryCard
                 }
 
                 string temStr = rdstu.ToString();
-                byte[] dd = { (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff
-        , (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff
-        , (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff
-        , (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff };
-                string ddstr = System.Text.Encoding.Default.GetString(dd);
-                if (temStr.IndexOf(ddstr) >= 0 || temStr.IndexOf("CYDEVO") == 0)
+                byte[] blankBytes = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff
+        , 0xff, 0xff, 0xff, 0xff, 0xff, 0xff
+        , 0xff, 0xff, 0xff, 0xff, 0xff, 0xff
+        , 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+                string blankText = Encoding.Default.GetString(blankBytes);
+                if (temStr.IndexOf(blankText) >= 0 || temStr.IndexOf("CYDEVO") == 0)
                 {
                     temStr = "";
                 }
@@ -151,7 +151,7 @@ namespace MemoryCard
             {
                 icd = getcardInfo();
                 StringBuilder rdstu = new StringBuilder(33);
-                if (srd_4428((short)icd, 96, 32, rdstu) != 0)
+                if (srd_4428(icd, 96, 32, rdstu) != 0)
                 {
                     dv_beep(icd, 20);
                     string msg = icd.ToString() + ",读卡余额失败";
@@ -205,7 +205,7 @@ namespace MemoryCard
             {
                 icd = getcardInfo();
                 StringBuilder rdstu = new StringBuilder(33);
-                if (srd_4428((short)icd, 64, 32, rdstu) != 0)
+                if (srd_4428(icd, 64, 32, rdstu) != 0)
                 {
                     dv_beep(icd, 20);
                     ic_exit(icd);
@@ -257,7 +257,7 @@ namespace MemoryCard
                 int icd = getcardInfo();
                 string temStr = vipNo.PadRight(31) + "/";
                 temStr = StringHelper.Encrypt(temStr);
-                byte[] wdstu = System.Text.Encoding.Default.GetBytes(temStr);
+                byte[] wdstu = Encoding.Default.GetBytes(temStr);
                 int ret = swr_4428(icd, 32, 32, wdstu);
                 if (ret != 0)
                 {
@@ -350,7 +350,7 @@ namespace MemoryCard
                 newVipNo = money.ToString();
                 newVipNo = newVipNo.PadRight(31) + "/";
                 newVipNo = StringHelper.Encrypt(newVipNo);
-                byte[] wsct = System.Text.Encoding.Default.GetBytes(newVipNo);
+                byte[] wsct = Encoding.Default.GetBytes(newVipNo);
                 if (swr_4428(ret, 96, 32, wsct) != 0)
                 {
                     dv_beep(ret, 20);
@@ -418,7 +418,7 @@ namespace MemoryCard
 
                 string temStr = vipPwd.PadRight(31) + "/";
                 temStr = StringHelper.Encrypt(temStr);
-                byte[] wst = System.Text.Encoding.Default.GetBytes(temStr);
+                byte[] wst = Encoding.Default.GetBytes(temStr);
                 int ret;
                 if ((ret = swr_4428(icd, 64, 32, wst)) != 0)
                 {
@@ -497,8 +497,8 @@ namespace MemoryCard
 
                 string num2 = st1.ToString();
                 if (num2.Length > 7) num2 = num2.Substring(0, 7);
-                byte[] dd = { (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff };
-                if ((st1.ToString().IndexOf(System.Text.Encoding.Default.GetString(dd)) >= 0
+                byte[] blankBytes = { 0xff, 0xff, 0xff, 0xff };
+                if ((st1.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0
                     && (pass == "" || pass == "FFFF"))
                     || st1.ToString() == "CYDEVO" && pass.Length == 4
                   )
@@ -534,30 +534,29 @@ namespace MemoryCard
 
                 if (pass.Length == 0)
                     pass = "FFFF";
-                StringBuilder hx = new StringBuilder();
-                hx.Append(pass);
+                StringBuilder asc = new StringBuilder();
+                asc.Append(pass);
                 byte[] as1 = new byte[2];
-                shortFlag = asc_hex(hx, as1, 2);
+                shortFlag = asc_hex(asc, as1, 2);
                 byte[] sc = as1;
                 if (csc_4428(icd, 2, sc) != 0)
                 {
                     throw new ApplicationException("密码校验失败! 请确认后台数据库中的IC卡标识设置正确");
                 }
 
-                hx.Remove(0, hx.Length);
-                hx.Append("3624");
+                asc.Remove(0, asc.Length);
+                asc.Append("3624");
                 Array.Clear(as1, 0, as1.Length);
-                shortFlag = asc_hex(hx, as1, 2);
-                byte[] xmm = as1;
-                if (wsc_4428(icd, 2, xmm) != 0)
+                shortFlag = asc_hex(asc, as1, 2);
+                if (wsc_4428(icd, 2, as1) != 0)
                 {
                     throw new ApplicationException("改密码失败!");
                 }
 
                 st1.Remove(0, st1.Length);
                 st1.Append("CYDEVO\0");
-                byte[] ls = System.Text.Encoding.Default.GetBytes(st1.ToString());
-                if (swr_4428(icd, 32, 7, ls) != 0)
+                byte[] markerBytes = Encoding.Default.GetBytes(st1.ToString());
+                if (swr_4428(icd, 32, 7, markerBytes) != 0)
                 {
                     throw new ApplicationException("写卡失败!");
                 }
@@ -645,9 +644,9 @@ namespace MemoryCard
             {
                 num2 = num2.Substring(0, 7);
             }
-            byte[] dd = { (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff };
+            byte[] blankBytes = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
             if (num2 != "CYDEVO"
-                && num2.IndexOf(System.Text.Encoding.Default.GetString(dd)) < 0
+                && num2.IndexOf(Encoding.Default.GetString(blankBytes)) < 0
                 )
             {
                 DialogResult dltREt = System.Windows.Forms.MessageBox.Show("你的IC卡是新卡或是老版本系统发放的\r\n"
@@ -684,10 +683,10 @@ namespace MemoryCard
                 }
             }
 
-            StringBuilder hx = new StringBuilder();
-            hx.Append("3624");
+            StringBuilder asc = new StringBuilder();
+            asc.Append("3624");
             byte[] as1 = new byte[2];
-            Int16 shortFlag = asc_hex(hx, as1, 2);
+            Int16 shortFlag = asc_hex(asc, as1, 2);
             byte[] sc = as1;
             if (csc_4428(icdev, 2, sc) != 0)
             {
@@ -699,7 +698,7 @@ namespace MemoryCard
 
         private bool of_convert_icrw_pass(int icdev)
         {
-            byte[] dd = { (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff, (byte)0xff };
+            byte[] blankBytes = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
 
             StringBuilder st1 = new StringBuilder();
             if (srd_4428(icdev, (128), 7, st1) != 0)
@@ -723,7 +722,7 @@ namespace MemoryCard
                 throw new ApplicationException("读卡数据失败!不能写卡!");
             }
 
-            if (st1.ToString().IndexOf(System.Text.Encoding.Default.GetString(dd)) >= 0
+            if (st1.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0
                 || st1.ToString().IndexOf("CYDEVO") == 0)
             {
                 dv_beep(icdev, 20);
@@ -749,10 +748,10 @@ namespace MemoryCard
                 }
             }
 
-            StringBuilder hx = new StringBuilder();
-            hx.Append("FFFF");
+            StringBuilder asc = new StringBuilder();
+            asc.Append("FFFF");
             byte[] as1 = new byte[2];
-            Int16 shortFlag = asc_hex(hx, as1, 2);
+            Int16 shortFlag = asc_hex(asc, as1, 2);
             byte[] sc = as1;
             if (csc_4428(icdev, 2, sc) != 0)
             {
@@ -760,20 +759,19 @@ namespace MemoryCard
                 throw new ApplicationException("密码校验失败! 请确认后台数据库中的IC卡标识设置正确!");
             }
 
-            hx.Remove(0, hx.Length);
-            hx.Append("3624");
+            asc.Remove(0, asc.Length);
+            asc.Append("3624");
             Array.Clear(as1, 0, as1.Length);
-            shortFlag = asc_hex(hx, as1, 2);
-            byte[] xmm = as1;
-            if (wsc_4428(icdev, 2, xmm) != 0)
+            shortFlag = asc_hex(asc, as1, 2);
+            if (wsc_4428(icdev, 2, as1) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("改密码失败!");
             }
             st1.Remove(0, st1.Length);
             st1.Append("CYDEVO\0");
-            byte[] ls = System.Text.Encoding.Default.GetBytes(st1.ToString());
-            if (swr_4428(icdev, (128), 7, ls) != 0)
+            byte[] markerBytes = Encoding.Default.GetBytes(st1.ToString());
+            if (swr_4428(icdev, (128), 7, markerBytes) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("写卡失败!");
