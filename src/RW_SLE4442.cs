@@ -66,8 +66,8 @@ namespace MemoryCard
                     throw new ApplicationException(msg);
                 }
                 string strVipNo = sbVipNo.ToString();
-                byte[] sByte = new Byte[24] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
-                if (strVipNo.IndexOf(Encoding.Default.GetString(sByte)) >= 0 || strVipNo.IndexOf("CYDEVO") == 0)
+                byte[] blankBytes = new Byte[24] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
+                if (strVipNo.IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 || strVipNo.IndexOf("CYDEVO") == 0)
                 {
                     strVipNo = "";
                 }
@@ -117,7 +117,7 @@ namespace MemoryCard
             {
                 int icdev = getcardInfo();
                 StringBuilder sbVipAmt = new StringBuilder(33);
-                if (srd_4442((short)icdev, 96, 32, sbVipAmt) != 0) //最大长度为32
+                if (srd_4442(icdev, 96, 32, sbVipAmt) != 0) //最大长度为32
                 {
                     dv_beep(icdev, 20);
                     string msg = icdev.ToString() + ",读卡余额失败!";
@@ -257,15 +257,12 @@ namespace MemoryCard
             string retVal = string.Empty;
             try
             {
-                decimal vipAmt1 = vipAmt;
-                string vipNo1 = vipNo;
-
-                short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
+                short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
                 if (port < 0)
                 {
                     throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
                 }
-                int baud = this._mcContext.SParam.RWBaudRate;
+                int baud = _mcContext.SParam.RWBaudRate;
                 int icdev = auto_init(port, baud);
                 if (icdev < 0)
                 {
@@ -305,7 +302,7 @@ namespace MemoryCard
                     strCheckNo = strCheckNo.Remove(strCheckNo.Length - 1).Trim();
 
 
-                if (strCheckNo != vipNo1)
+                if (strCheckNo != vipNo)
                 {
                     dv_beep(icdev, 20);
                     ic_exit(icdev);
@@ -313,7 +310,7 @@ namespace MemoryCard
                 }
 
 
-                string strVipAmt = vipAmt1.ToString();
+                string strVipAmt = vipAmt.ToString();
                 strVipAmt = strVipAmt.PadRight(31) + "/";
                 strVipAmt = StringHelper.Encrypt(strVipAmt);
                 Byte[] dest = Encoding.Default.GetBytes(strVipAmt);
@@ -437,12 +434,11 @@ namespace MemoryCard
         {
             string retVal = "0";
             int icdev = Int32.MinValue;
-            string strIcrwPass = this._mcContext.SParam.SLE4442RwPass;//读取参数设置的密码类型
             int mRet;
 
-            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
-            int baud = this._mcContext.SParam.RWBaudRate;
+            int baud = _mcContext.SParam.RWBaudRate;
             icdev = auto_init(port, baud);
             try
             {
@@ -472,14 +468,14 @@ namespace MemoryCard
                     ic_exit(icdev);
                     throw new ApplicationException("恢复出厂密码失败!");
                 }
-                Byte[] pass1 = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
+                Byte[] blankBytes = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
 
-                if (Swr_4442(icdev, 128, 7, pass1) != 0)
+                if (Swr_4442(icdev, 128, 7, blankBytes) != 0)
                 {
                     ic_exit(icdev);
                     throw new ApplicationException("写卡失败!");
                 }
-                if (Swr_4442(icdev, 32, 7, pass1) != 0)
+                if (Swr_4442(icdev, 32, 7, blankBytes) != 0)
                 {
                     ic_exit(icdev);
                     throw new ApplicationException("写卡失败!");
@@ -504,13 +500,13 @@ namespace MemoryCard
         {
             string retVal = string.Empty;
             int icdev = Int32.MinValue;
-            string strIcrwPass = this._mcContext.SParam.SLE4442RwPass;//读取参数设置的密码类型
+            string strIcrwPass = _mcContext.SParam.SLE4442RwPass;//读取参数设置的密码类型
             int mRet;
             int counter;
 
-            short port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数不正确,请先设置读卡器的接口数据!");
-            int baud = this._mcContext.SParam.RWBaudRate;
+            int baud = _mcContext.SParam.RWBaudRate;
             icdev = auto_init(port, baud);
             try
             {
@@ -531,8 +527,8 @@ namespace MemoryCard
                 string strCheckNo = sbResult.ToString();
                 if (strCheckNo.Length > 7) strCheckNo = strCheckNo.Substring(0, 7);
 
-                Byte[] pass1 = new Byte[6] { 255, 255, 255, 255, 255, 255 };
-                if (!((strCheckNo.ToString().IndexOf(Encoding.Default.GetString(pass1)) >= 0 && (strIcrwPass == "" || strIcrwPass == "FFFFFF"))
+                Byte[] blankBytes = new Byte[6] { 255, 255, 255, 255, 255, 255 };
+                if (!((strCheckNo.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 && (strIcrwPass == "" || strIcrwPass == "FFFFFF"))
                     || ((strCheckNo.ToString() == "CYDEVO") && (strIcrwPass.Length == 6)))
                     )
                 {
@@ -582,18 +578,16 @@ namespace MemoryCard
 
                     mRet = asc_hex(asc, hex, 3);//密码参数
 
-                    Byte[] pass2 = hex;
-
-                    if (wsc_4442(icdev, 3, pass2) != 0)//写入密码
+                    if (wsc_4442(icdev, 3, hex) != 0)//写入密码
                     {
                         throw new ApplicationException("改密码失败!");
                     }
 
                     sbResult.Remove(0, sbResult.Length);
                     sbResult.Append("CYDEVO\0");
-                    Byte[] pass3 = Encoding.Default.GetBytes(sbResult.ToString());
+                    Byte[] markerBytes = Encoding.Default.GetBytes(sbResult.ToString());
 
-                    if (Swr_4442(icdev, 32, 7, pass3) != 0)
+                    if (Swr_4442(icdev, 32, 7, markerBytes) != 0)
                         throw new ApplicationException("写卡失败!");
                 }
 
@@ -630,10 +624,10 @@ namespace MemoryCard
         private int getcardInfo()
         {
             short port;
-            port = StringHelper.GetPortNum(this._mcContext.SParam.RWPort);
+            port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
             if (port < 0) throw new ApplicationException("读写器参数未初始!");
             int icdev = -1;
-            int baud = this._mcContext.SParam.RWBaudRate;
+            int baud = _mcContext.SParam.RWBaudRate;
             icdev = auto_init(port, baud);
             if (icdev < 0)
             {
@@ -659,10 +653,10 @@ namespace MemoryCard
                 throw new ApplicationException("读卡数据失败!不能写卡!");
             }
             string strCheckNo = strBuilder.ToString();
-            Byte[] pass1 = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
+            Byte[] blankBytes = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
             if (strCheckNo.Length > 7) strCheckNo = strCheckNo.Substring(0, 7);
             //如果是新卡
-            if (strCheckNo != "CYDEVO" && (strCheckNo.IndexOf(Encoding.Default.GetString(pass1)) < 0))
+            if (strCheckNo != "CYDEVO" && (strCheckNo.IndexOf(Encoding.Default.GetString(blankBytes)) < 0))
             {
                 System.Windows.Forms.DialogResult mDresult = System.Windows.Forms.MessageBox.Show("你的IC卡是新卡或是老版本系统发放的，\r\n如是老卡请确认是否将其转为当前系统发放的卡？\r\n注意：一经转换将不能再在原系统中使用，否则可能导致IC卡报废。\r\n是否继续？", "提示", System.Windows.Forms.MessageBoxButtons.YesNo);
                 if (mDresult == System.Windows.Forms.DialogResult.No)
@@ -739,9 +733,9 @@ namespace MemoryCard
             }
             string strCheckNo1 = strBuilder.ToString();
             if (strCheckNo1.Length > 7) strCheckNo1 = strCheckNo1.Substring(0, 7);
-            Byte[] pass1 = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
+            Byte[] blankBytes = new Byte[7] { 255, 255, 255, 255, 255, 255, 255 };
             //检查卡号是否在新卡的标准范围内
-            if (strCheckNo1.ToString().IndexOf(Encoding.Default.GetString(pass1)) >= 0 || strCheckNo1.ToString().IndexOf("CYDEVO") == 0)
+            if (strCheckNo1.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 || strCheckNo1.ToString().IndexOf("CYDEVO") == 0)
             {
                 //没有卡号,是空卡,需要发行,而不是转换
                 dv_beep(icdev, 20);
@@ -786,18 +780,17 @@ namespace MemoryCard
             Array.Clear(hex, 0, hex.Length);
 
             mRet = asc_hex(sb, hex, 3);//密码参数
-            Byte[] pass2 = hex;
 
-            if (wsc_4442(icdev, 3, pass2) != 0)//写入密码
+            if (wsc_4442(icdev, 3, hex) != 0)//写入密码
             {
                 ic_exit(icdev);
                 throw new ApplicationException("改密码失败!");
             }
             strBuilder.Remove(0, strBuilder.Length);
             strBuilder.Append("CYDEVO\0");
-            Byte[] pass3 = Encoding.Default.GetBytes(strBuilder.ToString());
+            Byte[] markerBytes = Encoding.Default.GetBytes(strBuilder.ToString());
 
-            if (swr_4442(icdev, 128, 7, pass3) != 0)
+            if (swr_4442(icdev, 128, 7, markerBytes) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("写卡失败!");
