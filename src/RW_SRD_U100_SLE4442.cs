@@ -112,13 +112,13 @@ namespace MemoryCard
                 if (srd_4442(icdev, 0x20, 32, vipno) != 0)
                 {
                     dv_beep(icdev, 20);
-                    string rmeg = icdev.ToString() + ",读卡号失败!不能写卡!";
+                    string rmsg = icdev.ToString() + ",读卡号失败!不能写卡!";
                     ic_exit(icdev);
-                    throw new ApplicationException(rmeg);
+                    throw new ApplicationException(rmsg);
                 }
                 string vip = vipno.ToString();
-                byte[] clearData = new byte[24] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
-                if (vip.IndexOf(Encoding.Default.GetString(clearData)) >= 0 || vip.IndexOf("CYDEVO") == 0)//未发放卡片
+                byte[] blankBytes = new byte[24] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
+                if (vip.IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 || vip.IndexOf("CYDEVO") == 0)//未发放卡片
                 {
                     vip = "";
                 }
@@ -173,9 +173,9 @@ namespace MemoryCard
                 if (srd_4442(icdev, 0x60, 32, vipAmount) != 0)
                 {
                     dv_beep(icdev, 20);
-                    string rmeg = icdev.ToString() + ",读卡余额失败!";
+                    string rmsg = icdev.ToString() + ",读卡余额失败!";
                     ic_exit(icdev);
-                    throw new ApplicationException(rmeg);
+                    throw new ApplicationException(rmsg);
                 }
                 string vipAmtStr = vipAmount.ToString();
                 int idx = vipAmtStr.IndexOf('\0');
@@ -422,30 +422,30 @@ namespace MemoryCard
             try
             {
                 icdev = getcardInfo();
-                StringBuilder vipPswd = new StringBuilder(33);
-                if (srd_4442(icdev, 0x20, 32, vipPswd) != 0)
+                StringBuilder vipno = new StringBuilder(33);
+                if (srd_4442(icdev, 0x20, 32, vipno) != 0)
                 {
                     dv_beep(icdev, 20);
 
                     throw new ApplicationException("读卡号失败!不能写卡!");
                 }
-                string rVipPwd = vipPswd.ToString();
-                if (rVipPwd.Length >= 32)
+                string rawVipNo = vipno.ToString();
+                if (rawVipNo.Length >= 32)
                 {
-                    rVipPwd = rVipPwd.Substring(0, 32);
+                    rawVipNo = rawVipNo.Substring(0, 32);
                 }
-                int idx = rVipPwd.IndexOf('\0');
+                int idx = rawVipNo.IndexOf('\0');
                 if (idx > 0)
                 {
-                    rVipPwd = rVipPwd.Substring(0, idx);
+                    rawVipNo = rawVipNo.Substring(0, idx);
                 }
-                rVipPwd = rVipPwd.TrimEnd(new char[] { '\0' });
-                if (rVipPwd.Length > 32)
+                rawVipNo = rawVipNo.TrimEnd(new char[] { '\0' });
+                if (rawVipNo.Length > 32)
                 {
-                    rVipPwd = rVipPwd.Substring(0, 32);
+                    rawVipNo = rawVipNo.Substring(0, 32);
                 }
                 //字符解码
-                string readvipno = StringHelper.Decrypt(rVipPwd).Trim();
+                string readvipno = StringHelper.Decrypt(rawVipNo).Trim();
                 if (readvipno.Length > 0)
                     readvipno = readvipno.Remove(readvipno.Length - 1).Trim();   //去掉最后一个字节
                 if (readvipno != vipNo)
@@ -462,8 +462,7 @@ namespace MemoryCard
                 if (reValue != 0)
                 {
                     dv_beep(icdev, 20);
-                    string writeCardRemain = reValue.ToString();
-                    string rmsg = writeCardRemain + ",写卡密码失败";
+                    string rmsg = reValue.ToString() + ",写卡密码失败";
                     throw new ApplicationException(rmsg);
                 }
 
@@ -551,18 +550,18 @@ namespace MemoryCard
                 password = StringHelper.Decrypt(password);
 
                 // 读出数据判断卡是否为新卡
-                StringBuilder r_temp2 = new StringBuilder();
+                StringBuilder strBuilder = new StringBuilder();
 
-                if (srd_4442(icdev, 128, 7, r_temp2) != 0)
+                if (srd_4442(icdev, 128, 7, strBuilder) != 0)
                 {
 
                     throw new ApplicationException("读卡数据失败!不能写卡!");
                 }
 
-                string r_data2 = r_temp2.ToString();
+                string r_data2 = strBuilder.ToString();
                 if (r_data2.Length > 7) r_data2 = r_data2.Substring(0, 7);
-                byte[] cardVipFlag = new byte[] { 255, 255, 255, 255, 255, 255 };
-                if (r_data2.ToString().IndexOf(Encoding.Default.GetString(cardVipFlag)) >= 0 && (password == "" || password == StringHelper.Decrypt(Encoding.Default.GetString(new byte[] { 255, 255, 255, 255, 255, 255 }))) || r_data2.ToString() == "CYDEVO" && password.Length == 6)
+                byte[] blankBytes = new byte[] { 255, 255, 255, 255, 255, 255 };
+                if (r_data2.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 && (password == "" || password == StringHelper.Decrypt(Encoding.Default.GetString(new byte[] { 255, 255, 255, 255, 255, 255 }))) || r_data2.ToString() == "CYDEVO" && password.Length == 6)
                 {
                 }
                 else if (r_data2.ToString() == "CYDEVO" && password.Length == 0)
@@ -621,9 +620,9 @@ namespace MemoryCard
                 }
 
                 // 写数据
-                r_temp2.Remove(0, r_temp2.Length);
-                r_temp2.Append("CYDEVO\0");
-                byte[] bWriteData = Encoding.Default.GetBytes(r_temp2.ToString());
+                strBuilder.Remove(0, strBuilder.Length);
+                strBuilder.Append("CYDEVO\0");
+                byte[] bWriteData = Encoding.Default.GetBytes(strBuilder.ToString());
                 if (swr_4442(icdev, 128, 7, bWriteData) != 0)
                     throw new ApplicationException("写卡失败!");
                 returnValue = "0";
@@ -667,8 +666,8 @@ namespace MemoryCard
         /// <returns>成功返回读卡器对象,失败抛出异常</returns>
         private int getcardInfo()
         {
-            short retValue = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
-            if (retValue < 0) throw new ApplicationException("读写器参数未初始!");
+            short port = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
+            if (port < 0) throw new ApplicationException("读写器参数未初始!");
             int icdev = -1;
             icdev = ic_usbinit();
             if (icdev < 0)
@@ -695,17 +694,17 @@ namespace MemoryCard
         private bool of_check_icrw_pass(int icdev)
         {
             //检查密码
-            StringBuilder r_temp2 = new StringBuilder();
-            if (srd_4442(icdev, 128, 7, r_temp2) != 0)
+            StringBuilder strBuilder = new StringBuilder();
+            if (srd_4442(icdev, 128, 7, strBuilder) != 0)
             {
                 ic_exit(icdev);
                 throw new ApplicationException("读卡数据失败!");
             }
-            string r_data = r_temp2.ToString();
+            string r_data = strBuilder.ToString();
             if (r_data.Length > 7) r_data = r_data.Substring(0, 7);
-            byte[] clearData = new byte[7] { 255, 255, 255, 255, 255, 255, 255 };
+            byte[] blankBytes = new byte[7] { 255, 255, 255, 255, 255, 255, 255 };
             //判断掉标识符是否是正式卡信息CYDEVO
-            if (r_data != "CYDEVO" && r_data.IndexOf(Encoding.Default.GetString(clearData)) < 0)//非正式卡
+            if (r_data != "CYDEVO" && r_data.IndexOf(Encoding.Default.GetString(blankBytes)) < 0)//非正式卡
             {
                 DialogResult result = MessageBox.Show("你的IC卡是新卡或是老版本系统发放的，\r\n如是老卡请确认是否将其转为当前系统发放的卡？\r\n注意：一经转换将不能再在原系统中使用，否则可能导致IC卡报废。\r\n是否继续？", "提示", MessageBoxButtons.YesNo);
                 if (result == DialogResult.No)
@@ -741,7 +740,6 @@ namespace MemoryCard
 
                 StringBuilder s_len = new StringBuilder();
                 s_len.Append("000000");
-                string s_password = string.Empty;
                 short iResult = -1;
                 byte[] desData = Encoding.Default.GetBytes(s_len.ToString());
                 byte[] hexData = new byte[4];
@@ -763,14 +761,14 @@ namespace MemoryCard
         private bool of_convert_icrw_pass(int icdev)
         {
             //检查密码
-            StringBuilder r_temp2 = new StringBuilder();
-            if (srd_4442(icdev, 128, 7, r_temp2) != 0)
+            StringBuilder strBuilder = new StringBuilder();
+            if (srd_4442(icdev, 128, 7, strBuilder) != 0)
             {
                 dv_beep(icdev, 20);
                 ic_exit(icdev);
                 throw new ApplicationException("读卡数据失败!");
             }
-            string r_data = r_temp2.ToString();
+            string r_data = strBuilder.ToString();
             if (r_data.Length > 7) r_data = r_data.Substring(0, 7);
             if (r_data == "CYDEVO")
             {
@@ -780,18 +778,18 @@ namespace MemoryCard
             }
 
             //读原密码
-            r_temp2.Remove(0, r_temp2.Length);
-            if (srd_4442(icdev, 32, 7, r_temp2) != 0)
+            strBuilder.Remove(0, strBuilder.Length);
+            if (srd_4442(icdev, 32, 7, strBuilder) != 0)
             {
                 dv_beep(icdev, 20);
                 ic_exit(icdev);
                 throw new ApplicationException("读卡数据失败!不能写卡!");
             }
 
-            string r_data2 = r_temp2.ToString();
+            string r_data2 = strBuilder.ToString();
             if (r_data2.Length > 7) r_data2 = r_data2.Substring(0, 7);
-            byte[] clearData = new byte[7] { 255, 255, 255, 255, 255, 255, 255 };
-            if (r_data2.ToString().IndexOf(Encoding.Default.GetString(clearData)) >= 0 || r_data2.ToString().IndexOf("CYDEVO") == 0)
+            byte[] blankBytes = new byte[7] { 255, 255, 255, 255, 255, 255, 255 };
+            if (r_data2.ToString().IndexOf(Encoding.Default.GetString(blankBytes)) >= 0 || r_data2.ToString().IndexOf("CYDEVO") == 0)
             {
                 dv_beep(icdev, 20);
                 ic_exit(icdev);
@@ -840,9 +838,9 @@ namespace MemoryCard
             }
 
             // 写新数据
-            r_temp2.Remove(0, r_temp2.Length);
-            r_temp2.Append("CYDEVO\0");
-            byte[] bWriteData = Encoding.Default.GetBytes(r_temp2.ToString());
+            strBuilder.Remove(0, strBuilder.Length);
+            strBuilder.Append("CYDEVO\0");
+            byte[] bWriteData = Encoding.Default.GetBytes(strBuilder.ToString());
             if (swr_4442(icdev, 128, 7, bWriteData) != 0)
             {
                 ic_exit(icdev);
