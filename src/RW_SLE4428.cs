@@ -523,10 +523,10 @@ namespace MemoryCard
                 }
                 if (counter < 8)
                 {
-                    DialogResult dltREt = System.Windows.Forms.MessageBox.Show("你的IC卡操作密码尝试次数只有"
+                    DialogResult dltREt = MessageBox.Show("你的IC卡操作密码尝试次数只有"
                         + counter.ToString() + "次,少于正常的8次。\r\n可能是在其它设备上被错误读写。\r\n多次尝试不正确的密码可能导致IC卡报废。\r\n是否继续？",
                         "提示", MessageBoxButtons.YesNo);
-                    if (dltREt == System.Windows.Forms.DialogResult.No)
+                    if (dltREt == DialogResult.No)
                     {
                         throw new ApplicationException("取消写卡!");
                     }
@@ -649,11 +649,11 @@ namespace MemoryCard
                 && num2.IndexOf(Encoding.Default.GetString(blankBytes)) < 0
                 )
             {
-                DialogResult dltREt = System.Windows.Forms.MessageBox.Show("你的IC卡是新卡或是老版本系统发放的\r\n"
+                DialogResult dltREt = MessageBox.Show("你的IC卡是新卡或是老版本系统发放的\r\n"
                     + "如是老卡请确认是否将其转为当前系统发放的卡？\r\n"
                     + "注意：一经转换将不能再在原系统中使用，否则可能导致IC卡报废。\r\n是否继续？",
                     "提示", MessageBoxButtons.YesNo);
-                if (dltREt == System.Windows.Forms.DialogResult.No)
+                if (dltREt == DialogResult.No)
                 {
                     ic_exit(icdev);
                     return false;
@@ -673,10 +673,10 @@ namespace MemoryCard
             }
             if (counter < 8)
             {
-                DialogResult dltREt = System.Windows.Forms.MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString()
+                DialogResult dltREt = MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString()
                     + "次,少于正常的8次。\r\n可能是在其它设备上被错误读写。\r\n多次尝试不正确的密码可能导致IC卡报废。\r\n是否继续？",
                     "提示", MessageBoxButtons.YesNo);
-                if (dltREt == System.Windows.Forms.DialogResult.No)
+                if (dltREt == DialogResult.No)
                 {
                     ic_exit(icdev);
                     return false;
@@ -738,10 +738,10 @@ namespace MemoryCard
             }
             if (counter < 8)
             {
-                DialogResult dltREt = System.Windows.Forms.MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString()
+                DialogResult dltREt = MessageBox.Show("你的IC卡操作密码尝试次数只有" + counter.ToString()
                     + "次,少于正常的8次。\r\n可能是在其它设备上被错误读写。\r\n多次尝试不正确的密码可能导致IC卡报废。\r\n是否继续？",
                     "提示", MessageBoxButtons.YesNo);
-                if (dltREt == System.Windows.Forms.DialogResult.No)
+                if (dltREt == DialogResult.No)
                 {
                     ic_exit(icdev);
                     return false;

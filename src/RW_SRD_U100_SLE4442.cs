@@ -147,7 +147,7 @@ namespace MemoryCard
                 backstr.Append(aex.Message);
                 returnValue = backstr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -206,7 +206,7 @@ namespace MemoryCard
                 backStr.Append(aex.Message);
                 returnValue = backStr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -263,7 +263,7 @@ namespace MemoryCard
                 backStr.Append(aex.Message);
                 returnValue = backStr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -285,7 +285,7 @@ namespace MemoryCard
                 int icdev = getcardInfo();
                 string writedata = vipNo.PadRight(31) + "/";
                 writedata = StringHelper.Encrypt(writedata);
-                byte[] clearData = System.Text.Encoding.Default.GetBytes(writedata);
+                byte[] clearData = Encoding.Default.GetBytes(writedata);
                 short reValue = swr_4442(icdev, 0x20, 32, clearData);
                 if (reValue != 0)
                 {
@@ -305,7 +305,7 @@ namespace MemoryCard
                 backStr.Append(aex.Message);
                 returnValue = backStr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -382,7 +382,7 @@ namespace MemoryCard
 
                 writedata2 = writedata2.PadRight(31) + "/";
                 writedata2 = StringHelper.Encrypt(writedata2);
-                byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2);
+                byte[] clearData2 = Encoding.Default.GetBytes(writedata2);
                 if (swr_4442(icdev, 0x60, 32, clearData2) != 0)
                 {
                     dv_beep(icdev, 20);
@@ -400,7 +400,7 @@ namespace MemoryCard
                 backStr.Append(aex.Message);
                 returnValue = backStr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -457,7 +457,7 @@ namespace MemoryCard
                 // 写卡密码
                 string writedata2 = vipPwd.PadRight(31) + "/";
                 writedata2 = StringHelper.Encrypt(writedata2);
-                byte[] clearData2 = System.Text.Encoding.Default.GetBytes(writedata2);
+                byte[] clearData2 = Encoding.Default.GetBytes(writedata2);
                 short reValue = swr_4442(icdev, 0x40, 32, clearData2);
                 if (reValue != 0)
                 {
@@ -475,7 +475,7 @@ namespace MemoryCard
                 backStr.Append(aex.Message);
                 returnValue = backStr.ToString();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
@@ -638,7 +638,7 @@ namespace MemoryCard
                     dv_beep(icdev, 20);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 returnValue = "失败#发生异常";
                 LogWriter.WriteErrLog(ex);
