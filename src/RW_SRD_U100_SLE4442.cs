@@ -285,8 +285,8 @@ namespace MemoryCard
                 int icdev = getcardInfo();
                 string writedata = vipNo.PadRight(31) + "/";
                 writedata = StringHelper.Encrypt(writedata);
-                byte[] clearData = Encoding.Default.GetBytes(writedata);
-                short reValue = swr_4442(icdev, 0x20, 32, clearData);
+                byte[] writeBytes = Encoding.Default.GetBytes(writedata);
+                short reValue = swr_4442(icdev, 0x20, 32, writeBytes);
                 if (reValue != 0)
                 {
                     dv_beep(icdev, 20);
@@ -326,8 +326,6 @@ namespace MemoryCard
             int icdev = -1;
             try
             {
-                decimal amt = vipAmt;
-                string vNo = vipNo;
                 // 检查读写器参数
                 int rport;
                 rport = StringHelper.GetPortNum(_mcContext.SParam.RWPort);
@@ -370,7 +368,7 @@ namespace MemoryCard
                 if (readvipno.Length > 0)
                     readvipno = readvipno.Remove(readvipno.Length - 1).Trim();   //去掉最后一个字节
 
-                if (readvipno != vNo)
+                if (readvipno != vipNo)
                 {
                     dv_beep(icdev, 20);
                     ic_exit(icdev);
@@ -378,12 +376,12 @@ namespace MemoryCard
                 }
 
                 // 写卡金额
-                string writedata2 = amt.ToString();
+                string writedata2 = vipAmt.ToString();
 
                 writedata2 = writedata2.PadRight(31) + "/";
                 writedata2 = StringHelper.Encrypt(writedata2);
-                byte[] clearData2 = Encoding.Default.GetBytes(writedata2);
-                if (swr_4442(icdev, 0x60, 32, clearData2) != 0)
+                byte[] writeBytes = Encoding.Default.GetBytes(writedata2);
+                if (swr_4442(icdev, 0x60, 32, writeBytes) != 0)
                 {
                     dv_beep(icdev, 20);
                     ic_exit(icdev);
@@ -457,8 +455,8 @@ namespace MemoryCard
                 // 写卡密码
                 string writedata2 = vipPwd.PadRight(31) + "/";
                 writedata2 = StringHelper.Encrypt(writedata2);
-                byte[] clearData2 = Encoding.Default.GetBytes(writedata2);
-                short reValue = swr_4442(icdev, 0x40, 32, clearData2);
+                byte[] writeBytes = Encoding.Default.GetBytes(writedata2);
+                short reValue = swr_4442(icdev, 0x40, 32, writeBytes);
                 if (reValue != 0)
                 {
                     dv_beep(icdev, 20);
@@ -595,10 +593,10 @@ namespace MemoryCard
                 }
                 if (password.Length == 0) password = "FFFFFF";
 
-                StringBuilder s_len = new StringBuilder();
-                s_len.Append(password);
+                StringBuilder pscText = new StringBuilder();
+                pscText.Append(password);
 
-                byte[] desData = Encoding.Default.GetBytes(s_len.ToString());
+                byte[] desData = Encoding.Default.GetBytes(pscText.ToString());
                 byte[] hexData = new byte[4];
                 iResult = asc_hex2(desData, hexData, 3);
                 if (csc_4442(icdev, 3, hexData) != 0)
@@ -608,9 +606,9 @@ namespace MemoryCard
                 }
 
 
-                s_len.Remove(0, s_len.Length);
-                s_len.Append("000000");
-                desData = Encoding.Default.GetBytes(s_len.ToString());
+                pscText.Remove(0, pscText.Length);
+                pscText.Append("000000");
+                desData = Encoding.Default.GetBytes(pscText.ToString());
                 byte[] b1 = new byte[4] ;
                 iResult = asc_hex2(desData, b1, 3);
                 if (wsc_4442(icdev, 3, b1) != 0)
@@ -738,10 +736,10 @@ namespace MemoryCard
                     }
                 }
 
-                StringBuilder s_len = new StringBuilder();
-                s_len.Append("000000");
+                StringBuilder pscText = new StringBuilder();
+                pscText.Append("000000");
                 short iResult = -1;
-                byte[] desData = Encoding.Default.GetBytes(s_len.ToString());
+                byte[] desData = Encoding.Default.GetBytes(pscText.ToString());
                 byte[] hexData = new byte[4];
                 iResult = asc_hex2(desData, hexData, 3);
                 if (csc_4442(icdev, 3, hexData) != 0)
@@ -814,10 +812,10 @@ namespace MemoryCard
                 }
             }
 
-            StringBuilder s_len = new StringBuilder();
-            s_len.Append("FFFFFF");
+            StringBuilder pscText = new StringBuilder();
+            pscText.Append("FFFFFF");
             short iResult = -1;
-            byte[] desData = Encoding.Default.GetBytes(s_len.ToString());
+            byte[] desData = Encoding.Default.GetBytes(pscText.ToString());
             byte[] hexData = new byte[4];
             iResult = asc_hex2(desData, hexData, 3);
             if (csc_4442(icdev, 3, hexData) != 0)
@@ -826,9 +824,9 @@ namespace MemoryCard
                 throw new ApplicationException("密码校验失败! 请确认后台数据库中的IC卡标识设置正确!");
             }
 
-            s_len.Remove(0, s_len.Length);
-            s_len.Append("000000");
-            desData = Encoding.Default.GetBytes(s_len.ToString());
+            pscText.Remove(0, pscText.Length);
+            pscText.Append("000000");
+            desData = Encoding.Default.GetBytes(pscText.ToString());
             byte[] b1 = new byte[4];
             iResult = asc_hex2(desData, b1, 3);
             if (wsc_4442(icdev, 3, b1) != 0)
